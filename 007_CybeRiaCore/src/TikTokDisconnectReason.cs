@@ -1,0 +1,14 @@
+namespace CybeRia.Core;
+
+/// <summary>
+/// None means no disconnect reason was recorded.
+/// </summary>
+public enum TikTokDisconnectReason
+{
+    None,
+    Transport,
+    RoomOffline,
+    UserRequested,
+    Configuration,
+    ReconnectExhausted
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CybeRia.Wpf.Views;
+
+public partial class GameRulesDialogView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in bindings.
+    /// </summary>
+    public GameRulesDialogView() => InitializeComponent();
+}

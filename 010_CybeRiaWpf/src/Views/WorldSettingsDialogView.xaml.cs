@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace CybeRia.Wpf.Views;
+
+public partial class WorldSettingsDialogView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; settings binding lives in the data context.
+    /// </summary>
+    public WorldSettingsDialogView()
+    {
+        InitializeComponent();
+    }
+}
