@@ -7,5 +7,5 @@ public sealed record ImportedGiftChange(
     string EventId,
     string OriginalName,
     int OriginalCoins,
-    string ReplacementName,
+    string? ReplacementName,
     int? ReplacementCoins);

@@ -10,5 +10,10 @@ public enum TikTokDisconnectReason
     RoomOffline,
     UserRequested,
     Configuration,
-    ReconnectExhausted
+    ReconnectExhausted,
+    KeepaliveFailure,
+    HostEnded,
+    AccountGone,
+    RoomClosed,
+    RecoveryFailed
 }

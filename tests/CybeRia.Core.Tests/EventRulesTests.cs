@@ -1,0 +1,7 @@
+using CybeRia.Core;
+
+namespace CybeRia.Core.Tests;
+
+public class EventRulesTests
+{
+}
