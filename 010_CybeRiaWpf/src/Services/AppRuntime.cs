@@ -165,7 +165,7 @@ public sealed class AppRuntime : IAsyncDisposable
         Plugins = new PluginLibraryService(stateStore.StateDirectory);
         Worlds = new WorldLibraryService(stateStore.StateDirectory);
         Gifts = new RemoteGiftCatalogService(
-            "https://gift-catalog.example",
+            Environment.GetEnvironmentVariable("CYBERIA_GIFT_CATALOG_URL") is { Length: > 0 } giftCatalogUrl ? giftCatalogUrl : "https://gift-catalog.example",
             stateStore.StateDirectory);
         Analytics = new AppAnalyticsService(
             stateStore.StateDirectory,
