@@ -3,7 +3,8 @@
 // writes in the folder named by CYBERIA_TIKTOK_SCRIPTS (default: "TikTokScripts" beside the program):
 //   <id>.jsonl     one JSON TikTokEvent a line, played in order and read as lines are added; a line
 //                  whose Type is "room_dropped", "room_closed" or "live_ended" drops the connection,
-//                  closes the room or ends the LIVE instead of being an event;
+//                  closes the room or ends the LIVE instead of being an event (a reconnect to a
+//                  closed or ended room is answered with that close or end again);
 //   profiles.json  {"<id>": {"Username": "...", "AvatarUrl": "..."}, ...} for ValidateProfileAsync.
 // An id with no script is an offline room. A fresh connect plays the script from its start; a
 // reconnect resumes after the last line played.
@@ -29,6 +30,7 @@ public sealed class TikTokLiveService : ITikTokLiveService
     Task _player = Task.CompletedTask;
     string _id = "";
     long _offset;
+    ServiceStatus? _finished;
     volatile bool _connected;
 
     public TikTokLiveService(string applicationDirectory)
@@ -58,8 +60,13 @@ public sealed class TikTokLiveService : ITikTokLiveService
                 Raise(new ServiceStatus { State = "Disconnected", Message = message, IsReconnect = reconnect, DisconnectReason = TikTokDisconnectReason.RoomOffline });
                 throw new InvalidOperationException(message);
             }
-            if (!reconnect || id != _id) _offset = 0;
+            if (!reconnect || id != _id) { _offset = 0; _finished = null; }
             _id = id;
+            if (_finished is not null)
+            {
+                Raise(new ServiceStatus { State = _finished.State, Message = _finished.Message, IsReconnect = true, DisconnectReason = _finished.DisconnectReason });
+                return;
+            }
             var room = new CancellationTokenSource();
             _room = room;
             _connected = true;
@@ -155,6 +162,7 @@ public sealed class TikTokLiveService : ITikTokLiveService
             return true;
         }
         _connected = false;
+        if (end.DisconnectReason != TikTokDisconnectReason.None) _finished = end;
         Raise(end);
         return false;
     }
