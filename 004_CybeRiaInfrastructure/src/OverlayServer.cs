@@ -342,7 +342,7 @@ public sealed class OverlayPublishQueue
     {
         lock (_gate)
         {
-            if (kind == Core.OverlaySyncKind.VisualSnapshot)
+            if (kind == Core.OverlaySyncKind.Activity)
             {
                 _activities.AddLast(new OverlayPublishItem(
                     provider(), Activity: true, now));
