@@ -522,9 +522,9 @@ public sealed class EventExecutionService : IEventExecutionService, IAsyncDispos
         var audience = Normalize(trigger.Audience);
         var senderKey = StableUserKey(liveEvent);
         if (string.IsNullOrWhiteSpace(audience) || audience == "anyone") { return true; }
-        // The comparison uses StableUserKey, so a user id, when present, is matched against the
-        // configured username.
-        if (audience is "specificusername" or "username") { return senderKey.Equals(NormalizeUser(trigger.AudienceValue), StringComparison.OrdinalIgnoreCase); }
+        // The configured value is a TikTok @username, so it is compared with the sender's username,
+        // not with the user id that StableUserKey prefers.
+        if (audience is "specificusername" or "username") { return NormalizeUser(liveEvent.Username).Equals(NormalizeUser(trigger.AudienceValue), StringComparison.OrdinalIgnoreCase); }
         // The follow event itself counts, so a first follow passes the follower check before state
         // is consulted.
         if (audience == "follower") { return Normalize(liveEvent.Type) == "follow" || _followers.Contains(senderKey); }

@@ -90,13 +90,15 @@ public sealed class OverlayServerService : IOverlayServerService, IAsyncDisposab
             : $"No local overlay port is available ({lastError.ErrorCode}: {lastError.Message}).");
     }
 
-    public void Publish(TikTokEvent liveEvent, PresetEventState matchedEvent)
+    public void Publish(TikTokEvent liveEvent, PresetEventState? matchedEvent)
     {
         Publish(liveEvent, matchedEvent, null);
     }
 
-    public void Publish(TikTokEvent liveEvent, PresetEventState matchedEvent, int? eventOrder)
+    public void Publish(TikTokEvent liveEvent, PresetEventState? matchedEvent, int? eventOrder)
     {
+        // An event that matched no preset event has no card to publish.
+        if (matchedEvent is null) return;
         // With UseGiftImage, the trigger's gift image becomes the alert media, and the alert kind
         // is reported as "GiftImage" below.
         var mediaPath = matchedEvent.Alert.UseGiftImage ? matchedEvent.Trigger.GiftImageUrl : matchedEvent.Alert.MediaPath;
