@@ -7,5 +7,6 @@ public sealed class AudioStartException : InvalidOperationException
     /// Keeps the original failure as InnerException and records which endpoint role caused it.
     /// </summary>
     public AudioStartException(AudioDeviceRole role, string message, Exception inner) : base(message, inner) => Role = role;
+    public AudioStartException(AudioDeviceRole role, Exception inner) : this(role, inner.Message, inner) { }
     public AudioDeviceRole Role { get; }
 }
