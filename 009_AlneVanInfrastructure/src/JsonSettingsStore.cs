@@ -37,7 +37,17 @@ public sealed class JsonSettingsStore(string? path = null, AppSettings? initialS
     }
 }
 
-public sealed class FileAppLog : IAppLog
+public sealed class FileAppLog(string? directory = null) : IAppLog
 {
     private readonly object _gate = new();
+    private readonly string _directory = directory ?? Path.Combine(AppPaths.Data, "Logs");
+
+    public void Error(string context, Exception exception)
+    {
+        lock (_gate)
+        {
+            Directory.CreateDirectory(_directory);
+            File.AppendAllText(Path.Combine(_directory, "errors.log"), $"{DateTimeOffset.Now:O} {context}{Environment.NewLine}{exception}{Environment.NewLine}");
+        }
+    }
 }
