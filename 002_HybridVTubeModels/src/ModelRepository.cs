@@ -29,7 +29,7 @@ public sealed class ModelRepository
     /// returns the last saved state, not the current one. New Live2D models are marked sensitivity
     /// version 1 so a later load does not rescale their value.
     /// </summary>
-    public async Task SaveAsync(AvatarModel model,CancellationToken ct=default){ThrowIfInvalid(model);SpriteCatalog.Migrate(model);model.Modified=DateTimeOffset.UtcNow;if(model.Type==ModelType.Live2D&&model.Live2D is{MouthSensitivityVersion:0}l)l.MouthSensitivityVersion=1;var dir=DirectoryFor(model.Id);Directory.CreateDirectory(dir);var destination=Path.Combine(dir,"model.json"),backup=Path.Combine(Root,"Backups",model.Id+".json");if(File.Exists(destination))File.Copy(destination,backup,true);await AtomicJson.WriteAsync(destination,model,ct);}
+    public async Task SaveAsync(AvatarModel model,CancellationToken ct=default){ThrowIfInvalid(model);SpriteCatalog.Migrate(model);model.Modified=DateTimeOffset.UtcNow;if(model.Type==ModelType.Live2D&&model.Live2D is{MouthSensitivityVersion:0}l)l.MouthSensitivityVersion=1;var dir=DirectoryFor(model.Id);Directory.CreateDirectory(dir);string destination=Path.Combine(dir,"model.json"),backup=Path.Combine(Root,"Backups",model.Id+".json");if(File.Exists(destination))File.Copy(destination,backup,true);await AtomicJson.WriteAsync(destination,model,ct);}
     /// <summary>
     /// DirectoryFor is called only to reject a malformed ID before it is used in the backup file
     /// name.
@@ -97,4 +97,10 @@ public static class AtomicJson
     public static async Task WriteAsync<T>(string target,T value,CancellationToken ct=default)
     {var temp=target+".tmp";try{await using(var file=File.Create(temp))
     await JsonSerializer.SerializeAsync(file,value,Json.Options,ct);if(File.Exists(target))File.Replace(temp,target,null,true);else File.Move(temp,target);}finally{if(File.Exists(temp))File.Delete(temp);}}
+    /// <summary>
+    /// A missing, unreadable or invalid file yields default, so callers fall back to their own
+    /// defaults.
+    /// </summary>
+    public static async Task<T?> ReadAsync<T>(string path,CancellationToken ct=default)
+    {try{await using var file=File.OpenRead(path);return await JsonSerializer.DeserializeAsync<T>(file,Json.Options,ct);}catch(Exception ex)when(ex is IOException or JsonException or UnauthorizedAccessException or NotSupportedException){return default;}}
 }

@@ -11,7 +11,7 @@ public static class ModelValidator {
         if(model.Sequences is null || model.SpriteTracking is null || model.Sequences.Any(s=>s is null || s.Frames is null || s.Frames.Any(f=>f is null))) return new[]{"Invalid sprite animation data."};
         if(!Enum.IsDefined(model.Type)) errors.Add("Unknown model type.");
         if(model.Type==ModelType.Live2D) errors.AddRange(Live2DCatalog.Validate(model.Live2D));
-        if(model.Type==ModelType.Sprite){if(model.Sequences.Any(s=>s.Frames.Count>1)) errors.Add("Type 1 uses one image per state.");}
+        if(model.Type==ModelType.SimplePng){if(model.Sequences.Any(s=>s.Frames.Count>1)) errors.Add("Type 1 uses one image per state.");}
         if(model.Sequences.Count>128||model.Sequences.Sum(s=>s.Frames.Count)>1000) errors.Add("Limit: 128 animations / 1000 frames per model.");
         // Distinct treats two null IDs as duplicates. The per-sequence loop also reports blank IDs
         // on its own.
@@ -127,4 +127,4 @@ public static class ModelValidator {
         return e;
     }
 }
-public enum BaseState{Idle,Speaking,Muted,Deafened}
+public enum BaseState{Idle,Speaking,Muted,Deafened,NoCamera,TrackingLost}

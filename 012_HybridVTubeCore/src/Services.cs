@@ -1,3 +1,5 @@
+using AlneVan.Core;
+
 namespace HybridVTube.Core;
 
 /// <summary>
@@ -19,6 +21,7 @@ public interface IAudioTrackingService : IDisposable
 {
     AudioFrame Latest { get; }
     bool Muted { get; set; }
+    bool IsCapturing { get; }
     IReadOnlyList<AudioDevice> GetDevices();
     Task StartAsync(string deviceId, CancellationToken cancellationToken = default);
     Task StopAsync();

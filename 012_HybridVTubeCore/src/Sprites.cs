@@ -11,15 +11,15 @@ public static class SpriteCatalog
         SpriteSlot.Blink, SpriteSlot.TiltLeft, SpriteSlot.TiltRight, SpriteSlot.Playful
     ];
 
-    public static List<SpriteSequence> Create(ModelType type) => (type == ModelType.Static ? new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud } : FrameSlots)
+    public static List<SpriteSequence> Create(ModelType type) => (type == ModelType.SimplePng ? new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud } : FrameSlots)
         .Select(slot => new SpriteSequence { Name = slot.ToString(), Slot = slot, Loop = slot <= SpriteSlot.TalkLoud }).ToList();
 
     public static void Migrate(AvatarModel model)
     {
-        // HybridLayered models are converted first so they pick up the FramePng or Static steps
+        // HybridLayered models are converted first so they pick up the FramePng or SimplePng steps
         // that follow only if they apply.
         if (model.Type == ModelType.HybridLayered) model.Type = ModelType.Advanced25D;
-        if (model.Type == ModelType.Static)
+        if (model.Type == ModelType.SimplePng)
         {
             var speaking = model.Sequences.FirstOrDefault(s => s.Slot == SpriteSlot.Speaking);
             foreach (var slot in new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud })
@@ -28,7 +28,7 @@ public static class SpriteCatalog
                 // TalkSoft copies the old Speaking frame and TalkLoud copies TalkSoft, which works
                 // because the loop fills TalkSoft before TalkLoud.
                 var template = slot == SpriteSlot.TalkSoft ? speaking : slot == SpriteSlot.TalkLoud ? model.Sequences.FirstOrDefault(s => s.Slot == SpriteSlot.TalkSoft) : null;
-                var layer = model.Layers.FirstOrDefault(l => l.Role == (slot == SpriteSlot.Idle ? LayerRole.Base : LayerRole.Mouth));
+                var layer = model.Layers.FirstOrDefault(l => l.Role == (slot == SpriteSlot.Idle ? LayerRole.Body : LayerRole.Mouth));
                 var sequence = new SpriteSequence { Name = slot.ToString(), Slot = slot, Loop = true };
                 if (template != null) sequence.Frames = template.Frames.Take(1).Select(f => Json.Clone(f)).ToList();
                 else if (layer != null && layer.AssetPath.Length > 0) sequence.Frames.Add(new SpriteFrame { AssetPath = layer.AssetPath });

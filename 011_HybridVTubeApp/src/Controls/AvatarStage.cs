@@ -22,7 +22,7 @@ public sealed class AvatarStage : ContentControl, IDisposable
     void Refresh()
     {
         if(_runtime==null)return;
-        bool wantsPng=_runtime.Model?.Type==HybridVTube.Core.ModelType.PngTuber;
+        bool wantsPng=_runtime.Model?.Type==HybridVTube.Core.ModelType.SimplePng;
         if(wantsPng && Content is LocalWebView || !wantsPng && Content is PngAvatarView)return;
         (Content as IDisposable)?.Dispose();
         Content=wantsPng ? new LocalWebView{Mode=Mode,Runtime=_runtime} : new PngAvatarView(_runtime,Mode=="output");

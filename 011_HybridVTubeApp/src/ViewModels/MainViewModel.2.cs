@@ -14,7 +14,7 @@ public partial class MainViewModel : ObservableObject
     public async Task<AvatarModel> CreatePngAsync(string name)
     {
         // Procedural animation is turned off for new PNG models.
-        var model = new AvatarModel { Name = name, Type = ModelType.Png, Sequences = SpriteCatalog.Create(ModelType.Png), Procedural = new ProceduralSettings { Breathing=false, AutoBlink=false, Floating=false, Sway=false, HairSway=false } };
+        var model = new AvatarModel { Name = name, Type = ModelType.SimplePng, Sequences = SpriteCatalog.Create(ModelType.SimplePng), Procedural = new ProceduralSettings { Breathing=false, AutoBlink=false, Floating=false, Sway=false, HairSway=false } };
         await Runtime.Repository.SaveAsync(model);
         Models.Add(model);
         SelectedModel = model;
@@ -39,8 +39,8 @@ public partial class MainViewModel : ObservableObject
         // The slot's frames are replaced with a single frame. This matches the one-frame-per-slot
         // rule checked before copying the browser URL.
         sequence.Frames = [new SpriteFrame { AssetPath = asset }];
-        // The Open slot image also serves as the model thumbnail.
-        if(slot==SpriteSlot.Open) Model.Thumbnail=asset;
+        // The TalkLoud slot image also serves as the model thumbnail.
+        if(slot==SpriteSlot.TalkLoud) Model.Thumbnail=asset;
         Runtime.Changed(); await Runtime.SaveAsync();
     }
     [RelayCommand] private async Task ImportLive2D() => await Run(async()=>{AddOpen=false;var dialog=new OpenFileDialog{Filter=Localization.Get("l2d.filter")}; if(dialog.ShowDialog()==true) await ImportLiveAsync(dialog.FileName);});
@@ -120,9 +120,9 @@ public partial class MainViewModel : ObservableObject
     public bool BrowserOutputOpen=>_pngBrowser is not null;
     [RelayCommand] private async Task CopyPngUrl() => await Run(async () =>
     {
-        // Each of the Closed, HalfOpen and Open slots must hold exactly one frame. An empty slot
+        // Each of the Idle, TalkSoft and TalkLoud slots must hold exactly one frame. An empty slot
         // fails this check, and so does a slot with several frames.
-        if (!IsPng || (new[]{SpriteSlot.Closed,SpriteSlot.HalfOpen,SpriteSlot.Open}).Any(slot=>!Model.Sequences.Any(sequence=>sequence.Slot==slot&&sequence.Frames.Count==1))) { Message = Localization.Get("compact.needThree"); return; }
+        if (!IsPng || (new[]{SpriteSlot.Idle,SpriteSlot.TalkSoft,SpriteSlot.TalkLoud}).Any(slot=>!Model.Sequences.Any(sequence=>sequence.Slot==slot&&sequence.Frames.Count==1))) { Message = Localization.Get("compact.needThree"); return; }
         // The browser output is created once and then reused on later copies, so the port is only
         // bound the first time.
         _pngBrowser??=new PngBrowserOutput(Runtime, 18767);

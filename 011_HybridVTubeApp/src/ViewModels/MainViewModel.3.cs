@@ -64,7 +64,7 @@ public partial class MainViewModel : ObservableObject
     /// Built once and cached; None and Full are left out so each choice maps to a single part flag.
     /// </summary>
     public List<GesturePartChoice> PartChoices => _partChoices ??= Enum.GetValues<GestureParts>()
-        .Where(p => p != GestureParts.None && p != GestureParts.Full)
+        .Where(p => p != GestureParts.None && p != GestureParts.All)
         .Select(p => new GesturePartChoice(p, NotifyRecordParts)).ToList();
     /// <summary>
     /// Nothing selected folds to None, which RecordPartsReady treats as not ready.
@@ -76,7 +76,7 @@ public partial class MainViewModel : ObservableObject
     /// None gives an empty string.
     /// </summary>
     public static string PartsLabel(GestureParts parts) => string.Join(" + ",
-        Enum.GetValues<GestureParts>().Where(p => p is not GestureParts.None and not GestureParts.Full && (parts & p) != 0)
+        Enum.GetValues<GestureParts>().Where(p => p is not GestureParts.None and not GestureParts.All && (parts & p) != 0)
             .Select(p => Localization.Get("body.part." + p)));
     public bool UpperBodyEnabled
     {
@@ -146,7 +146,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [RelayCommand] private void SelectVisibleParts() => SetRecordParts(Runtime.GestureInput?.Available ?? GestureParts.Face);
     [RelayCommand] private void SelectFaceOnly() => SetRecordParts(GestureParts.Face);
-    [RelayCommand] private void SelectAllParts() => SetRecordParts(GestureParts.Full);
+    [RelayCommand] private void SelectAllParts() => SetRecordParts(GestureParts.All);
     private void UpdateUpperBodyWorkspace()
     {
         GestureSnapshot? live = Runtime.GestureInput;

@@ -128,13 +128,13 @@ public partial class MainViewModel : ObservableObject
             if (Models.Count == 0) Models.Add(await DemoFactory.CreateCompactAsync(Runtime.Repository));
             // Selection falls back from the last used model to the first picture avatar, then to
             // the first entry.
-            SelectedModel = Models.FirstOrDefault(m => m.Id == Runtime.Settings.LastModelId) ?? Models.FirstOrDefault(m => m.Type == ModelType.Png) ?? Models[0];
+            SelectedModel = Models.FirstOrDefault(m => m.Id == Runtime.Settings.LastModelId) ?? Models.FirstOrDefault(m => m.Type == ModelType.SimplePng) ?? Models[0];
             RefreshDevices();
             Message = Localization.Get("compact.ready");
         });
     }
 
-    public static bool Supported(AvatarModel m) => m.Type is ModelType.Png or ModelType.Live2D;
+    public static bool Supported(AvatarModel m) => m.Type is ModelType.SimplePng or ModelType.Live2D;
 
     private void RefreshModel()
     {
@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject
         _pngSignature = signature;
         PngSlots.Clear();
         if (!IsPng) return;
-        var required = new[] { SpriteSlot.Idle, SpriteSlot.SpeakA, SpriteSlot.Mute };
+        var required = new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud };
         foreach (var slot in required)
         {
             var path = Model.Sequences.Find(s => s.Slot == slot)?.Frames.FirstOrDefault()?.AssetPath;
@@ -211,7 +211,7 @@ public partial class MainViewModel : ObservableObject
         foreach (var item in PngSlots) item.IsActive = item.Slot.ToString() == f.Sprite?.Slot;
         VoiceMeter = f.VoiceLevel;
         StateLabel = IsLive2DModel
-            ? Localization.Get(f.State == BaseState.Speaking ? "compact.speaking" : f.State == BaseState.Mute ? "compact.mute" : (f.FaceAvailable ? "l2d.faceActive" : "slot.Idle"))
+            ? Localization.Get(f.State == BaseState.Speaking ? "compact.speaking" : f.State == BaseState.Muted ? "compact.mute" : (f.FaceAvailable ? "l2d.faceActive" : "slot.Idle"))
             : Localization.Get("slot." + (f.Sprite?.Slot.ToString() ?? "Idle"));
         InputStatus = Localization.Get(Runtime.Simulation ? "input.simulation" : f.FaceAvailable ? "l2d.faceActive" : f.AudioAvailable ? "compact.micActive" : "compact.inputOff");
         // Telemetry and presentation refresh at most once per second of frame time.
@@ -328,10 +328,10 @@ public partial class MainViewModel : ObservableObject
 
     private async Task StartCore()
     {
-        // A picture avatar can start only when Idle, SpeakA and Mute each have a sequence with
+        // A picture avatar can start only when Idle, TalkSoft and TalkLoud each have a sequence with
         // exactly one frame; otherwise the user is told three images are needed and nothing is
         // stopped or started.
-        if (IsPng && new[] { SpriteSlot.Idle, SpriteSlot.SpeakA, SpriteSlot.Mute }.Any(slot => !Model!.Sequences.Any(s => s.Slot == slot && s.Frames.Count == 1))) { Message = Localization.Get("compact.needThree"); return; }
+        if (IsPng && new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud }.Any(slot => !Model!.Sequences.Any(s => s.Slot == slot && s.Frames.Count == 1))) { Message = Localization.Get("compact.needThree"); return; }
         Simulation = false;
         // Both capture sources are stopped before restarting so a device change never leaves the
         // previous microphone or camera running alongside the new one.
