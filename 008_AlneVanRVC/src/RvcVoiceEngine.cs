@@ -21,7 +21,7 @@ public sealed class RvcVoiceEngine : IVoiceEngine, IOfflineVoiceEngine, IInferen
     /// </summary>
     private RvcWorkerPool.Lease? _lease;
     private readonly VoiceInputProcessor _pre = new();
-    private readonly BasicVoiceEngine _post = new(fir: false);
+    private readonly BasicVoiceEngine _post = new(useSpectral: false);
 
     private VoiceSettings _settings;
     private byte[] _pcm = Array.Empty<byte>();
@@ -57,8 +57,8 @@ public sealed class RvcVoiceEngine : IVoiceEngine, IOfflineVoiceEngine, IInferen
         // Provisional block size until the worker reports its own in InitializeAsync.
         BlockSize = _configuration.AiQuality switch
         {
-            AiQuality.Performance => 5760,
-            AiQuality.HighQuality => 9600,
+            AiQuality.Fast => 5760,
+            AiQuality.Quality => 9600,
             _ => 7680
         };
         DeviceDescription = "Not loaded";
