@@ -1,0 +1,143 @@
+using System.Collections.Concurrent;
+using CybeRia.Core;
+using CybeRia.Infrastructure;
+
+namespace CybeRia.Infrastructure.Tests;
+
+/// <summary>
+/// Runs MinecraftServerService against the Paper stand-in (stubs/MinecraftServer), whose launcher
+/// is copied beside the tests and set as ServerJavaPath.
+/// </summary>
+public sealed class MinecraftServerServiceTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("cyberia-mc-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private ApplicationSettings Settings(string jarVersion = "1.21.11")
+    {
+        var launcher = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "java-standin.cmd" : "java-standin.sh");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(launcher, File.GetUnixFileMode(launcher) | UnixFileMode.UserExecute);
+        var jar = Path.Combine(_root, "jars", $"paper-{jarVersion}-1.jar");
+        Directory.CreateDirectory(Path.GetDirectoryName(jar)!);
+        File.WriteAllText(jar, "stand-in jar");
+        return new ApplicationSettings
+        {
+            ServerDirectory = Path.Combine(_root, "server"),
+            ServerJarPath = jar,
+            ServerJavaPath = launcher,
+            ServerPort = 25601,
+            ServerMotd = "Test motd",
+            ServerMaxPlayers = 7,
+            ServerXmsMb = 64,
+            ServerXmxMb = 128,
+        };
+    }
+
+    private static async Task WaitForAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException();
+            await Task.Delay(20);
+        }
+    }
+
+    [Fact]
+    public async Task InstallsStartsRunsPresetCommandsAndGameRulesThenStops()
+    {
+        var settings = Settings();
+        var synchronized = new ConcurrentQueue<string>();
+        var refreshed = new ConcurrentQueue<string>();
+        await using var server = new MinecraftServerService(settings, _root, new H2SecurityFiles(),
+            pluginEntitlementRefresher: (directory, _) => { refreshed.Enqueue(directory); return Task.CompletedTask; },
+            officialPluginSynchronizer: (directory, _) => { synchronized.Enqueue(directory); return Task.CompletedTask; });
+        var lines = new ConcurrentQueue<string>();
+        var states = new ConcurrentQueue<string>();
+        server.OutputReceived += (_, line) => lines.Enqueue(line);
+        server.StatusChanged += (_, status) => states.Enqueue(status.State);
+
+        await server.InstallAsync(settings.ServerDirectory, "1.21.11");
+        Assert.True(server.IsInstalled);
+        Assert.Contains("eula=true", File.ReadAllLines(Path.Combine(settings.ServerDirectory, "eula.txt")));
+        var properties = File.ReadAllLines(Path.Combine(settings.ServerDirectory, "server.properties"));
+        Assert.Subset(new HashSet<string>(properties), new HashSet<string> { "server-port=25601", "motd=Test motd", "max-players=7", "online-mode=false" });
+        Assert.Equal([settings.ServerDirectory], synchronized);
+
+        await server.StartAsync();
+        await WaitForAsync(() => states.Contains("Running"));
+        Assert.True(server.IsRunning);
+        Assert.Equal([settings.ServerDirectory], refreshed);
+
+        // A live follow runs the preset rule's commands through the executor.
+        var executor = new EventExecutionService(server, new NoSpeech(), new NoAudio(), new NoOverlay());
+        var preset = new PresetState();
+        preset.Events.Add(new PresetEventState
+        {
+            Trigger = new TriggerConfiguration { Type = "Follow" },
+            Function = new FunctionConfiguration { Commands = ["say {nickname} followed", "give @p minecraft:diamond 2"] },
+        });
+        await executor.HandleAsync(preset, new TikTokEvent { Type = "follow", Username = "ana", Nickname = "Ana" }, settings);
+        await WaitForAsync(() => lines.Any(line => line.EndsWith("Gave 2 [Diamond] to Steve")));
+        Assert.Contains(lines, line => line.EndsWith("[Server] Ana followed"));
+
+        // 1.21.11 accepts only minecraft:keep_inventory; the camelCase id is mapped to it.
+        await server.SetGameRuleAsync("keepInventory", true);
+        Assert.True(await server.ReadGameRuleAsync("keepInventory"));
+        Assert.Contains(lines, line => line.EndsWith("Gamerule minecraft:keep_inventory is now set to: true"));
+        // A version setting that does not match the server sends a name the server refuses.
+        settings.ServerVersion = "1.21.10";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => server.ReadGameRuleAsync("keepInventory"));
+
+        await server.StopAsync();
+        Assert.False(server.IsRunning);
+        Assert.Contains(lines, line => line.EndsWith("Saving worlds"));
+        Assert.Equal(["Stopping", "Stopped"], states.TakeLast(2));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => server.SendCommandAsync("list"));
+    }
+
+    [Fact]
+    public async Task BundledJarFailingItsChecksumIsNotInstalled()
+    {
+        var settings = Settings();
+        settings.ServerJarPath = Path.Combine(_root, "missing.jar");
+        Directory.CreateDirectory(Path.Combine(_root, "Server"));
+        File.WriteAllText(Path.Combine(_root, "Server", MinecraftServerDefaults.JarFileName), "not the bundled jar");
+        await using var server = new MinecraftServerService(settings, _root, new H2SecurityFiles(),
+            (_, _) => Task.CompletedTask, (_, _) => Task.CompletedTask);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => server.InstallAsync(settings.ServerDirectory, "1.21.11"));
+        Assert.False(server.IsInstalled);
+        Assert.False(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
+    }
+
+    private sealed class NoSpeech : IWindowsSpeechService
+    {
+        public IReadOnlyList<SpeechVoiceInfo> Voices => [];
+        public void RefreshVoices() { }
+        public Task SpeakAsync(string text, string voice, int rate, int volume, CancellationToken cancellationToken = default, int pitch = 0) => Task.CompletedTask;
+        public void Cancel() { }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    private sealed class NoAudio : IAudioPlaybackService
+    {
+        public Task PlayAsync(string path, int volume, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public void StopAll() { }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    private sealed class NoOverlay : IOverlayServerService
+    {
+        public bool IsRunning => false;
+        public Uri? OverlayUri => null;
+        public IReadOnlyList<OverlayPublishedEvent> RecentEvents => [];
+        public Task<Uri> StartAsync(Func<string> stateProvider, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task StopAsync() => Task.CompletedTask;
+        public string GetMediaUrl(string path) => path;
+        public void Publish(TikTokEvent liveEvent, PresetEventState? matchedEvent) { }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
