@@ -179,7 +179,7 @@ public sealed class AppRuntime : IAsyncDisposable
             quotaBytesProvider: () => CurrentPlan.MaxMediaStorageBytes);
         PresetPackages = new PresetPackageService(UserMedia);
         CommandLibrary = new CommandLibraryService(AppContext.BaseDirectory);
-        Audio = audioPlaybackService ?? new WpfAudioPlaybackService();
+        Audio = audioPlaybackService ?? new WindowsAudioPlaybackService();
         Speech = new WindowsSpeechService(
             () => State.Settings.EffectsVolume,
             false,

@@ -1,0 +1,52 @@
+using CybeRia.Core;
+using CybeRia.Infrastructure;
+
+namespace CybeRia.Wpf.Services;
+
+/// <summary>
+/// The sounds a user can pick: the ones that ship with the app (ids "built-in:&lt;file name&gt;")
+/// and the uploads in the state's audio library.
+/// </summary>
+public static class AudioAssetCatalog
+{
+    private static readonly HashSet<string> Extensions = new(StringComparer.OrdinalIgnoreCase) { ".mp3", ".wav", ".ogg", ".m4a", ".wma" };
+
+    /// <summary>
+    /// Read once; the same instances are handed out every time, so a sound resolved for a widget
+    /// is the very object found in the list. Folders are searched in the order the event player
+    /// uses, and the first file of a name wins.
+    /// </summary>
+    private static readonly Lazy<IReadOnlyList<MediaAsset>> BuiltIn = new(() =>
+        new[] { Path.Combine("Audio"), Path.Combine("Assets", "Audio"), Path.Combine("OverlaySounds") }
+            .Select(folder => Path.Combine(AppContext.BaseDirectory, folder))
+            .Where(Directory.Exists)
+            .SelectMany(folder => Directory.EnumerateFiles(folder).Where(path => Extensions.Contains(Path.GetExtension(path))).Order(StringComparer.OrdinalIgnoreCase))
+            .DistinctBy(path => Path.GetFileName(path), StringComparer.OrdinalIgnoreCase)
+            .Select(path => new MediaAsset { Id = "built-in:" + Path.GetFileName(path), Name = Path.GetFileName(path), SourcePath = path, BuiltIn = true })
+            .OrderBy(asset => asset.Name, StringComparer.OrdinalIgnoreCase)
+            .ToArray());
+
+    /// <summary>Uploads first, newest first, then the built-in sounds by name; missing uploads are left out.</summary>
+    public static IReadOnlyList<MediaAsset> Load(AppRuntime runtime) =>
+        runtime.State.AudioLibrary.AsEnumerable().Reverse()
+            .Where(asset => !string.IsNullOrWhiteSpace(asset.SourcePath) && File.Exists(asset.SourcePath))
+            .Concat(BuiltIn.Value)
+            .ToArray();
+
+    /// <summary>
+    /// The widget's sound: by its asset id first, then by its file, either the stored path or a
+    /// built-in file name (old names go through the bundled alias map). Null when none is found.
+    /// </summary>
+    public static MediaAsset? ResolveOverlay(AppRuntime runtime, OverlayWidgetSettings widget)
+    {
+        var assets = Load(runtime);
+        if (!string.IsNullOrWhiteSpace(widget.SoundAssetId) &&
+            assets.FirstOrDefault(asset => asset.Id.Equals(widget.SoundAssetId, StringComparison.OrdinalIgnoreCase)) is { } byId)
+            return byId;
+        if (string.IsNullOrWhiteSpace(widget.SoundFileName)) return null;
+        var byPath = assets.FirstOrDefault(asset => asset.SourcePath.Equals(widget.SoundFileName, StringComparison.OrdinalIgnoreCase));
+        if (byPath is not null) return byPath;
+        var name = BundledAudioAliases.CanonicalName(widget.SoundFileName);
+        return BuiltIn.Value.FirstOrDefault(asset => asset.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+    }
+}
