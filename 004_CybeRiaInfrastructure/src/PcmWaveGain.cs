@@ -1,4 +1,4 @@
-namespace CybeRia.Infrastructure;
+namespace CybeRia.Infrastructure.Audio;
 
 /// <summary>
 /// Scales the samples of a 16-bit PCM RIFF/WAVE file in place, clipping at the sample limits.

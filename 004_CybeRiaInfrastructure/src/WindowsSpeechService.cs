@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Security;
 using System.Runtime.InteropServices;
 using CybeRia.Core;
+using CybeRia.Infrastructure.Audio;
 
 namespace CybeRia.Infrastructure;
 
