@@ -121,7 +121,7 @@ public sealed partial class AudioSession : IAsyncDisposable
         // The new monitor is started before the old one is released, so a failed start leaves the
         // current monitor running.
         try { candidate.Start(deviceId, SampleRate, _renderCapacityMs); }
-        catch (Exception ex) { candidate.Dispose(); throw new AudioStartException(AudioDeviceRole.MonitoringOutput, ex); }
+        catch (Exception ex) { candidate.Dispose(); throw new AudioStartException(AudioDeviceRole.Monitoring, ex); }
         candidate.Stopped += OnMonitorStopped;
         ReleaseMonitor();
         Volatile.Write(ref _monitor, candidate);
@@ -199,7 +199,7 @@ public sealed partial class AudioSession : IAsyncDisposable
                 _inputPeak = Peak(block);
                 // The microphone is recorded before processing because the engine overwrites the
                 // block in place.
-                if (_recording.IsRecording && _recordingSource == RecordingSource.Microphone) _recording.Write(Volatile.Read(ref _settings).MicMute ? silence : block);
+                if (_recording.IsRecording && _recordingSource == RecordingSource.Original) _recording.Write(Volatile.Read(ref _settings).MicMute ? silence : block);
                 var start = Stopwatch.GetTimestamp(); await engine.ProcessAsync(block, token);
                 _processingMs = Stopwatch.GetElapsedTime(start).TotalMilliseconds;
                 // The 128-entry ring keeps only the latest timings for the percentiles; engines

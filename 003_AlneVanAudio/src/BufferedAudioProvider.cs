@@ -24,14 +24,14 @@ public sealed class BufferedAudioProvider(int rate, int capacityMs) : IWaveProvi
     private float _fadeFrom;
     private long _underruns;
 
-    public int Read(byte[] buffer, int offset, int count)
+    public int Read(Span<byte> buffer)
     {
-        var samples = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(offset, count));
+        var samples = MemoryMarshal.Cast<byte, float>(buffer);
         if (!_primed)
         {
             // Until primed the device gets silence, but the full count is still returned so
             // playback keeps running.
-            if (Ring.Count < Math.Max(_headroom, samples.Length)) { samples.Clear(); return count; }
+            if (Ring.Count < Math.Max(_headroom, samples.Length)) { samples.Clear(); return buffer.Length; }
             _primed = true; _fade = 0; _fadeFrom = 0;
         }
         // Above 90% full the oldest audio is dropped and the next samples fade from the last
@@ -59,6 +59,6 @@ public sealed class BufferedAudioProvider(int rate, int capacityMs) : IWaveProvi
             _primed = false;
         }
         _last = samples.Length == 0 ? 0 : samples[^1];
-        return count;
+        return buffer.Length;
     }
 }

@@ -35,7 +35,7 @@ public interface IAudioCaptureService : IDisposable
     /// use or copy the samples during the callback.
     /// </summary>
     event AudioSamplesHandler Samples;
-    event Action<Exception> Stopped;
+    event Action<Exception?> Stopped;
 
     int SampleRate { get; }
     double DeviceLatencyMs { get; }
@@ -46,7 +46,7 @@ public interface IAudioCaptureService : IDisposable
 
 public interface IAudioOutputService : IDisposable
 {
-    event Action<Exception> Stopped;
+    event Action<Exception?> Stopped;
 
     int QueuedSamples { get; }
     long Underruns { get; }
