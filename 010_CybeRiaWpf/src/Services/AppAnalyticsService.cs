@@ -92,13 +92,18 @@ public sealed class AppAnalyticsService : IGiftRegionDetector, IAsyncDisposable
     }
 
     /// <summary>
-    /// The first call sends the pending batch and reads the country from the answer; the result is
-    /// kept, so later calls (the start asks twice) cost nothing. Null when the server did not know.
+    /// The first call sends the pending batch and reads the country from the answer; a found country
+    /// is kept, so later calls (the start asks twice) cost nothing. Null when the server did not
+    /// know or could not be reached; the next call then asks again.
     /// </summary>
     public Task<string?> DetectCloudflareCountryAsync(CancellationToken cancellationToken = default)
     {
         Task<string?> detection;
-        lock (_sync) detection = _country ??= DetectCountryCoreAsync(_shutdown.Token);
+        lock (_sync)
+        {
+            if (_country is { IsCompletedSuccessfully: true, Result: null }) _country = null;
+            detection = _country ??= DetectCountryCoreAsync(_shutdown.Token);
+        }
         return detection.WaitAsync(cancellationToken);
     }
 

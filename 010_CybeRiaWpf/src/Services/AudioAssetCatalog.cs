@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using CybeRia.Core;
 using CybeRia.Infrastructure;
 
@@ -26,12 +27,25 @@ public static class AudioAssetCatalog
             .OrderBy(asset => asset.Name, StringComparer.OrdinalIgnoreCase)
             .ToArray());
 
-    /// <summary>Uploads first, newest first, then the built-in sounds by name; missing uploads are left out.</summary>
-    public static IReadOnlyList<MediaAsset> Load(AppRuntime runtime) =>
-        runtime.State.AudioLibrary.AsEnumerable().Reverse()
+    /// <summary>
+    /// Files in the user audio store that no library entry names yet (for instance sounds that came
+    /// with an imported preset); one entry per file for the life of the app.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, MediaAsset> StoredFiles = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Uploads first, newest first, then the built-in sounds by name; missing uploads are left out.
+    /// </summary>
+    public static IReadOnlyList<MediaAsset> Load(AppRuntime runtime)
+    {
+        var library = runtime.State.AudioLibrary.AsEnumerable().Reverse()
             .Where(asset => !string.IsNullOrWhiteSpace(asset.SourcePath) && File.Exists(asset.SourcePath))
-            .Concat(BuiltIn.Value)
-            .ToArray();
+            .ToList();
+        var named = library.Select(asset => asset.SourcePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var stored = runtime.UserMedia.GetAudio().Where(path => !named.Contains(path))
+            .Select(path => StoredFiles.GetOrAdd(path, file => new MediaAsset { Name = Path.GetFileName(file), SourcePath = file }));
+        return library.Concat(stored).Concat(BuiltIn.Value).ToArray();
+    }
 
     /// <summary>
     /// The widget's sound: by its asset id first, then by its file, either the stored path or a
