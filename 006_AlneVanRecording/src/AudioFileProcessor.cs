@@ -45,7 +45,7 @@ public sealed class AudioFileProcessor
                     while (written < expected)
                     {
                         token.ThrowIfCancellationRequested();
-                        var read = ended ? 0 : source.Read(block, 0, block.Length);
+                        var read = ended ? 0 : source.Read(block);
                         // After the source runs dry, zero blocks keep flushing the engine until
                         // the delayed tail reaches expected.
                         if (read < block.Length) { Array.Clear(block, read, block.Length - read); ended = true; }
@@ -103,20 +103,20 @@ public sealed class AudioFileProcessor
 
         public WaveFormat WaveFormat { get; }
 
-        public int Read(float[] buffer, int offset, int count)
+        public int Read(Span<float> buffer)
         {
             var channels = _source.WaveFormat.Channels;
-            // The interleaved buffer grows to fit count frames of all channels and is kept for
+            // The interleaved buffer grows to fit the requested frames of all channels and is kept for
             // later reads.
-            if (_buffer.Length < count * channels) _buffer = new float[count * channels];
-            var frames = _source.Read(_buffer, 0, count * channels) / channels;
+            if (_buffer.Length < buffer.Length * channels) _buffer = new float[buffer.Length * channels];
+            var frames = _source.Read(_buffer.AsSpan(0, buffer.Length * channels)) / channels;
             for (var frame = 0; frame < frames; frame++)
             {
                 var value = 0f;
                 for (var channel = 0; channel < channels; channel++) value += _buffer[(frame * channels) + channel];
                 // Channels are averaged, not summed, so a full-scale stereo signal stays within
                 // -1..1.
-                buffer[offset + frame] = value / channels;
+                buffer[frame] = value / channels;
             }
             // Returns frames, the mono sample count, not the interleaved count read from the
             // source.

@@ -27,7 +27,7 @@ public static class OfflineAudition
                     var provider = reader.ToSampleProvider();
                     for (var offset = 0; offset < samples.Length;)
                     {
-                        var read = provider.Read(samples, offset, samples.Length - offset);
+                        var read = provider.Read(samples.AsSpan(offset));
                         // A short read before the header's length is reached means a truncated
                         // file.
                         if (read == 0) throw new EndOfStreamException("Incomplete audition input.");
