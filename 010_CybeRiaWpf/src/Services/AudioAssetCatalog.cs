@@ -53,6 +53,8 @@ public static class AudioAssetCatalog
     /// </summary>
     public static MediaAsset? ResolveOverlay(AppRuntime runtime, OverlayWidgetSettings widget)
     {
+        // Most widgets have no sound; the overlay state asks for every widget on each build.
+        if (string.IsNullOrWhiteSpace(widget.SoundAssetId) && string.IsNullOrWhiteSpace(widget.SoundFileName)) return null;
         var assets = Load(runtime);
         if (!string.IsNullOrWhiteSpace(widget.SoundAssetId) &&
             assets.FirstOrDefault(asset => asset.Id.Equals(widget.SoundAssetId, StringComparison.OrdinalIgnoreCase)) is { } byId)

@@ -38,7 +38,13 @@ public sealed class OverlayWidgetAudioService : IDisposable
         lock (_sync)
         {
             if (_disposed) return;
-            foreach (var widget in _runtime.State.OverlayWidgets.ToArray())
+            OverlayWidgetSettings[] widgets;
+            // The widget list belongs to the UI thread; a change caught half way is read again on
+            // the next hub change.
+            try { widgets = _runtime.State.OverlayWidgets.ToArray(); }
+            catch (ArgumentException) { return; }
+            catch (InvalidOperationException) { return; }
+            foreach (var widget in widgets)
             {
                 long? signal = widget.Key.ToLowerInvariant() switch
                 {
