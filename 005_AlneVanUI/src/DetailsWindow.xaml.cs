@@ -34,7 +34,7 @@ public partial class DetailsWindow : Window
         if (_saving) return;
         _saving = true;
         model.SaveSettingsCommand.Execute(null);
-        await model.SaveSettingsCommand.Execution!;
+        await ((AsyncCommand)model.SaveSettingsCommand).Execution!;
         // Only the success message is dismissed, so a save error stays visible.
         if (model.Message == model.Text["Settings saved."]) model.DismissMessageCommand.Execute(null);
         // Closing again is posted rather than called, since Close cannot run from inside the

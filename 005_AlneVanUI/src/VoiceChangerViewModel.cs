@@ -251,7 +251,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
             VoiceArtwork.RemoveManaged(profile.Thumbnail);
             _aiProfiles.RemoveAll(p => p.Id == profile.Id);
             var loaded = await _models.LoadAsync();
-            _aiProfiles = loaded.ToList();
+            _aiProfiles = loaded.Where(p => !p.IsBasic).ToList();
             PopulateVoices();
         }, () => IsAi && SelectedVoice?.ModelPath is not null && CanChangeRouting && !FileBusy);
         RenameVoiceCommand = Command(async _ => { if (SelectedVoice is not null && !string.IsNullOrWhiteSpace(Rename)) { ReplaceProfile(SelectedVoice with { DisplayName = Rename.Trim() }); await SaveLibraryAsync(); } });
@@ -310,7 +310,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
                 Raise(nameof(StateLabel));
                 // Preparation always uses AI mode and the current unsaved tuning, whatever mode
                 // the persisted settings hold.
-                var settings = Config with { Mode = VoiceMode.RvcAi, Voice = _voice };
+                var settings = Config with { Mode = VoiceMode.AI, Voice = _voice };
                 await ((IVoicePreparation)_engines).PrepareAsync(settings, voice, _lifetime.Token);
             }
         }
@@ -352,7 +352,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
             _state.Current = (await _store.LoadAsync()).UpgradeAudioSettings(); _voice = Config.Voice;
             // Monitoring and the recording source are reset on every launch. Host-supplied folders
             // override whatever paths were persisted.
-            _state.Current = Config with { ModelFolder = _options.ModelDirectory ?? Config.ModelFolder, RecordingSource = RecordingSource.Microphone, Monitoring = false, RvcRoot = _options.AiRuntimeDirectory ?? Config.RvcRoot, PythonPath = _options.PythonExecutable ?? Config.PythonPath };
+            _state.Current = Config with { ModelFolder = _options.ModelDirectory ?? Config.ModelFolder, RecordingSource = RecordingSource.Original, Monitoring = false, RvcRoot = _options.AiRuntimeDirectory ?? Config.RvcRoot, PythonPath = _options.PythonExecutable ?? Config.PythonPath };
             // When a bundled runtime exists, a persisted Python path that does not belong to the
             // persisted root is discarded. Both paths are cleared so that DiscoverRuntime picks a
             // consistent pair.
@@ -668,7 +668,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
         {
             var renderSettings = Config with
             {
-                Mode = voice.IsBasic ? VoiceMode.Basic : VoiceMode.RvcAi,
+                Mode = voice.IsBasic ? VoiceMode.Basic : VoiceMode.AI,
                 // Preview user-facing DSP/gain only; keep shared microphone and output-device mute policy in real time.
                 Voice = _voice with { MicMute = false, OutputMute = false }
             };
@@ -896,7 +896,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
         // inline.
         var signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var receiver = new WasapiCaptureService();
-        receiver.FrameCaptured += samples =>
+        receiver.Samples += samples =>
         {
             foreach (var sample in samples)
             {
@@ -908,33 +908,33 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
                 }
             }
         };
-        // A capture fault also completes the signal. It leads to the "Receiving sound" status even
-        // though no audio was checked.
-        receiver.Faulted += _ => signal.TrySetResult(false);
+        // A capture fault completes the signal with false, which reports that the mic stopped.
+        receiver.Stopped += _ => signal.TrySetResult(false);
 
         try
         {
             // Open the receiver off the UI thread.
             await Task.Run(() => receiver.Start(cable.Receiver.Id, 48000));
-            StreamingMicStatus = "Speak now. Checking the virtual mic…";
+            StreamingMicStatus = "Speak now to test the virtual mic…";
             // If no sound arrives within 1.2 s, the result is a TimeoutException, handled below.
-            await signal.Task.WaitAsync(TimeSpan.FromSeconds(1.2), cancellation.Token);
-            StreamingMicStatus = "Receiving sound. OBS or TikTok should now see the selected mic.";
+            StreamingMicStatus = await signal.Task.WaitAsync(TimeSpan.FromSeconds(1.2), cancellation.Token)
+                ? "Signal detected at the virtual mic."
+                : "The virtual mic stopped during the test. Refresh devices and try again.";
         }
         catch (TimeoutException)
         {
             StreamingMicStatus = Running
-                ? "No sound reached the virtual mic. Choose it only as the app input; keep physical mics muted."
-                : "Press Start voice changer, then speak to check the virtual mic.";
+                ? "No signal at the virtual mic. Speak into the selected mic and check that it is unmuted."
+                : "Press Start voice changer to send your voice.";
         }
         catch (OperationCanceledException)
         {
-            StreamingMicStatus = "Press Start voice changer to test the virtual mic.";
+            StreamingMicStatus = "Press Start voice changer to send your voice.";
         }
         catch (Exception ex)
         {
             _log.Error("Test virtual mic", ex);
-            StreamingMicStatus = Text["Cannot open the selected virtual mic while it may be in use."];
+            StreamingMicStatus = "Cannot test the virtual mic. Refresh devices and try again.";
         }
         finally
         {
@@ -984,7 +984,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
     /// <summary>
     /// If nothing is selected, the persisted voice Id falls back to "natural".
     /// </summary>
-    private void UpdateState() => _state.Current = Config with { Mode = IsAi ? VoiceMode.RvcAi : VoiceMode.Basic, SelectedVoiceId = SelectedVoice?.Id ?? "natural", Voice = _voice };
+    private void UpdateState() => _state.Current = Config with { Mode = IsAi ? VoiceMode.AI : VoiceMode.Basic, SelectedVoiceId = SelectedVoice?.Id ?? "natural", Voice = _voice };
     private void ReplaceProfile(VoiceProfile profile)
     {
         var selectedId = _selected?.Id;
@@ -1453,7 +1453,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
     /// Device start failures map to a message for the failing device role. Otherwise an exception
     /// message that mentions RVC or Python is reported as an AI start failure.
     /// </summary>
-    private void HandleError(Exception ex) { _log.Error("Application operation", ex); Message = ex is AudioStartException start ? start.Role switch { AudioDeviceRole.Input => "Cannot open the microphone. Select an available microphone and try again.", AudioDeviceRole.Monitor => "Cannot open the monitoring device. Select another device or turn off monitoring.", _ => "Cannot open the voice output. Select an available output device and try again." } : ex.Message.Contains("RVC", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("Python", StringComparison.OrdinalIgnoreCase) ? "Unable to start AI. Check the runtime and model." : "Unable to complete this action. Check the file or device and try again."; RefreshCommands(); }
+    private void HandleError(Exception ex) { _log.Error("Application operation", ex); Message = ex is AudioStartException start ? start.Role switch { AudioDeviceRole.Input => "Cannot open the microphone. Select an available microphone and try again.", AudioDeviceRole.Monitoring => "Cannot open the monitoring device. Select another device or turn off monitoring.", _ => "Cannot open the voice output. Select an available output device and try again." } : ex.Message.Contains("RVC", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("Python", StringComparison.OrdinalIgnoreCase) ? "Unable to start AI. Check the runtime and model." : "Unable to complete this action. Check the file or device and try again."; RefreshCommands(); }
     public PerformanceSnapshot GetPerformanceSnapshot() => _session.Snapshot();
     private void RefreshLocalizedText()
     {

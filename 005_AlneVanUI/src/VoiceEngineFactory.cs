@@ -10,8 +10,8 @@ public sealed class VoiceEngineFactory : IVoiceEngineFactory, IVoicePreparation,
     private readonly RvcWorkerPool _pool = new();
     public IVoiceEngine Create(AppSettings settings, VoiceProfile profile)
     {
-        // Any mode other than RvcCompatible gets the basic effects engine.
-        IVoiceEngine engine = settings.Mode == VoiceMode.RvcCompatible
+        // Any mode other than AI gets the basic effects engine.
+        IVoiceEngine engine = settings.Mode == VoiceMode.AI
             ? new RvcVoiceEngine(settings, profile, _pool)
             : new BasicVoiceEngine(true);
         engine.Update(settings.Voice);

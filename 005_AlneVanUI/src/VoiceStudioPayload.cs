@@ -31,6 +31,12 @@ internal sealed class VoiceStudioPayload
     public string RuntimePath => Path.Combine(DirectoryPath, "VoiceRuntime");
     public string DefaultsPath => Path.Combine(DirectoryPath, "VoiceDefaults");
 
+    /// <summary>
+    /// Hands the runtime this payload installs to the studio's runtime discovery; the host's
+    /// existing runtime is tried after it.
+    /// </summary>
+    public VoiceModuleOptions WithRuntime(VoiceModuleOptions host) => host with { RuntimeInstallDirectory = RuntimePath };
+
     public bool IsReady => RvcRuntimeInstaller.FindPreparedPython(RuntimePath) is not null
         && new[] { "Toji.zip", "Furina.zip", "Michael.zip" }.All(file => File.Exists(Path.Combine(DefaultsPath, file)));
 
@@ -160,7 +166,7 @@ internal sealed class VoiceStudioPayload
                     var count = await input.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, length - read)), cancel.Token);
                     if (count == 0) throw new EndOfStreamException();
                     await output.WriteAsync(buffer.AsMemory(0, count), cancel.Token); read += count;
-                    progress.Report($"Downloading Voice AI… part {index + 1} of {(total + PartSize - 1) / PartSize}");
+                    progress.Report($"Downloading Voice AI…\n{index + 1}/{(total + PartSize - 1) / PartSize}");
                 }
             }
             catch (Exception error) when ((error is HttpRequestException or EndOfStreamException or IOException

@@ -31,9 +31,12 @@ public sealed class VoiceStudioSession : IAsyncDisposable
         string data, string standalone, string application, VoiceModuleOptions host)
     {
         Directory.CreateDirectory(data);
-        var settings = new SettingsState(new JsonSettingsStore(data));
+        // The voice library, the default model folder for imports and the managed artwork all
+        // live in the session's data folder, beside the bundled voices.
+        AppPaths.Data = data;
+        var settings = new SettingsState(new JsonSettingsStore(Path.Combine(data, "settings.json")));
         await settings.InitializeAsync();
-        var library = new VoiceModelService(data);
+        var library = new VoiceModelService(() => settings.Current);
         var payload = new VoiceStudioPayload(
             Path.Combine(AppContext.BaseDirectory, "VoicePayload.json"), data);
         // One factory serves both as the engine factory and as the preparation service, so both
@@ -55,7 +58,7 @@ public sealed class VoiceStudioSession : IAsyncDisposable
                 token.ThrowIfCancellationRequested();
                 await BundledVoiceDefaults.InstallAsync(library, payload.DefaultsPath, data);
             },
-            host,
+            payload.WithRuntime(host),
             new FileAppLog(Path.Combine(data, "Logs")));
         await model.InitializeAsync();
         return new VoiceStudioSession(model);
