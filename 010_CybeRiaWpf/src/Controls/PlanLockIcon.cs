@@ -52,8 +52,8 @@ public sealed class PlanLockIcon : Border
         // or empty, shows the PREMIUM badge.
         var normalized = (Plan ?? string.Empty).Trim().ToUpperInvariant();
         var asset = normalized == "PRO" ? "pro.png" : "premium.png";
-        // A relative pack path into the H2STREAM assembly's resources.
-        _image.Source = new BitmapImage(new Uri($"/H2STREAM;component/Assets/Plans/{asset}", UriKind.Relative));
+        // A relative pack path into the WELVINEX assembly's resources.
+        _image.Source = new BitmapImage(new Uri($"/WELVINEX;component/Assets/Plans/{asset}", UriKind.Relative));
         ToolTip = normalized == "PRO" ? "Requires PRO" : "Requires PREMIUM";
     }
 }

@@ -176,7 +176,7 @@ public sealed class AppRuntime : IAsyncDisposable
         _giftRegionDetector = giftRegionDetector ?? Analytics;
         UserMedia = new UserMediaStore(
             stateStore.StateDirectory,
-            quotaBytesProvider: () => CurrentPlan.MaxMediaStorageBytes);
+            storageLimit: () => CurrentPlan.MaxMediaStorageBytes);
         PresetPackages = new PresetPackageService(UserMedia);
         CommandLibrary = new CommandLibraryService(AppContext.BaseDirectory);
         Audio = audioPlaybackService ?? new WindowsAudioPlaybackService();
@@ -196,9 +196,9 @@ public sealed class AppRuntime : IAsyncDisposable
             Audio,
             Overlay,
             planProvider: () => PlanPolicy.For(Account.Current),
-            eventOrderResolver: ResolveEventOrder,
-            likeDiagnosticsSink: _likeDiagnostics.Record,
-            goalOwnership: (id, type) =>
+            eventOrderProvider: ResolveEventOrder,
+            likeDiagnostic: _likeDiagnostics.Record,
+            isGoalManagedEvent: (id, type) =>
                 GoalEventRouting.OwnsSignal(State, CurrentPlan, id, type));
         ManualPlayback = new(EventExecutor, () => State.Settings);
         OverlayHub = new OverlayHubService(
@@ -207,7 +207,7 @@ public sealed class AppRuntime : IAsyncDisposable
             EventExecutor,
             State,
             planProvider: () => PlanPolicy.For(Account.Current),
-            likeDiagnosticsSink: _likeDiagnostics.Record);
+            likeDiagnostic: _likeDiagnostics.Record);
         OverlayHub.Changed += OnOverlayChanged;
         OverlayHub.StatisticsChanged += OnStatisticsChanged;
         OverlayHub.StatisticsPresentationChanged += OnStatisticsPresentationChanged;
@@ -798,8 +798,8 @@ public sealed class AppRuntime : IAsyncDisposable
         // Preview state: goalPreviewSample stays true until a live session has started, so sample
         // goals show before then. The revision is removed from the preview state.
         var node = System.Text.Json.Nodes.JsonNode.Parse(BuildOverlayStateCore(false, presentation: true))!;
-        node["live"]!["goalPreviewSample"] = !_previewLiveSessionStarted;
-        node["live"]!.AsObject().Remove("revision");
+        node["Live"]!["goalPreviewSample"] = !_previewLiveSessionStarted;
+        node["Live"]!.AsObject().Remove("Revision");
         return node.ToJsonString();
     }
 

@@ -82,7 +82,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 	private bool CanImportVoice() => _host.Account.Current.IsAuthenticated && _host.CurrentPlan.CanImportVoiceModel;
 	private bool CanUseLive2DOutput() => _host.Account.Current.IsAuthenticated && _host.CurrentPlan.CanUseLive2DOutput;
 	private string ImportPlanMessage() => string.Format(_host.Localization["PlanLimitReached"], "PRO");
-	private bool ShowVtubeBranding => _host.CurrentPlan.Rank == AccessRank.Free;
+	private bool ShowVtubeBranding => _host.CurrentPlan.IsFree;
 	private LanguageOption[] Languages => _host.Localization.Languages.Where(option => option.Code != "auto").ToArray();
 	private async Task InitializeVoiceAsync(StudioPage page)
 	{
@@ -116,7 +116,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 			await _vtubeRelease.ConfigureAwait(true);
 			var vtubeRepository = new ModelRepository(StudioRoot("Vtube"));
 			await Task.Run(() => BuiltInModels.InstallDefaultsAsync(vtubeRepository, Path.Combine(AppContext.BaseDirectory, "Assets", "VtubeDefaults"))).ConfigureAwait(true);
-			var vtubeSettings = await AppSettings.LoadAsync(vtubeRepository.Root).ConfigureAwait(true);
+			var vtubeSettings = await HybridVTube.Models.AppSettings.LoadAsync(vtubeRepository.Root).ConfigureAwait(true);
 			// These Localization members are static and shared, so only one avatar studio can be
 			// bound at a time; ReleaseVtubeAsync clears Repository again.
 			Localization.Repository = vtubeRepository;
@@ -136,7 +136,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 	}
 	private void OnLanguageChanged(object? sender, PropertyChangedEventArgs e)
 	{
-		if (e.PropertyName != nameof(AppLocalizationService.Language)) return;
+		if (e.PropertyName != nameof(LocalizationManager.Language)) return;
 		var dispatcher = System.Windows.Application.Current.Dispatcher;
 		void ApplyLanguage()
 		{

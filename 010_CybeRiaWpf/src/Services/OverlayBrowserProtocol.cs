@@ -14,7 +14,7 @@ public static class OverlayPreviewData
     {
         // The web flag picks a site-relative path for the browser overlay, otherwise a WPF pack
         // URI into this assembly's resources.
-        string avatar = web ? "/assets/system/default-user-avatar.png" : "pack://application:,,,/H2STREAM;component/Assets/SystemIcons/default-user-avatar.png";
+        string avatar = web ? "/assets/system/default-user-avatar.png" : "pack://application:,,,/WELVINEX;component/Assets/SystemIcons/default-user-avatar.png";
         // Always twelve identical rows named "user" with value 0; the key argument is not used, so
         // every key yields the same list.
         return Enumerable.Range(0, 12).Select(_ => new OverlayLeaderboardEntry("user", 0, avatar)).ToArray();

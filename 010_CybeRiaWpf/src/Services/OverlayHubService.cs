@@ -217,7 +217,7 @@ public sealed class OverlayHubService : IAsyncDisposable
                 .ToDictionary(group => group.Key, group => GachaRarity.Normalize(group.Last().Rarity), StringComparer.OrdinalIgnoreCase);
             // When no gacha rows name an event, the set stays empty and every enabled event within
             // the plan limit is a candidate.
-            var selected = (rarityByEvent.Count > 0 ? rarityByEvent.Keys : Array.Empty<string>())
+            var selected = (rarityByEvent.Count > 0 ? (IEnumerable<string>)rarityByEvent.Keys : Array.Empty<string>())
                 .Where(id => !string.IsNullOrWhiteSpace(id))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var choices = preset.Events.Take(_planProvider().MaxEventsPerPreset).Where(item => item.Enabled && (selected.Count == 0 || selected.Contains(item.Id)))

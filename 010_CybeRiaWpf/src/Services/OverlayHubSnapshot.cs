@@ -48,12 +48,11 @@ public sealed record OverlayHubSnapshot
     private static OverlayGiftSnapshot EmptyGift(int count)
     {
         return new OverlayGiftSnapshot(
-            SenderUserId: string.Empty,
-            SenderDisplayName: "USERNAME",
+            UserId: string.Empty,
+            Username: "USERNAME",
             GiftName: "Gift",
-            UnitCost: 0,
+            Coins: 0,
             Count: count,
-            GiftIconId: string.Empty,
-            ThumbnailUrl: string.Empty);
+            ImagePath: string.Empty);
     }
 }

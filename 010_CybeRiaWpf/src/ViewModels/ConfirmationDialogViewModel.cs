@@ -13,6 +13,8 @@ public sealed class ConfirmationDialogViewModel : DialogViewModel
     public string AcceptLabel { get; }
     public string DeclineLabel { get; }
     public bool CanDecline { get; }
+    /// <summary>Marks an answer that destroys data, for the view's warning style.</summary>
+    public bool IsDestructive { get; }
 
     public Task<bool?> Result => _completion.Task;
 
@@ -27,13 +29,14 @@ public sealed class ConfirmationDialogViewModel : DialogViewModel
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public ConfirmationDialogViewModel(LocalizationManager localization, string title, string message,
-        string? acceptLabel = null, string? declineLabel = null, bool canDecline = true) : base(localization)
+        string? acceptLabel = null, string? declineLabel = null, bool canDecline = true, bool isDestructive = false) : base(localization)
     {
         Title = title;
         Message = message;
         AcceptLabel = acceptLabel ?? Localization["Yes"];
         DeclineLabel = declineLabel ?? Localization["No"];
         CanDecline = canDecline;
+        IsDestructive = isDestructive;
 
         AcceptCommand = new RelayCommand(_ => Complete(true));
         DeclineCommand = new RelayCommand(_ => Complete(false));

@@ -155,7 +155,7 @@ public sealed class DashboardViewModel : LocalizedViewModel
 
     public string ActivePresetName => ActivePreset.Name;
     public string ActivePresetIconSource => string.IsNullOrWhiteSpace(ActivePreset.IconPath)
-        ? "pack://application:,,,/H2STREAM;component/Assets/SystemIcons/dirt-block.png"
+        ? "pack://application:,,,/WELVINEX;component/Assets/SystemIcons/dirt-block.png"
         : ActivePreset.IconPath;
 
     public string TikTokId

@@ -89,8 +89,8 @@ public sealed class EventDialogViewModel : DialogViewModel
                 ApplyGift(gift);
                 Save();
             },
-            applyGift: ApplyGift,
-            loadOnOpen: Trigger.Type == "Gift");
+            selectionChanged: ApplyGift,
+            autoLoad: Trigger.Type == "Gift");
         SelectTriggerCommand = new RelayCommand(value =>
         {
             // Plan-locked options ignore clicks, so the trigger type can't be switched to them
@@ -170,7 +170,7 @@ public sealed class EventDialogViewModel : DialogViewModel
     public string TriggerDescription => Localization[$"{SelectedTriggerType}TriggerDescription"];
     public string SelectedTriggerIcon => TriggerOptions
         .FirstOrDefault(item => item.Key == SelectedTriggerType)?.IconSource
-        ?? "/H2STREAM;component/Assets/SystemIcons/gifticon.png";
+        ?? "/WELVINEX;component/Assets/SystemIcons/gifticon.png";
     public bool IsGift => SelectedTriggerType == "Gift";
     public bool IsGiftCoinRange => SelectedTriggerType == "GiftCoinRange";
     public bool IsChat => SelectedTriggerType == "Chat";

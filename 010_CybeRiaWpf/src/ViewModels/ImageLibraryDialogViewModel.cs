@@ -170,8 +170,8 @@ public sealed class ImageLibraryDialogViewModel : DialogViewModel
                     plugin.Path.Equals(current, StringComparison.Ordinal),
                     false,
                     plugin.Name,
-                    builtIn: false,
-                    thumbnailPath: plugin.Thumbnail,
+                    isDeletable: false,
+                    thumbnail: plugin.Thumbnail,
                     contentKey: contentKey);
                 loaded.Add(image);
                 // Registering the new key lets later catalogue entries with identical content be

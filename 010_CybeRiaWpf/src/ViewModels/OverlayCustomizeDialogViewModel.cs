@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using CybeRia.Core;
 using CybeRia.Infrastructure;
 using CybeRia.Wpf.Services;
-using CybeRia.Wpf.Windows;
 using Microsoft.Web.WebView2.Wpf;
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;

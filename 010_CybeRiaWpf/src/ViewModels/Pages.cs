@@ -129,7 +129,7 @@ public sealed class EventRowViewModel : LocalizedViewModel
         _canMoveUp = canMoveUp;
         _canMoveDown = canMoveDown;
         // Fire and forget; a supplied play delegate replaces the runtime's manual playback.
-        TestCommand = new RelayCommand(_ => _ = play is null ? runtime.ManualPlayback.PlayAsync(Model) : play(Model), _ => !IsPlanLocked);
+        TestCommand = new RelayCommand(_ => _ = play is null ? runtime.ManualPlayback.PlayAsync(Model, 1) : play(Model), _ => !IsPlanLocked);
         EditTriggerCommand = new RelayCommand(_ => editTrigger(Model), _ => !IsPlanLocked);
         EditFunctionCommand = new RelayCommand(_ => editFunction(Model), _ => !IsPlanLocked);
         EditAlertCommand = new RelayCommand(_ => editAlert(Model), _ => !IsPlanLocked);

@@ -14,7 +14,7 @@ public sealed class PlanTierViewModel
         DisplayName = string.IsNullOrWhiteSpace(limits.DisplayName) ? limits.Code : limits.DisplayName;
         // The crown image path is built from the lower-cased code, e.g. code "PRO" maps to
         // Assets/Plans/pro.png in the app resources.
-        CrownSource = "/H2STREAM;component/Assets/Plans/" + limits.Code.ToLowerInvariant() + ".png";
+        CrownSource = "/WELVINEX;component/Assets/Plans/" + limits.Code.ToLowerInvariant() + ".png";
         Accent = limits.Accent;
         Foreground = limits.Foreground;
         PresetsText = string.Format(localization["PlanPresetLimitFormat"], limits.MaxPresets); EventsText = string.Format(localization["PlanEventLimitFormat"], limits.MaxEventsPerPreset);
@@ -52,8 +52,8 @@ public sealed class PlanTierViewModel
     public string TimeText { get; }
     public string PriceText { get; }
     public string PriceSuffix { get; }
-    public string TimeIconSource => "/H2STREAM;component/Assets/SystemIcons/plan.png";
-    public string PriceIconSource => "/H2STREAM;component/Assets/SystemIcons/coin.png";
+    public string TimeIconSource => "/WELVINEX;component/Assets/SystemIcons/plan.png";
+    public string PriceIconSource => "/WELVINEX;component/Assets/SystemIcons/coin.png";
     public bool IsCurrent { get; }
     public bool IsFeatured { get; }
     public bool ShowAction => Code != "FREE";

@@ -16,7 +16,7 @@ public sealed class PresetItemViewModel : ObservableObject
     public string CreatedAt => Model.CreatedAt.ToString("d");
     public int EventCount => Model.Events.Count;
     public string Game => Model.Game;
-    public string IconSource => string.IsNullOrWhiteSpace(Model.IconPath) ? "pack://application:,,,/H2STREAM;component/Assets/SystemIcons/dirt-block.png" : Model.IconPath;
+    public string IconSource => string.IsNullOrWhiteSpace(Model.IconPath) ? "pack://application:,,,/WELVINEX;component/Assets/SystemIcons/dirt-block.png" : Model.IconPath;
     private (string Name, string Description, DateTime CreatedAt, string Game, string IconPath, int EventCount, string TriggerSignature)? _presentationSignature;
     private IReadOnlyList<PresetEventVisualViewModel>? _eventVisuals;
     public IReadOnlyList<PresetEventVisualViewModel> EventVisuals => _eventVisuals ??= Model.Events.Take(9).Select(item => new PresetEventVisualViewModel(item)).ToArray();

@@ -17,7 +17,7 @@ public sealed class RenamePresetDialogViewModel : DialogViewModel
     private string _description;
     public string IconPath { get => _iconPath; private set { if (Set(ref _iconPath, value)) Raise(nameof(IconSource)); } }
     private string _iconPath;
-    public string IconSource => string.IsNullOrWhiteSpace(IconPath) ? "pack://application:,,,/H2STREAM;component/Assets/SystemIcons/dirt-block.png" : IconPath;
+    public string IconSource => string.IsNullOrWhiteSpace(IconPath) ? "pack://application:,,,/WELVINEX;component/Assets/SystemIcons/dirt-block.png" : IconPath;
     private string _status = string.Empty;
     public string Status { get => Localization.TranslateText(_status); private set => SetLocalized(ref _status, value); }
     public ICommand BrowseIconCommand { get; }

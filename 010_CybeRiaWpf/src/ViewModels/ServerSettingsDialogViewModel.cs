@@ -185,7 +185,7 @@ public sealed class ServerSettingsDialogViewModel : DialogViewModel
     private async Task ResetAsync()
     {
         if (!CanEditServer || _showDialog is null) return;
-        var confirmation = new ConfirmationDialogViewModel(Localization, Localization["ResetServer"], string.Format(Localization["ResetServerConfirm"], Settings.ServerDirectory), danger: true);
+        var confirmation = new ConfirmationDialogViewModel(Localization, Localization["ResetServer"], string.Format(Localization["ResetServerConfirm"], Settings.ServerDirectory), isDestructive: true);
         _showDialog(confirmation);
         // The state is checked again after the confirmation because the server may have started
         // while the prompt was open.

@@ -102,7 +102,7 @@ public sealed class ShellViewModel : LocalizedViewModel
     public bool HasMediaSecurityNotice => !string.IsNullOrWhiteSpace(MediaSecurityNotice);
     public DashboardViewModel Dashboard { get; }
     private PresetsViewModel? _presets;
-    public PresetsViewModel Presets => _presets ??= new PresetsViewModel(_runtime, OpenDialog, Dashboard.RefreshPreset, enableGiftActions: true);
+    public PresetsViewModel Presets => _presets ??= new PresetsViewModel(_runtime, OpenDialog, Dashboard.RefreshPreset, deferPresentation: true);
     private OverlaysViewModel? _overlays;
     public OverlaysViewModel Overlays => _overlays ??= CreateOverlays();
     private PlanViewModel? _plans;

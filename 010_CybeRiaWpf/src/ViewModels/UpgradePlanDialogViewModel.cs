@@ -22,7 +22,7 @@ public sealed class UpgradePlanDialogViewModel : DialogViewModel
         BillingUpgradePreview preview) : base(localization)
     {
         PlanName = PlanPolicy.ForCode(plan).DisplayName;
-        CrownSource = $"/H2STREAM;component/Assets/Plans/{plan.ToLowerInvariant()}.png";
+        CrownSource = $"/WELVINEX;component/Assets/Plans/{plan.ToLowerInvariant()}.png";
         PayNow = BillingMoney.Format(preview.Amount, preview.Currency);
         RecurringTotal = BillingMoney.Format(preview.RecurringAmount, preview.Currency);
         // Any cycle other than "YEARLY" shows as monthly.
