@@ -161,7 +161,7 @@ public sealed class PresetPackageService
                 _ => _media.ImportImageDeduplicated(target),
             };
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException or ArgumentException)
         {
             return null;
         }
