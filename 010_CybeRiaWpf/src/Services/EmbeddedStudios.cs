@@ -125,7 +125,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 			Localization.SetLanguage(_host.Localization.Language);
 			vtubeSettings.Language = Localization.Language;
 			_vtubeRuntime = new HybridVTube.App.Services.AppRuntime(vtubeRepository, vtubeSettings, new AudioTrackingService(vtubeSettings.Audio)) { PreviewBranding = ShowVtubeBranding };
-			_vtube = new MainViewModel(_vtubeRuntime, CanUseLive2DOutput, ImportPlanMessage);
+			_vtube = new MainViewModel(_vtubeRuntime, CanUseLive2DOutput, ImportPlanMessage) { SetHostLanguage = code => _host.Localization.Language = code };
 			_vtubeView = new VTubeTab(_vtube);
 			// Content is attached before InitializeAsync so the page shows the view while the
 			// model finishes loading.
@@ -210,7 +210,8 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 	}
 	private static async Task ReleaseVtubeAsync(VTubeTab? view, MainViewModel? model, HybridVTube.App.Services.AppRuntime? runtime)
 	{
-		try { if (model is not null) await model.ShutdownAsync().ConfigureAwait(false); }
+		// The view and its windows are disposed on the UI thread, so the shutdown resumes there.
+		try { if (model is not null) await model.ShutdownAsync().ConfigureAwait(true); }
 		finally
 		{
 			view?.Dispose();
@@ -225,14 +226,14 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 		_host.Localization.PropertyChanged -= OnLanguageChanged;
 		// Pending initializations and releases finish first so no session is created or disposed
 		// concurrently with the final teardown.
-		await Task.WhenAll(_voiceInitialization, _vtubeInitialization, _voiceRelease, _vtubeRelease).ConfigureAwait(false);
+		await Task.WhenAll(_voiceInitialization, _vtubeInitialization, _voiceRelease, _vtubeRelease).ConfigureAwait(true);
 		try
 		{
-			if (_voice is not null) await _voice.DisposeAsync().ConfigureAwait(false);
+			if (_voice is not null) await _voice.DisposeAsync().ConfigureAwait(true);
 		}
 		finally
 		{
-			await ReleaseVtubeAsync(_vtubeView, _vtube, _vtubeRuntime).ConfigureAwait(false);
+			await ReleaseVtubeAsync(_vtubeView, _vtube, _vtubeRuntime).ConfigureAwait(true);
 		}
 	}
 }

@@ -23,9 +23,9 @@ public sealed class AvatarStage : ContentControl, IDisposable
     {
         if(_runtime==null)return;
         bool wantsPng=_runtime.Model?.Type==HybridVTube.Core.ModelType.SimplePng;
-        if(wantsPng && Content is LocalWebView || !wantsPng && Content is PngAvatarView)return;
+        if(wantsPng && Content is PngAvatarView || !wantsPng && Content is LocalWebView)return;
         (Content as IDisposable)?.Dispose();
-        Content=wantsPng ? new LocalWebView{Mode=Mode,Runtime=_runtime} : new PngAvatarView(_runtime,Mode=="output");
+        Content=wantsPng ? new PngAvatarView(_runtime,Mode=="output") : new LocalWebView{Mode=Mode,Runtime=_runtime};
         // A freshly created view starts unpaused, so the stored pause state is applied again.
         SetPaused(_paused);
     }

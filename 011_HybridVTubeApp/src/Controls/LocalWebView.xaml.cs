@@ -129,6 +129,41 @@ public sealed partial class LocalWebView : ContentControl, System.IDisposable
     /// 8, 15 or 12.
     /// </summary>
     private void CameraRequest(string type, object? data) { if (_runtime is null) return; if (type == "start") { _pendingStart = data; bool eco = _runtime.Settings.Performance == "Eco", quality = _runtime.Settings.Performance == "Quality", custom = _runtime.Settings.Performance == "Custom"; Post("start", new { data, faceMode = _runtime.Settings.FaceSelection, width = custom ? Math.Clamp(_runtime.Settings.CameraWidth, 160, 1920) : quality ? 1280 : 640, height = custom ? Math.Clamp(_runtime.Settings.CameraHeight, 120, 1080) : quality ? 720 : eco ? 360 : 480, requestedFps = _runtime.DesiredCameraFps, mirror = _runtime.Mirror, upperBody = _runtime.Settings.Tracking.UpperBodyEnabled, bodyFps = eco ? 8 : quality ? 15 : 12 }); } else Post(type, data); }
+    /// <summary>
+    /// Messages from the page are {type, payload} JSON. The view keeps its own ("ready", "layers",
+    /// "devices", "animationAudit", "diagnostics", "selftest", "selftestBody") and hands the rest to
+    /// the runtime (face, body, bodyState, preview, live2dStatus, live2dParameters, placement,
+    /// outputMove, fps, error). More than 240 messages in one second are dropped. On "ready" the
+    /// page gets what it missed: model, config and language, or the device list and a pending
+    /// camera start while the camera is still wanted.
+    /// </summary>
+    private void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        if (_disposed || _runtime is null) return;
+        var now = DateTime.UtcNow;
+        if (now - _lastMessage > TimeSpan.FromSeconds(1)) { _lastMessage = now; _messageCount = 0; }
+        if (++_messageCount > 240) return;
+        JsonElement message;
+        try { message = JsonSerializer.Deserialize<JsonElement>(e.WebMessageAsJson); } catch (JsonException) { return; }
+        if (message.ValueKind != JsonValueKind.Object || !message.TryGetProperty("type", out var typeElement) || typeElement.GetString() is not { } type) return;
+        var payload = message.TryGetProperty("payload", out var p) ? p : default;
+        switch (type)
+        {
+            case "ready":
+                _ready = true;
+                if (Mode == "camera") { RefreshDevices(); if (_pendingStart is not null && _runtime.Running && _runtime.UseCamera) CameraRequest("start", _pendingStart); }
+                else { SendConfig(); SendModel(); Post("active", _active && IsVisible); }
+                SendLanguage();
+                break;
+            case "layers": LoadedLayerCount = payload.GetProperty("count").GetInt32(); break;
+            case "devices": Devices?.Invoke(payload); break;
+            case "animationAudit": AnimationAudit = payload; break;
+            case "diagnostics": Diagnostics = payload; break;
+            case "selftest": TrackerSelfTestPassed = payload.GetProperty("passed").GetBoolean(); break;
+            case "selftestBody": BodySelfTest = payload; break;
+            default: _runtime.Receive(type, payload); break;
+        }
+    }
     public void RefreshDevices() => Post("devices");
     private void SendLanguage() => Post("language", new { lang = Localization.Language, text = Localization.Strings });
     public void QueryDiagnostics() => Post("diagnostics");

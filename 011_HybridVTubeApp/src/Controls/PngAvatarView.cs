@@ -15,6 +15,11 @@ namespace HybridVTube.App.Controls;
 /// scale and translate transforms change with the voice.
 /// </summary>
 public sealed class PngAvatarView:Grid,IDisposable{readonly AppRuntime _runtime;readonly bool _output;readonly Image _image=new();readonly ScaleTransform _scale=new();readonly TranslateTransform _move=new();readonly Dictionary<string,BitmapSource> _images=new();string _signature="";AvatarModel? _model;bool _disposed;Point? _drag;double _startX,_startY;
+/// <summary>
+/// The picture scales and moves through its transforms; the view follows the runtime's model,
+/// frames and settings, and wheel and drag edit the placement.
+/// </summary>
+public PngAvatarView(AppRuntime runtime,bool output){_runtime=runtime;_output=output;_image.RenderTransformOrigin=new Point(.5,.5);_image.RenderTransform=new TransformGroup{Children={_scale,_move}};Children.Add(_image);_runtime.ModelChanged+=LoadModel;_runtime.FrameChanged+=Draw;_runtime.ConfigChanged+=Configure;MouseWheel+=Zoom;MouseLeftButtonDown+=StartDrag;MouseMove+=ContinueDrag;MouseLeftButtonUp+=EndDrag;LoadModel();Configure();}
 public bool Paused{get;set;}public string CurrentSlot{get; private set;}="";public string? SourceAsset{get; private set;}
 /// <summary>
 /// Each wheel notch scales by 8%, so one notch up from 1.0 gives 1.08 and one down gives about
@@ -35,10 +40,10 @@ void LoadModel(){_model=_runtime.Model;var signature=_model?.Id+'|'+string.Join(
 void Configure(){try{Background=_output?new SolidColorBrush((Color)ColorConverter.ConvertFromString(_runtime.Settings.Output.Background)):Brushes.Transparent;}catch{Background=new SolidColorBrush(Color.FromRgb(17,24,32));}if(_runtime.Frame is {} frame)Draw(frame);}
 /// <summary>
 /// A missing or unknown sequence falls back to the idle slot. Motion scales with voice level
-/// divided by 1000 only while listening, and reduced motion forces intensity to zero, which removes
+/// divided by 1000 only while speaking, and reduced motion forces intensity to zero, which removes
 /// squash, shake and bounce.
 /// </summary>
-void Draw(AvatarFrame f){if(_disposed||Paused||!IsVisible||_model?.Type!=ModelType.SimplePng)return; var output=_runtime.Settings.Output;var sequence=_model.Sequences.Find(q=>q.Id==f.Sprite?.SequenceId)??_model.Sequences.Find(q=>q.Slot==SpriteSlot.Idle);var asset=sequence?.Frames.FirstOrDefault()?.AssetPath;CurrentSlot=(sequence?.Slot??SpriteSlot.Idle).ToString();if(asset is not null&&asset!=SourceAsset&&_images.TryGetValue(asset,out var image)){_image.Source=image;SourceAsset=asset;}_image.Visibility=_output&&(!output.ShowAvatar||!_runtime.Running)?Visibility.Hidden:Visibility.Visible;var p=_model.Procedural;var intensity=_runtime.Settings.ReducedMotion?0:p.Intensity;var voice=f.State==BaseState.Listening?f.VoiceLevel/1000.0:0;var time=f.Time*p.Speed;var squash=p.SquashStretch?Math.Sin(time*18)*.035*intensity*voice:0;var baseScale=_model.Presentation.Scale*(_output?output.Scale:1);_scale.ScaleX=baseScale*(1-squash*.5)*(_output&&output.Flip?-1:1);_scale.ScaleY=baseScale*(1+squash);_move.X=_model.Presentation.X*ActualWidth/2+(p.VoiceShake?Math.Sin(time*43)*4*intensity*voice:0);_move.Y=-_model.Presentation.Y*ActualHeight/2-(p.Bounce?Math.Abs(Math.Sin(time*15))*14*intensity*voice:0);}
+void Draw(AvatarFrame f){if(_disposed||Paused||!IsVisible||_model?.Type!=ModelType.SimplePng)return; var output=_runtime.Settings.Output;var sequence=_model.Sequences.Find(q=>q.Id==f.Sprite?.SequenceId)??_model.Sequences.Find(q=>q.Slot==SpriteSlot.Idle);var asset=sequence?.Frames.FirstOrDefault()?.AssetPath;CurrentSlot=(sequence?.Slot??SpriteSlot.Idle).ToString();if(asset is not null&&asset!=SourceAsset&&_images.TryGetValue(asset,out var image)){_image.Source=image;SourceAsset=asset;}_image.Visibility=_output&&(!output.ShowAvatar||!_runtime.Running)?Visibility.Hidden:Visibility.Visible;var p=_model.Procedural;var intensity=_runtime.Settings.ReducedMotion?0:p.Intensity;var voice=f.State==BaseState.Speaking?f.VoiceLevel/1000.0:0;var time=f.Time*p.Speed;var squash=p.SquashStretch?Math.Sin(time*18)*.035*intensity*voice:0;var baseScale=_model.Presentation.Scale*(_output?output.Scale:1);_scale.ScaleX=baseScale*(1-squash*.5)*(_output&&output.Flip?-1:1);_scale.ScaleY=baseScale*(1+squash);_move.X=_model.Presentation.X*ActualWidth/2+(p.VoiceShake?Math.Sin(time*43)*4*intensity*voice:0);_move.Y=-_model.Presentation.Y*ActualHeight/2-(p.Bounce?Math.Abs(Math.Sin(time*15))*14*intensity*voice:0);}
 public void Dispose(){if(_disposed)return;_disposed=true;_runtime.ModelChanged-=LoadModel;_runtime.FrameChanged-=Draw;_runtime.ConfigChanged-=Configure;_images.Clear();_image.Source=null;}
 void StartDrag(object sender,MouseButtonEventArgs e){ if(_model is null)return; _drag=e.GetPosition(this);_startX=_model.Presentation.X;_startY=_model.Presentation.Y;CaptureMouse();}
 /// <summary>

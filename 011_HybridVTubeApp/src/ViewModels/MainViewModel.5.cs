@@ -3,10 +3,8 @@ using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HybridVTube.App.Services;
+using AlneVan.Core;
 using HybridVTube.Core;
-using HybridVTube.Storage;
-using HybridVTube.Streaming;
-using HybridVTube.SpriteRig;
 using HybridVTube.Tracking;
 using System.Windows.Threading;
 using MediaColor = System.Windows.Media.Color;
@@ -26,25 +24,13 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool HelpOpen { get; set; }
     [ObservableProperty]
-    public partial string GestureSearch { get; set; } = "";
-    [ObservableProperty]
     public partial double FaceConfidence { get; set; }
     [ObservableProperty]
     public partial double[] LiveFaceFeatures { get; set; } = [];
     [ObservableProperty]
-    public partial string MemoryLabel { get; set; } = "";
-    [ObservableProperty]
-    public partial string FpsLabel { get; set; } = "";
-    [ObservableProperty]
-    public partial string BodyStatus { get; set; } = "";
-    [ObservableProperty]
-    public partial string MissingPartsHint { get; set; } = "";
-    [ObservableProperty]
     public partial double[] LiveUpperBodyFeatures { get; set; } = [];
     [ObservableProperty]
-    public partial GestureParts LiveUpperBodyParts { get; set; } = GestureParts.UpperBody;
-    [ObservableProperty]
-    public partial bool ShowLiveBodyPreview { get; set; }
+    public partial GestureParts LiveUpperBodyParts { get; set; } = GestureParts.None;
 
     partial void OnCameraPreviewOpenChanged(bool value) => UpdateCameraPreviewRequest();
     partial void OnSelectedGestureCardChanged(GestureCard? value)
@@ -81,9 +67,8 @@ public partial class MainViewModel : ObservableObject
         // Captured before the switch so face tracking is started below only when it was not
         // already running, avoiding a second StartAsync.
         var wasFaceRunning = UseCamera;
-        // VTube Studio API models get their face data elsewhere, so local face tracking is stopped
-        // without awaiting.
-        if (value.Type == ModelType.VTubeStudioApi) _ = Runtime.Face.StopAsync();
+        // Picture models take no face data, so local face tracking is stopped without awaiting.
+        if (value.Type == ModelType.SimplePng) _ = Runtime.Face.StopAsync();
         SpriteCatalog.Migrate(value);
         Runtime.SetModel(value);
         _sync = true;
@@ -238,8 +223,4 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand] private Task ApplyGestureBinding() => ChangeGestureAction();
     [RelayCommand] private void RerecordGesture() => RecordGestureSample();
     [RelayCommand] private Task UndoGestureDelete() => RestoreDeletedGesture();
-    [RelayCommand] private void ResetPlacement() => ResetModelPlacement();
-
-    [RelayCommand] private void Touch() => Runtime.Touch();
-    [RelayCommand] private void RefreshDevices() => _ = RefreshDevicesAsync();
 }

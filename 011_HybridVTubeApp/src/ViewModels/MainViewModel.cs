@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Windows.Media.Imaging;
+using AlneVan.Core;
 using HybridVTube.Core;
 using HybridVTube.App.Services;
 using HybridVTube.App.Views;

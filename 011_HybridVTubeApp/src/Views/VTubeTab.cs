@@ -169,6 +169,37 @@ public partial class VTubeTab : UserControl, IDisposable
     private string _portraitState = "";
 
     /// <summary>
+    /// When the renderer reports exactly one active expression whose quick button has no picture
+    /// yet, the preview is captured as that button's portrait once the expression has settled.
+    /// A newer status cancels a capture still waiting; one capture runs at a time.
+    /// </summary>
+    private async void CaptureActionPortrait(string type, JsonElement payload)
+    {
+        if (type != "live2dStatus" || !payload.TryGetProperty("expressions", out var expressions)) return;
+        var active = expressions.EnumerateArray().Select(e => e.GetString()).ToArray();
+        var state = string.Join('|', active);
+        if (state == _portraitState) return;
+        _portraitState = state;
+        var request = ++_portraitRequest;
+        if (_portraitBusy || active.Length != 1 || ViewModel.QuickExpressions.FirstOrDefault(q => q.Action.File == active[0]) is not { Portrait: null } item) return;
+        _portraitBusy = true;
+        try
+        {
+            await Task.Delay(600);
+            if (request != _portraitRequest || Stage.WebView is not { } web || await web.CapturePortraitAsync() is not { } url) return;
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.StreamSource = new MemoryStream(Convert.FromBase64String(url[(url.IndexOf(',') + 1)..]));
+            image.EndInit();
+            image.Freeze();
+            item.Portrait = image;
+        }
+        catch (Exception exception) { ViewModel.Runtime.Report(exception.Message); }
+        finally { _portraitBusy = false; }
+    }
+
+    /// <summary>
     /// A camera view exists only for Live2D models; it is created at most once and disposed and
     /// removed when the model type changes.
     /// </summary>
