@@ -4,9 +4,10 @@ namespace AlneVan.Core;
 public sealed record AppSettings
 {
     public VoiceSettings Voice { get; init; } = new();
-    public string InputDeviceId { get; init; } = "";
-    public string OutputDeviceId { get; init; } = "";
-    public string MonitoringDeviceId { get; init; } = "";
+    /// <summary>Null when no device of the kind is found; the store then writes null rather than failing.</summary>
+    public string? InputDeviceId { get; init; } = "";
+    public string? OutputDeviceId { get; init; } = "";
+    public string? MonitoringDeviceId { get; init; } = "";
     public bool Monitoring { get; init; }
     public RecordingSource RecordingSource { get; init; }
     public VoiceMode Mode { get; init; }

@@ -30,7 +30,7 @@ public class VoiceLibraryTests
     {
         var (root, _) = Setup();
         var path = Path.Combine(root, "settings.json");
-        var settings = new AppSettings { Mode = VoiceMode.AI, AiQuality = AiQuality.Quality, Voice = new VoiceSettings { Pitch = 3, Echo = true }, StreamingMicrophoneId = "cable", SelectedVoiceId = "robot" };
+        var settings = new AppSettings { Mode = VoiceMode.AI, AiQuality = AiQuality.Quality, Voice = new VoiceSettings { Pitch = 3, Echo = true }, StreamingMicrophoneId = "cable", SelectedVoiceId = "robot", MonitoringDeviceId = null };
 
         await new JsonSettingsStore(path).SaveAsync(settings);
         Assert.Equal(settings, await new JsonSettingsStore(path).LoadAsync());
