@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace CybeRia.Wpf.Services;
 
-public sealed partial class LocalizationManager : INotifyPropertyChanged
+public sealed class LocalizationManager : INotifyPropertyChanged
 {
     /// <summary>
     /// Built once per process and shared by all instances. Every language dictionary is
@@ -853,6 +853,12 @@ public sealed partial class LocalizationManager : INotifyPropertyChanged
             : StudioSourceKeys.Value.TryGetValue(source, out var key) && target.TryGetValue(key, out var app) ? app : null;
     }
 
+    /// <summary>
+    /// Keeps every source key and substitutes the translation when found, otherwise the original
+    /// source string. The result therefore has exactly the keys of SourceStrings.
+    /// </summary>
+    internal IReadOnlyDictionary<string, string> TranslateVtubeCatalog(string language)
+        => HybridVTube.App.Services.Localization.SourceStrings.ToDictionary(pair => pair.Key, pair => FindStudioText(language, pair.Value) ?? pair.Value);
     /// <summary>
     /// Key is the catalog key. Prefix is the literal start used for filtering. Pattern matches a
     /// whole formatted string.
