@@ -74,7 +74,6 @@ public sealed class AppRuntime : IDisposable
         Model = model;
         Settings.LastModelId = model.Id;
         EndGesturePractice();
-        Touch();
         ModelChanged?.Invoke();
         Configure();
     }

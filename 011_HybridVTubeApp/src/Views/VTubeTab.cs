@@ -83,8 +83,13 @@ public sealed class OutputWindow : Window
         // are blocked as well as mouse drags.
         if (_runtime.Settings.Output.LockPosition && message == 0x0112 && (wParam.ToInt64() & 0xFFF0) is 0xF010 or 0xF000) { handled = true; return 0; }
         // Every hit test reports the caption area, so any point of the window can be dragged while
-        // unlocked.
-        if (message == 0x0084 && !_runtime.Settings.Output.LockPosition) { handled = true; return new IntPtr(2); }
+        // unlocked; only the 16 px resize grip in the bottom-right corner reports HTBOTTOMRIGHT.
+        if (message == 0x0084 && !_runtime.Settings.Output.LockPosition)
+        {
+            handled = true;
+            var point = PointFromScreen(new Point((short)(lParam.ToInt64() & 0xFFFF), (short)((lParam.ToInt64() >> 16) & 0xFFFF)));
+            return new IntPtr(point.X >= ActualWidth - 16 && point.Y >= ActualHeight - 16 ? 17 : 2);
+        }
         return 0;
     }
 }
