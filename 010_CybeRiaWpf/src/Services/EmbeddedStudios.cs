@@ -101,6 +101,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 					HostLanguages = Languages.Select(option => new LanguageChoice(option.Code, option.DisplayName)).ToArray(),
 					ExistingRuntimeDirectory = _portableVoiceRuntime,
 					CurrentHostLanguage = () => _host.Localization.Language,
+					SetHostLanguage = code => _host.Localization.Language = code,
 					CanImportModels = CanImportVoice,
 					ImportPlanMessage = ImportPlanMessage
 				}).ConfigureAwait(true);
