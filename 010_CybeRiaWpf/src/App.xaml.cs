@@ -62,8 +62,10 @@ public partial class App : Application
         }
         catch (Exception exception)
         {
-            startupWindow?.Close();
+            // The splash closes only after the error was shown: closing the last window first
+            // would start the shutdown before the error dialog could stay up.
             ShowErrorDialog(exception.Message);
+            startupWindow?.Close();
             Shutdown(-1);
         }
     }
