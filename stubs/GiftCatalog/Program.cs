@@ -4,13 +4,14 @@
 //   GET /countries.json        the country list (GLOBAL is the worldwide list)
 //   GET /gifts/<CODE>.json     the gifts of one country
 //   GET /images/<id>.png       a blank placeholder picture for every gift
-// Port: the first argument, else CYBERIA_GIFT_CATALOG_PORT, else 18480. Point the program at it
-// with CYBERIA_GIFT_CATALOG_URL=http://127.0.0.1:<port>. Stops on Ctrl+C.
+// Port: the first argument, else CYBERIA_GIFT_CATALOG_PORT, else 18690 (clear of the overlay
+// server's 18473-18572). Point the program at it with CYBERIA_GIFT_CATALOG_URL=http://127.0.0.1:<port>.
+// Stops on Ctrl+C.
 using System.Net;
 using System.Text;
 using System.Text.Json;
 
-var port = int.TryParse(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("CYBERIA_GIFT_CATALOG_PORT"), out var given) ? given : 18480;
+var port = int.TryParse(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("CYBERIA_GIFT_CATALOG_PORT"), out var given) ? given : 18690;
 var baseUrl = $"http://127.0.0.1:{port}";
 (string Code, string Name, string Flag, (int Id, string Name, int Coins, string Status)[] Gifts)[] countries =
 [
