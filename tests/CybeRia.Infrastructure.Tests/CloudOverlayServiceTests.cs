@@ -16,6 +16,8 @@ public sealed class CloudOverlayServiceTests
     /// Plays the cloud overlay server's publisher endpoint on loopback: hello on connect, an ack for
     /// every state, and each published document handed to the test.
     /// </summary>
+    private static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 1, 0, 0, 0, 1, 8, 6, 0, 0, 0, 31, 21, 196, 137];
+
     private sealed class PublisherServer : IDisposable
     {
         private readonly HttpListener _listener = new();
@@ -38,7 +40,25 @@ public sealed class CloudOverlayServiceTests
 
         private async Task ServeAsync()
         {
-            var context = await _listener.GetContextAsync();
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException) { return; }
+                if (context.Request.IsWebSocketRequest)
+                {
+                    _ = Task.Run(() => PublisherAsync(context));
+                    continue;
+                }
+                // Other requests play the local overlay server's media, answered with a PNG.
+                context.Response.ContentType = "image/png";
+                context.Response.OutputStream.Write(Png);
+                context.Response.Close();
+            }
+        }
+
+        private async Task PublisherAsync(HttpListenerContext context)
+        {
             Query = context.Request.Url!.PathAndQuery;
             using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
             await SendAsync(socket, new { type = "hello", viewers = 0 });
@@ -75,7 +95,7 @@ public sealed class CloudOverlayServiceTests
         var directory = Directory.CreateTempSubdirectory("cyberia-cloud-").FullName;
         var settings = new ApplicationSettings();
         var likes = 1;
-        string State() => $$$"""{"widgets":{"likes":{"enabled":true}},"live":{"isLive":true,"totalLikes":{{{likes}}},"revision":7}}""";
+        string State() => $$$"""{"widgets":{"likes":{"enabled":true,"icon":"/media/tok/icon.png"}},"live":{"isLive":true,"totalLikes":{{{likes}}},"revision":7}}""";
         (string Id, string Hash) grantRequest = default;
         var service = new CloudOverlayService(settings, Path.Combine(directory, "assets.json"),
             publicationGrantAsync: (id, hash, _) =>
@@ -85,9 +105,10 @@ public sealed class CloudOverlayServiceTests
             },
             currentUserIdProvider: () => "user-1",
             publicBaseUri: server.BaseUri);
+        JsonElement document = default;
         async Task<int> NextLikesAsync()
         {
-            var document = await server.States.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            document = await server.States.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
             Assert.False(document.GetProperty("live").TryGetProperty("revision", out _));
             return document.GetProperty("live").GetProperty("totalLikes").GetInt32();
         }
@@ -108,6 +129,14 @@ public sealed class CloudOverlayServiceTests
         // statistics follow when their period is up.
         Assert.Equal(1, await NextLikesAsync());
         Assert.Equal(2, await NextLikesAsync());
+        Assert.Equal("/media/tok/icon.png", document.GetProperty("widgets").GetProperty("likes").GetProperty("icon").GetString());
+
+        // A prepared icon is kept in the asset cache file and published inline in place of its path.
+        await service.PrepareMediaAsync(new Uri(server.BaseUri, "media/tok/icon.png?cap=x").ToString());
+        Assert.Contains("/media/tok/icon.png", File.ReadAllText(Path.Combine(directory, "assets.json")));
+        await NextLikesAsync();
+        Assert.Equal("data:image/png;base64," + Convert.ToBase64String(Png),
+            document.GetProperty("widgets").GetProperty("likes").GetProperty("icon").GetString());
 
         await service.DisposeAsync();
         await server.Closed.Task.WaitAsync(TimeSpan.FromSeconds(5));
