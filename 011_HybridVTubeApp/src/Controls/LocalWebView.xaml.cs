@@ -130,8 +130,9 @@ public sealed partial class LocalWebView : ContentControl, System.IDisposable
     /// </summary>
     private void CameraRequest(string type, object? data) { if (_runtime is null) return; if (type == "start") { _pendingStart = data; bool eco = _runtime.Settings.Performance == "Eco", quality = _runtime.Settings.Performance == "Quality", custom = _runtime.Settings.Performance == "Custom"; Post("start", new { data, faceMode = _runtime.Settings.FaceSelection, width = custom ? Math.Clamp(_runtime.Settings.CameraWidth, 160, 1920) : quality ? 1280 : 640, height = custom ? Math.Clamp(_runtime.Settings.CameraHeight, 120, 1080) : quality ? 720 : eco ? 360 : 480, requestedFps = _runtime.DesiredCameraFps, mirror = _runtime.Mirror, upperBody = _runtime.Settings.Tracking.UpperBodyEnabled, bodyFps = eco ? 8 : quality ? 15 : 12 }); } else Post(type, data); }
     /// <summary>
-    /// Messages from the page are {type, payload} JSON. The view keeps its own ("ready", "layers",
-    /// "devices", "animationAudit", "diagnostics", "selftest", "selftestBody") and hands the rest to
+    /// Messages from the page are {type, payload} JSON. The view keeps its own ("ready", "layers"
+    /// {count}, "devices" {cameras: [{id, name}]}, "animationAudit", "diagnostics", "selftest"
+    /// {passed}, "selftestBody") and hands the rest to
     /// the runtime (face, body, bodyState, preview, live2dStatus, live2dParameters, placement,
     /// outputMove, fps, error). More than 240 messages in one second are dropped. On "ready" the
     /// page gets what it missed: model, config and language, or the device list and a pending

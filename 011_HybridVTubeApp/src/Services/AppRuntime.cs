@@ -102,8 +102,10 @@ public sealed class AppRuntime : IDisposable
     public void EndGesturePractice() { PracticeGesture = null; GestureRecognizer.Reset(); }
 
     /// <summary>
-    /// Messages from the renderer and camera pages: face and body frames, body tracker state,
-    /// camera previews, Live2D status, placement edits, output-window drags, renderer fps, errors.
+    /// Messages from the renderer and camera pages: face (FaceFrame values), body (features,
+    /// available), bodyState {state}, preview {image: data URL}, live2dStatus {motion, expressions},
+    /// live2dParameters {modelId, smirkSupported, irisSupported}, placement {scale, x, y},
+    /// outputMove {hit}, fps {fps}, error {message}.
     /// </summary>
     public void Receive(string type, JsonElement payload)
     {
