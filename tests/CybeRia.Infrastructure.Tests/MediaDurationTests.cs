@@ -45,3 +45,25 @@ public class MediaDurationTests
         Assert.Equal(270, GifLoopDuration.ReadMilliseconds(path));
     }
 }
+
+/// <summary>Media files accepted for alerts, sounds and overlay media.</summary>
+public class MediaSecurityPolicyTests
+{
+    [Theory]
+    [InlineData("a.png", "png", null, true)]
+    [InlineData("a.png", "png", "image", true)]
+    [InlineData("a.png", "png", "audio", false)]
+    [InlineData("a.mp3", "png", null, false)]
+    [InlineData("a.png", "text", null, false)]
+    [InlineData("a.mp3", "mp3", "audio", true)]
+    [InlineData("missing.png", "", "image", false)]
+    public void File_is_valid_when_its_contents_match_its_name_and_kind(string name, string contents, string? kind, bool valid)
+    {
+        using var folder = new TempFolder();
+        var path = folder.Combine(name);
+        byte[]? bytes = contents switch { "png" => Until.Png, "mp3" => [0xff, 0xfb, 0x90, 0x00], "text" => "hello, world"u8.ToArray(), _ => null };
+        if (bytes is not null) File.WriteAllBytes(path, bytes);
+
+        Assert.Equal(valid, kind is null ? MediaSecurityPolicy.IsValidFile(path) : MediaSecurityPolicy.IsValidFile(path, kind));
+    }
+}
