@@ -224,7 +224,7 @@ public sealed class UserMediaStore
         // space counts only images and audio, so videos neither count toward nor are checked
         // against this limit.
         if (incomingBytes > _storageLimit() - StorageUsedBytes)
-            throw new InvalidOperationException($"Images + sounds storage limit reached ({_storageLimit() / (1024L * 1024L * 1024L)} GB). Remove unused uploads or upgrade your plan.");
+            throw new InvalidOperationException($"Images + sounds storage limit reached ({_storageLimit() / (1024d * 1024d * 1024d):0.##} GB). Remove unused uploads or upgrade your plan.");
     }
 
     /// <summary>Computes a stable content key for local-vs-remote media migration.</summary>
