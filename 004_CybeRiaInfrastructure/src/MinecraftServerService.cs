@@ -137,7 +137,7 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
 
     public Task RefreshStatusAsync(CancellationToken cancellationToken = default)
     {
-        if (IsRunning) Report(_state, _state == "Running" ? "PaperMC is running." : "PaperMC is starting…", 0);
+        if (IsRunning) Report(_state, _state == "Running" ? "PaperMC is running." : $"PaperMC is {_state.ToLowerInvariant()}…", 0);
         else if (IsInstalled) Report("Ready", "PaperMC is installed.", 0);
         else Report("Stopped", "PaperMC is not installed.", 0);
         return Task.CompletedTask;
@@ -191,8 +191,9 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             }
             _process = process;
             _running = true;
-            _exited = Task.Run(() => WatchAsync(process));
+            // Reported before the output is read, so a fast ready line cannot be overtaken.
             Report("Starting", "PaperMC is starting…", 5);
+            _exited = Task.Run(() => WatchAsync(process));
         }
         finally { _lifecycle.Release(); }
     }
@@ -209,8 +210,9 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             var process = _process;
             if (process is null || !IsRunning) return;
             Report("Stopping", "Stopping PaperMC…", 0);
+            // The process may end on its own meanwhile; the exit is awaited either way.
             try { await SendCommandAsync("stop", cancellationToken); }
-            catch (IOException) { }
+            catch (Exception exception) when (exception is IOException or InvalidOperationException) { }
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeout.CancelAfter(StopTimeout);
             try { await _exited.WaitAsync(timeout.Token); }

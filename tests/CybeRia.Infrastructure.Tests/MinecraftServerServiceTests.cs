@@ -69,6 +69,8 @@ public sealed class MinecraftServerServiceTests : IDisposable
         await server.StartAsync();
         await WaitForAsync(() => states.Contains("Running"));
         Assert.True(server.IsRunning);
+        await server.RefreshStatusAsync();
+        Assert.Equal("Running", states.Last());
         Assert.Equal([settings.ServerDirectory], refreshed);
 
         // A live follow runs the preset rule's commands through the executor.
