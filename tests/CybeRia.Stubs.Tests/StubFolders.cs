@@ -6,6 +6,7 @@ static class StubFolders
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("cyberia-stubs-").FullName;
     public static readonly string Scripts = Create("scripts", CybeRia.Infrastructure.TikTokLiveService.ScriptFolderVariable);
+    public static readonly string Profiles = WriteProfiles();
     public static readonly string AccountData = Create("account-data", CybeRia.Infrastructure.AccountService.DataFolderVariable);
 
     static string Create(string name, string variable)
@@ -14,6 +15,17 @@ static class StubFolders
         Environment.SetEnvironmentVariable(variable, path);
         return path;
     }
+
+    static string WriteProfiles()
+    {
+        var path = Path.Combine(Scripts, "profiles.json");
+        File.WriteAllText(path, """{"rules-room": {"Username": "Rules Room", "AvatarUrl": "https://example.invalid/a.png"}}""");
+        return path;
+    }
+
+    // Set before any test builds a stand-in.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() => _ = Root;
 
     public static string NewStateDirectory() => Directory.CreateDirectory(Path.Combine(Root, "state-" + Guid.NewGuid().ToString("N"))).FullName;
 }
