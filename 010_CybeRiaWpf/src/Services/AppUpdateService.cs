@@ -18,7 +18,7 @@ public sealed class AppUpdateService
     public static string UpdateFeedUrl { get; } =
         Environment.GetEnvironmentVariable("CYBERIA_UPDATE_URL") is { Length: > 0 } url
             ? url
-            : "https://welvinex.example/updates";
+            : "https://updates.example/cyberia";
 
     public async Task<bool> CheckAndApplyAsync(StartupWindow window)
     {
