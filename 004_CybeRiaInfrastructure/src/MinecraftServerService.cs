@@ -271,6 +271,9 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             if (IsRunning) throw new InvalidOperationException("Stop the Minecraft server before resetting it.");
             var root = Path.GetFullPath(_settings.ServerDirectory);
             Report("Resetting", "Resetting the Minecraft server…", 0, progress);
+            // Nothing is deleted when the bundled jar that the reset installs is missing.
+            if (!File.Exists(BundledJarPath))
+                throw new FileNotFoundException("The bundled PaperMC server is missing.", BundledJarPath);
             if (Directory.Exists(root))
             {
                 if (!File.Exists(Path.Combine(root, "eula.txt")) && !File.Exists(Path.Combine(root, "server.properties")))
