@@ -4,15 +4,19 @@ no registry here serves). It speaks the protocol of AlneVan.RVC.WorkerClient ove
 one JSON line per request and per reply; a "block" or "audition" request is followed by `bytes`
 bytes of float32 PCM and its reply by the same amount. The request kind comes under "command" or
 "request"; other keys are read case-insensitively (ModelPath or model, IndexPath or index).
-Work done for real: models are hashed (SHA-256), prepare_index writes <index>.h2.npy and then
-<index>.h2.json, and the audio comes back as it was given (no voice conversion), resampled when a
-request names another sampleRate than the one loaded. Standard library only."""
+Work done for real: a model is read as an RVC checkpoint (a torch zip archive whose data.pkl holds
+"config", whose last entry is the model's sample rate, "f0" and "version"; tensors are skipped) and
+hashed (SHA-256); prepare_index writes <index>.h2.npy and then <index>.h2.json; block and audition
+audio, given at the sampleRate the load asked, goes through the model's rate and comes back at the
+asked rate and length (no voice conversion). Standard library only."""
 import hashlib
 import json
 import os
+import pickle
 import struct
 import sys
 import time
+import zipfile
 
 BLOCK_SIZES = {"Fast": 5760, "Balanced": 7680, "Quality": 9600}
 
@@ -35,6 +39,45 @@ def existing(path, what):
     return path
 
 
+class _Skipped:
+    """Stands for tensors and torch objects, which the stand-in never needs."""
+    def __init__(self, *args, **kwargs):
+        pass
+
+    def __call__(self, *args, **kwargs):
+        return self
+
+    def __setstate__(self, state):
+        pass
+
+
+class _CheckpointReader(pickle.Unpickler):
+    def find_class(self, module, name):
+        if module == "collections" and name == "OrderedDict":
+            import collections
+            return collections.OrderedDict
+        if module.startswith("torch"):
+            return _Skipped
+        raise pickle.UnpicklingError(f"{module}.{name} is not allowed in a checkpoint")
+
+    def persistent_load(self, pid):
+        return None
+
+
+def read_checkpoint(path):
+    """Returns (version, sample rate, has F0) as RVC's own loader reads them."""
+    try:
+        with zipfile.ZipFile(existing(path, "Model")) as archive:
+            name = next(entry for entry in archive.namelist() if entry.endswith("data.pkl"))
+            checkpoint = _CheckpointReader(archive.open(name)).load()
+        rate = int(checkpoint["config"][-1])
+    except InvalidModel:
+        raise
+    except Exception as error:
+        raise InvalidModel(f"Not an RVC checkpoint: {path} ({error})")
+    return str(checkpoint.get("version", "v1")), rate, bool(checkpoint.get("f0", 1))
+
+
 def prepare_index(path):
     data = open(existing(path, "Index"), "rb").read()
     stem = os.path.splitext(path)[0]
@@ -47,10 +90,11 @@ def prepare_index(path):
         json.dump({"source": os.path.basename(path), "sha256": hashlib.sha256(data).hexdigest(), "size": len(data)}, stream)
 
 
-def resample(samples, source, target):
-    if source == target or not samples:
+def resample(samples, source, target, count=None):
+    if count is None:
+        count = max(1, round(len(samples) * target / source))
+    if (source == target and count == len(samples)) or not samples:
         return samples
-    count = max(1, round(len(samples) * target / source))
     out = []
     for i in range(count):
         position = i * source / target
@@ -64,6 +108,7 @@ def resample(samples, source, target):
 class Worker:
     def __init__(self):
         self.rate = 48000
+        self.model_rate = 48000
         self.model = None
         self.cache = set()
         self.loaded = False
@@ -73,6 +118,7 @@ class Worker:
         index = msg.get("indexpath") or msg.get("index")
         if index:
             existing(index, "Index")
+        _, self.model_rate, _ = read_checkpoint(model)
         digest = msg.get("sha256") or sha256(model)
         reused = digest in self.cache
         shared = self.loaded and live
@@ -89,7 +135,8 @@ class Worker:
             index = msg.get("index") or msg.get("indexpath")
             if index:
                 existing(index, "Index")
-            return {"version": "v2", "sampleRate": 48000, "hasF0": True, "sha256": sha256(model)}, None
+            version, rate, f0 = read_checkpoint(model)
+            return {"version": version, "sampleRate": rate, "hasF0": f0, "sha256": sha256(model)}, None
         if kind == "prepare_index":
             prepare_index(msg.get("path") or msg.get("indexpath") or msg.get("index"))
             return {}, None
@@ -102,7 +149,9 @@ class Worker:
                 raise RuntimeError("No voice is loaded.")
             start = time.perf_counter()
             samples = list(struct.unpack("<%df" % (len(pcm) // 4), pcm))
-            samples = resample(samples, self.rate, int(msg.get("samplerate") or self.rate))
+            # The model works at its own rate; the reply is at the rate and length the load asked.
+            converted = resample(samples, self.rate, self.model_rate)
+            samples = resample(converted, self.model_rate, self.rate, len(samples))
             out = struct.pack("<%df" % len(samples), *samples)
             return {"bytes": len(out), "inferenceMs": (time.perf_counter() - start) * 1000}, out
         raise RuntimeError(f"Unknown request: {kind}")

@@ -44,3 +44,25 @@ static class Python
     public static string Path => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(System.IO.Path.PathSeparator)
         .Select(folder => System.IO.Path.Combine(folder, "python3")).First(File.Exists);
 }
+
+static class Checkpoint
+{
+    /// <summary>
+    /// Writes the smallest RVC checkpoint the worker reads: a zip whose data.pkl (pickle protocol 2)
+    /// holds {"config": [rate], "f0": 1, "version": "v2"} and no weights.
+    /// </summary>
+    public static string Write(string path, int rate)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        var pickle = new MemoryStream();
+        void Text(string value) { var bytes = System.Text.Encoding.UTF8.GetBytes(value); pickle.WriteByte((byte)'X'); pickle.Write(BitConverter.GetBytes(bytes.Length)); pickle.Write(bytes); }
+        pickle.Write([0x80, 2, (byte)'}', (byte)'(']);
+        Text("config"); pickle.Write([(byte)']', (byte)'J']); pickle.Write(BitConverter.GetBytes(rate)); pickle.WriteByte((byte)'a');
+        Text("f0"); pickle.Write([(byte)'K', 1]);
+        Text("version"); Text("v2");
+        pickle.Write([(byte)'u', (byte)'.']);
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        using (var entry = zip.CreateEntry("model/data.pkl").Open()) entry.Write(pickle.ToArray());
+        return path;
+    }
+}

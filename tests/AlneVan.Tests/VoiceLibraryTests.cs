@@ -45,7 +45,7 @@ public class VoiceLibraryTests
     {
         var (root, settings) = Setup();
         var service = new VoiceModelService(() => settings);
-        var model = RandomFile(Path.Combine(root, "source", "hero.pth"), 256);
+        var model = Checkpoint.Write(Path.Combine(root, "source", "hero.pth"), 40000);
         RandomFile(Path.Combine(root, "source", "hero.index"), 128);
 
         var profile = await service.ImportAsync(model, "Hero", "mine", CancellationToken.None);
@@ -80,7 +80,7 @@ public class VoiceLibraryTests
     public async Task Stopping_an_AI_session_releases_the_worker_lease()
     {
         var (root, settings) = Setup();
-        var profile = new VoiceProfile { ModelPath = RandomFile(Path.Combine(root, "v.pth"), 64), AvailabilityStatus = "Ready", Sha256 = "ab" };
+        var profile = new VoiceProfile { ModelPath = Checkpoint.Write(Path.Combine(root, "v.pth"), 40000), AvailabilityStatus = "Ready", Sha256 = "ab" };
         var pool = new RvcWorkerPool();
         var output = new FakeOutput(); var capture = new FakeCapture();
         var session = new AudioSession(capture, output, new PreviewRecordingService(), new NullLog());
