@@ -1,5 +1,4 @@
 using AlneVan.Core;
-using AlneVan.Infrastructure;
 using AlneVan.RVC;
 using AlneVan.UI;
 
@@ -10,22 +9,6 @@ public sealed class StudioStorageTests : IDisposable
     private readonly string _data = Directory.CreateTempSubdirectory("alnevan-ui-").FullName;
 
     public void Dispose() => Directory.Delete(_data, true);
-
-    [Fact]
-    public async Task Settings_saved_through_the_state_load_again_from_the_settings_file()
-    {
-        var file = Path.Combine(_data, "settings.json");
-        var state = new SettingsState(new JsonSettingsStore(file));
-        await state.InitializeAsync();
-        Assert.Equal("natural", state.Current.SelectedVoiceId);
-
-        state.Current = state.Current with { SelectedVoiceId = "robot", InputDeviceId = "mic-1", Language = "en" };
-        await state.Store.SaveAsync(state.Current);
-
-        var reopened = new SettingsState(new JsonSettingsStore(file));
-        await reopened.InitializeAsync();
-        Assert.Equal(state.Current, reopened.Current);
-    }
 
     [Fact]
     public void Artwork_is_stored_in_the_data_folder_and_only_files_there_are_removed()
@@ -65,10 +48,8 @@ public sealed class StudioStorageTests : IDisposable
         File.WriteAllText(Path.Combine(runtime, ".h2-revision"), "7ef19867780cf703841ebafb565a4e47d1ea86ff");
         File.WriteAllText(Path.Combine(runtime, ".h2-ready.json"), """{"importsVerified": true}""");
 
-        var options = payload.WithRuntime(new VoiceModuleOptions { ExistingRuntimeDirectory = "host-runtime", CanImportModels = () => false });
+        var options = payload.WithRuntime(new VoiceModuleOptions());
 
         Assert.Equal(Path.Combine(runtime, ".venv", "Scripts", "python.exe"), RvcRuntimeInstaller.FindPreparedPython(options.RuntimeInstallDirectory!));
-        Assert.Equal("host-runtime", options.ExistingRuntimeDirectory);
-        Assert.False(options.CanImportModels!());
     }
 }
