@@ -812,6 +812,21 @@ public sealed class LocalizationManager : INotifyPropertyChanged
         en["SpeechReadLinks"] = "Read links";
         en["SpeechRemoveLinks"] = "Remove links";
         en["SpeechSkipLinks"] = "Skip messages with links";
+        en["GameRules"] = "Game rules";
+        en["MinecraftChat"] = "Minecraft chat";
+        en["MinecraftChatForAllPlayers"] = "Show the messages to all players";
+        en["AudienceFriend"] = "Friend";
+        en["TikTokAutoReconnect"] = "Reconnect to TikTok automatically";
+        en["Limit"] = "Number shown";
+        en["SpeechPitch"] = "Speech pitch";
+        en["SpeechAdvanced"] = "Advanced chat speech";
+        en["SpeechRemoveEmoji"] = "Remove emoji";
+        en["SpeechRemoveSymbols"] = "Remove symbols";
+        en["SpeechPreventSpam"] = "Prevent spam";
+        en["SpeechDropOldest"] = "Drop the oldest message when the queue is full";
+        en["SpeechCharacterLimit"] = "Maximum characters";
+        en["SpeechQueueLength"] = "Queue length";
+        en["SpeechQueueAge"] = "Skip messages older than (seconds)";
         // Positional key order for Core. The Nth argument of every Core call translates the Nth
         // key, so reordering or inserting here shifts every language below.
         var coreKeys = new[] { "Dashboard", "Presets", "Overlays", "Settings", "Language", "SaveSettings", "ConnectTikTok", "MinecraftLocalServer", "StartServer", "StopServer", "EditFunction", "Commands", "AddCommand", "SelectInLibrary", "CommandLibrary", "Search", "Cancel", "Select", "Category", "TextToSpeech", "EffectsVolume" };
