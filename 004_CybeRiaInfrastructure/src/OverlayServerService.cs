@@ -317,7 +317,7 @@ public sealed class OverlayServerService : IOverlayServerService, IAsyncDisposab
             // "/assets/system/". It lets that cross-origin request past the Origin rule below. It
             // also decides whether the CORS header is added later. Any other path from that origin
             // still gets 403.
-            var overlayMediaRequest = uri is not null && origin == "https://overlay.example"
+            var overlayMediaRequest = uri is not null && origin == LocalAlertSocket.Origin
                 && (uri.AbsolutePath.StartsWith("/media/", StringComparison.Ordinal)
                     || uri.AbsolutePath.StartsWith("/assets/system/", StringComparison.Ordinal));
             // Every condition here must hold before anything else is looked at. The request must
@@ -369,7 +369,7 @@ public sealed class OverlayServerService : IOverlayServerService, IAsyncDisposab
             // Access-Control-Allow-Origin header.
             if (overlayMediaRequest)
             {
-                context.Response.Headers["Access-Control-Allow-Origin"] = "https://overlay.example";
+                context.Response.Headers["Access-Control-Allow-Origin"] = LocalAlertSocket.Origin;
             }
 
             // The untouched path is kept for reading the media token. The lowercased copy is used

@@ -27,6 +27,10 @@ public class OverlayTests
         Assert.Equal(Until.Png, await http.GetByteArrayAsync(new Uri(overlayUri, media + capability)));
         // Without the capability the same URL is refused.
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(new Uri(overlayUri, media))).StatusCode);
+        // The hosted overlay page, whose origin the local alert socket names, may load the media.
+        using var hosted = new HttpRequestMessage(HttpMethod.Get, new Uri(overlayUri, media + capability)) { Headers = { { "Origin", LocalAlertSocket.Origin } } };
+        var answer = await http.SendAsync(hosted);
+        Assert.Equal((HttpStatusCode.OK, LocalAlertSocket.Origin), (answer.StatusCode, answer.Headers.GetValues("Access-Control-Allow-Origin").Single()));
     }
 
     [Fact]
