@@ -38,7 +38,7 @@ public sealed class MinecraftChatService : IAsyncDisposable
     {
         // Compare only letters/digits so separators and casing never matter.
         string raw = new(e.Type.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
-        string type = raw is "superfan" or "superfanjoin" or "subscription" or "subscribe" or "subscriptionrenewal" or "subrenewal" or "resubscribe" ? "subscribe" : raw;
+        string type = raw is "superfan" or "superfanjoin" or "subscription" or "subscribe" or "subscriptionrenewal" or "subrenewal" or "resubscribe" or "renewal" ? "subscribe" : raw;
         if (type is not ("gift" or "follow" or "share" or "subscribe")) return;
         // Queue only the "end" event of a repeated gift instead of one Minecraft message per count tick.
         if (type == "gift" && !e.GiftRepeatEnd) return;

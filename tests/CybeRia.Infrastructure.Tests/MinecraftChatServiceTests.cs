@@ -20,14 +20,17 @@ public class MinecraftChatServiceTests
         live.Send(new TikTokEvent { Type = "gift", UserId = "1", Nickname = "Alice", GiftName = "Rose", GiftCount = 4 });
         live.Send(new TikTokEvent { Type = "chat", UserId = "1", Nickname = "Alice", Comment = "hello" });
         live.Send(new TikTokEvent { Type = "gift", UserId = "1", Nickname = "Alice", GiftName = "Rose", GiftCount = 5, GiftRepeatEnd = true });
+        // A super fan renewal is announced as a subscription, as the executor counts it.
+        live.Send(new TikTokEvent { Type = "renewal", UserId = "2", Nickname = "Bob" });
 
-        Assert.True(await Until.TrueAsync(() => minecraft.Commands.Count >= 2));
+        Assert.True(await Until.TrueAsync(() => minecraft.Commands.Count >= 3));
         await Task.Delay(100);
         var commands = minecraft.Commands.ToArray();
-        Assert.Equal(2, commands.Length);
+        Assert.Equal(3, commands.Length);
         Assert.All(commands, command => Assert.StartsWith("tellraw Steve {", command));
         Assert.EndsWith("New follower Alice", Text(commands[0]));
         Assert.EndsWith("Alice sent Rose x5", Text(commands[1]));
+        Assert.EndsWith("New subscriber Bob!", Text(commands[2]));
         // The gift comes from this session's follower, so the name takes the follower colour.
         var name = Parts(commands[1]).Single(part => part.GetProperty("text").GetString() == "Alice");
         Assert.Equal(MinecraftChatColors.Normalize(settings.MinecraftChat.FollowerColor), name.GetProperty("color").GetString());
