@@ -20,7 +20,7 @@ public sealed class CloudOverlayServiceTests
 
     private sealed class PublisherServer : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private HttpListener _listener = new();
         public Uri BaseUri { get; }
         public Channel<JsonElement> States { get; } = Channel.CreateUnbounded<JsonElement>();
         public TaskCompletionSource Closed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -28,13 +28,19 @@ public sealed class CloudOverlayServiceTests
 
         public PublisherServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUri = new Uri($"http://127.0.0.1:{port}/");
-            _listener.Prefixes.Add(BaseUri.ToString());
-            _listener.Start();
+            // The probed port is free only until it is bound again: when another listener of the
+            // tests run alongside takes it first, another port is probed.
+            for (var attempt = 1; ; attempt++)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                BaseUri = new Uri($"http://127.0.0.1:{port}/");
+                _listener.Prefixes.Add(BaseUri.ToString());
+                try { _listener.Start(); break; }
+                catch (HttpListenerException) when (attempt < 5) { _listener.Close(); _listener = new(); }
+            }
             _ = Task.Run(ServeAsync);
         }
 
@@ -42,18 +48,23 @@ public sealed class CloudOverlayServiceTests
         {
             while (_listener.IsListening)
             {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException) { return; }
-                if (context.Request.IsWebSocketRequest)
+                // A request that fails (its client gone before the answer, or a stray client of
+                // another test on this port) must not end the loop: every later request, the
+                // media fetch included, would then wait for HttpClient's 100 s timeout.
+                try
                 {
-                    _ = Task.Run(() => PublisherAsync(context));
-                    continue;
+                    var context = await _listener.GetContextAsync();
+                    if (context.Request.IsWebSocketRequest)
+                    {
+                        _ = Task.Run(() => PublisherAsync(context));
+                        continue;
+                    }
+                    // Other requests play the local overlay server's media, answered with a PNG.
+                    context.Response.ContentType = "image/png";
+                    context.Response.OutputStream.Write(Png);
+                    context.Response.Close();
                 }
-                // Other requests play the local overlay server's media, answered with a PNG.
-                context.Response.ContentType = "image/png";
-                context.Response.OutputStream.Write(Png);
-                context.Response.Close();
+                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or IOException) { }
             }
         }
 
@@ -132,7 +143,8 @@ public sealed class CloudOverlayServiceTests
         Assert.Equal("/media/tok/icon.png", document.GetProperty("widgets").GetProperty("likes").GetProperty("icon").GetString());
 
         // A prepared icon is kept in the asset cache file and published inline in place of its path.
-        await service.PrepareMediaAsync(new Uri(server.BaseUri, "media/tok/icon.png?cap=x").ToString());
+        using (var fetch = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            await service.PrepareMediaAsync(new Uri(server.BaseUri, "media/tok/icon.png?cap=x").ToString(), cancellationToken: fetch.Token);
         Assert.Contains("/media/tok/icon.png", File.ReadAllText(Path.Combine(directory, "assets.json")));
         await NextLikesAsync();
         Assert.Equal("data:image/png;base64," + Convert.ToBase64String(Png),
