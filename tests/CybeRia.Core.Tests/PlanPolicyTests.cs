@@ -1,11 +1,8 @@
 using CybeRia.Core;
 
-// PlanPolicy keeps its catalogue in static state that one test replaces; run tests one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace CybeRia.Core.Tests;
 
-/// <summary>Plan choice, limits, catalogue import, state normalisation and alert rules per plan.</summary>
+/// <summary>Plan choice, limits, state normalisation and alert rules per plan.</summary>
 public class PlanPolicyTests
 {
     [Theory]
@@ -38,45 +35,6 @@ public class PlanPolicyTests
         Assert.Equal("PRO", PlanPolicy.RequiredForOverlayLayout(12));
         Assert.Equal("PREMIUM", PlanPolicy.RequiredForCapability(limits => limits.CanStartGachaFromEvent));
         Assert.Equal("PREMIUM", PlanPolicy.RequiredForCapability(_ => false));
-    }
-
-    [Fact]
-    public void Remote_catalogue_is_clamped_and_kept_in_rank_order()
-    {
-        var plans = PlanPolicy.CreateDefault().Plans;
-        try
-        {
-            Assert.True(PlanPolicy.TryApply(new PlanConfiguration
-            {
-                Revision = "remote-1",
-                Plans =
-                [
-                    plans[2] with { Rank = 0, MaxPresets = 99999, Accent = "gold", Foreground = "#abcdef" },
-                    plans[1] with { Code = "pro", Rank = 9, MaxEventsPerPreset = 0, MaxOverlayLayouts = 0, DisplayName = "  Pro+ " },
-                    plans[1] with { Code = "PRO", MaxPresets = 7 },
-                    plans[0] with { MediaStorageBytes = 1, CanToggleOverlayFlags = false }
-                ]
-            }));
-
-            Assert.Equal(["FREE", "PRO", "PREMIUM"], PlanPolicy.Catalog.Plans.Select(plan => plan.Code));
-            Assert.Equal([0, 1, 2], PlanPolicy.Catalog.Plans.Select(plan => plan.Rank));
-            Assert.Equal((1000, "#FFD766", "#ABCDEF"), (PlanPolicy.Premium.MaxPresets, PlanPolicy.Premium.Accent, PlanPolicy.Premium.Foreground));
-            Assert.Equal((20, 1, 1, false, "Pro+"), (PlanPolicy.Pro.MaxPresets, PlanPolicy.Pro.MaxEventsPerPreset,
-                PlanPolicy.Pro.MaxOverlayLayouts, PlanPolicy.Pro.CanSelectOverlayLayout, PlanPolicy.Pro.DisplayName));
-            Assert.Equal((52428800L, true), (PlanPolicy.Free.MediaStorageBytes, PlanPolicy.Free.CanToggleOverlayFlags));
-            Assert.Equal(1000, PlanPolicy.ForCode("premium").MaxPresets);
-
-            // An incomplete catalogue is refused and the applied one stays.
-            var current = PlanPolicy.Catalog;
-            Assert.False(PlanPolicy.TryApply(new PlanConfiguration { Plans = [plans[0], plans[1], plans[1]] }));
-            Assert.False(PlanPolicy.TryApply(new PlanConfiguration { Plans = [plans[0], plans[2]] }));
-            Assert.False(PlanPolicy.TryApply(null));
-            Assert.Same(current, PlanPolicy.Catalog);
-        }
-        finally
-        {
-            PlanPolicy.Reset();
-        }
     }
 
     private static AppState StateUsingEverything()

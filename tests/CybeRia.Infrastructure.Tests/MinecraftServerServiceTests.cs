@@ -74,7 +74,7 @@ public sealed class MinecraftServerServiceTests : IDisposable
         Assert.Equal([settings.ServerDirectory], refreshed);
 
         // A live follow runs the preset rule's commands through the executor.
-        var executor = new EventExecutionService(server, new NoSpeech(), new NoAudio(), new NoOverlay());
+        var executor = new EventExecutionService(server, new FakeSpeech(), new FakeAudio(), new NoOverlay(), planProvider: () => PlanPolicy.Free);
         var preset = new PresetState();
         preset.Events.Add(new PresetEventState
         {
@@ -113,22 +113,6 @@ public sealed class MinecraftServerServiceTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => server.InstallAsync(settings.ServerDirectory, "1.21.11"));
         Assert.False(server.IsInstalled);
         Assert.False(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
-    }
-
-    private sealed class NoSpeech : IWindowsSpeechService
-    {
-        public IReadOnlyList<SpeechVoiceInfo> Voices => [];
-        public void RefreshVoices() { }
-        public Task SpeakAsync(string text, string voice, int rate, int volume, CancellationToken cancellationToken = default, int pitch = 0) => Task.CompletedTask;
-        public void Cancel() { }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    private sealed class NoAudio : IAudioPlaybackService
-    {
-        public Task PlayAsync(string path, int volume, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public void StopAll() { }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class NoOverlay : IOverlayServerService

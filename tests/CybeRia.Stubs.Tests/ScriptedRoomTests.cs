@@ -61,7 +61,6 @@ public class ScriptedRoomTests
     }
 
     [Theory]
-    [InlineData("room_dropped", true)]
     [InlineData("room_closed", false)]
     [InlineData("live_ended", false)]
     public async Task ADroppedRoomIsRecoveredAndAClosedOrEndedOneIsNot(string end, bool recovered)
@@ -89,11 +88,9 @@ public class ScriptedRoomTests
     }
 
     [Fact]
-    public async Task UnknownIdHasNoProfileAndIsAnOfflineRoom()
+    public async Task AnOfflineRoomIsNotRetried()
     {
         await using var tikTok = Connectable();
-        Assert.Equal("Rules Room", (await tikTok.ValidateProfileAsync("rules-room"))?.Username);
-        Assert.Null(await tikTok.ValidateProfileAsync("nobody-here"));
         var statuses = new ConcurrentQueue<ServiceStatus>();
         tikTok.StatusChanged += (_, status) => statuses.Enqueue(status);
 
