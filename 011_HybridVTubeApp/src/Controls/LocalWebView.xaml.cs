@@ -135,8 +135,9 @@ public sealed partial class LocalWebView : ContentControl, System.IDisposable
     /// {passed}, "selftestBody") and hands the rest to
     /// the runtime (face, body, bodyState, preview, live2dStatus, live2dParameters, placement,
     /// outputMove, fps, error). More than 240 messages in one second are dropped. On "ready" the
-    /// page gets what it missed: model, config and language, or the device list and a pending
-    /// camera start while the camera is still wanted.
+    /// page gets what it missed: model, config and language, or the device list and the camera start
+    /// while the camera is wanted (a start asked before the page was ready or before this view
+    /// existed, as on switching to a Live2D model while running, uses the chosen camera).
     /// </summary>
     private void OnMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -152,7 +153,7 @@ public sealed partial class LocalWebView : ContentControl, System.IDisposable
         {
             case "ready":
                 _ready = true;
-                if (Mode == "camera") { RefreshDevices(); if (_pendingStart is not null && _runtime.Running && _runtime.UseCamera) CameraRequest("start", _pendingStart); }
+                if (Mode == "camera") { RefreshDevices(); if (_runtime.Running && _runtime.UseCamera) CameraRequest("start", _pendingStart ?? _runtime.Settings.CameraId); }
                 else { SendConfig(); SendModel(); Post("active", _active && IsVisible); }
                 SendLanguage();
                 break;

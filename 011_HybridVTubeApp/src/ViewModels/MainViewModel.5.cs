@@ -83,14 +83,16 @@ public partial class MainViewModel : ObservableObject
     }
     partial void OnMicrophoneChanged(AudioDevice? value)
     {
-        Runtime.Settings.MicrophoneId = value?.Id;
+        // During _sync the list is being refilled: clearing it makes the picker hand back null,
+        // which must not erase the saved device before it is looked up; the refill stores the choice.
+        if (!_sync) Runtime.Settings.MicrophoneId = value?.Id;
         // Devices restart only for user changes while running; during _sync the selection is just
         // being restored.
         if (!_sync && Running) _ = RestartDevices();
     }
     partial void OnCameraChanged(AudioDevice? value)
     {
-        Runtime.Settings.CameraId = value?.Id;
+        if (!_sync) Runtime.Settings.CameraId = value?.Id;
         // A camera change needs a restart only when the camera is actually in use.
         if (!_sync && Running && UseCamera) _ = RestartDevices();
     }

@@ -107,6 +107,8 @@ public partial class MainViewModel : ObservableObject
         _canUseLive2DOutput = canUseLive2DOutput ?? (() => true);
         _outputPlanMessage = outputPlanMessage ?? (() => "Live2D output requires Pro or Premium.");
         Runtime = runtime;
+        // The Voice slider starts at 0.3; the runtime simulates what the slider shows.
+        Runtime.SimVoice = Voice;
         selectedLanguage = Languages.First(l => l.Code == Localization.Language);
         selectedOutputSize = OutputSizes.FirstOrDefault(s => s.Width == runtime.Settings.Output.Width && s.Height == runtime.Settings.Output.Height) ?? OutputSizes[0];
         Runtime.Notice += text => Message = Localization.Translate(text);

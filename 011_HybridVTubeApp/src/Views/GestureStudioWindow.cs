@@ -25,6 +25,8 @@ public partial class GestureStudioWindow : Window
         Width = Math.Min(Width, SystemParameters.WorkArea.Width - 24);
         Height = Math.Min(Height, SystemParameters.WorkArea.Height - 24);
         vm.PropertyChanged += Changed;
+        // The model preview follows ShowGestureModel from the start, not only after it changes.
+        Changed(this, new PropertyChangedEventArgs(nameof(MainViewModel.ShowGestureModel)));
         // Unsubscribing matters because the view model outlives this window and would otherwise
         // keep it alive and keep calling into a closed window.
         Closed += (_, _) =>
