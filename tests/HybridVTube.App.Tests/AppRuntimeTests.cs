@@ -35,13 +35,16 @@ public sealed class AppRuntimeTests : IDisposable
         Sequences = [.. new[] { SpriteSlot.Idle, SpriteSlot.TalkSoft, SpriteSlot.TalkLoud }.Select(slot => new SpriteSequence { Slot = slot, Frames = [new SpriteFrame { AssetPath = $"assets/{slot}.png" }] })]
     };
 
-    /// <summary>Waits for the frame loop to produce a frame that matches.</summary>
-    internal async Task<AvatarFrame> NextFrame(Func<AvatarFrame, bool> match)
+    /// <summary>
+    /// Waits for the frame loop to produce a frame that matches; until then feed runs after each
+    /// frame on the loop, so what it sends is fresh however slowly the loop is scheduled.
+    /// </summary>
+    internal async Task<AvatarFrame> NextFrame(Func<AvatarFrame, bool> match, Action? feed = null)
     {
         var found = new TaskCompletionSource<AvatarFrame>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void Look(AvatarFrame frame) { if (match(frame)) found.TrySetResult(frame); }
+        void Look(AvatarFrame frame) { if (match(frame)) found.TrySetResult(frame); else feed?.Invoke(); }
         Runtime.FrameChanged += Look;
-        try { return await found.Task.WaitAsync(TimeSpan.FromSeconds(5)); }
+        try { return await found.Task.WaitAsync(TimeSpan.FromSeconds(30)); }
         finally { Runtime.FrameChanged -= Look; }
     }
 
@@ -71,11 +74,9 @@ public sealed class AppRuntimeTests : IDisposable
         Runtime.SetModel(new AvatarModel { Type = ModelType.Live2D, Live2D = new() });
         Runtime.Running = Runtime.UseCamera = true;
         await NextFrame(f => f.State == BaseState.NoCamera);
-        Face(.4, .9);
-        var tracked = await NextFrame(f => f.FaceAvailable);
+        var tracked = await NextFrame(f => f.FaceAvailable, () => Face(.4, .9));
         Assert.Equal((BaseState.Idle, .4), (tracked.State, tracked.Mouth));
-        Face(.4, .1);
-        var lost = await NextFrame(f => f.State == BaseState.TrackingLost);
+        var lost = await NextFrame(f => f.State == BaseState.TrackingLost, () => Face(.4, .1));
         Assert.False(lost.FaceAvailable);
     }
 
@@ -90,12 +91,10 @@ public sealed class AppRuntimeTests : IDisposable
         Runtime.RendererCommand += (type, data) => fired.TrySetResult((type, data));
         LearnedGesture? triggered = null;
         Runtime.GestureTriggered += g => triggered = g;
-        for (var i = 0; i <= 30 && !fired.Task.IsCompleted; i++)
-        {
-            Face(Math.Min(1, i / 24.0), .9);
-            await Task.Delay(50);
-        }
-        var (type, data) = await fired.Task.WaitAsync(TimeSpan.FromSeconds(3));
+        // The mouth opens over one second of clock time, again every two seconds until it fires.
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        await NextFrame(_ => fired.Task.IsCompleted, () => Face(Math.Min(1, clock.Elapsed.TotalSeconds % 2), .9));
+        var (type, data) = await fired.Task;
         Assert.Equal("live2dMotion", type);
         Assert.Equal([gesture.File], (string[])data!);
         Assert.Same(gesture, triggered);

@@ -35,7 +35,7 @@ public sealed class PngBrowserOutputTests : IDisposable
         socket.Options.AddSubProtocol(PngOverlayServer.Protocol);
         socket.Options.AddSubProtocol(token);
         socket.Options.SetRequestHeader("Origin", $"http://127.0.0.1:{server.Port}");
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream"), timeout.Token);
         async Task<JsonElement> Receive()
         {

@@ -5,25 +5,17 @@ namespace HybridVTube.Tests;
 /// <summary>Which picture a PNG avatar shows for each frame.</summary>
 public class SpriteAnimationTests
 {
+    // The talk levels themselves are followed through the studio's frame loop (HybridVTube.App.Tests).
     [Fact]
-    public void Png_model_switches_pictures_with_talk_level_and_state()
+    public void A_missing_loud_picture_falls_back_to_the_talk_picture()
     {
         var model = new AvatarModel { Type = ModelType.SimplePng, Sequences = SpriteCatalog.Create(ModelType.SimplePng) };
         foreach (var sequence in model.Sequences) sequence.Frames = [new SpriteFrame { AssetPath = "assets/" + sequence.Name + ".png" }];
-        string Id(SpriteSlot slot) => model.Sequences.Single(s => s.Slot == slot).Id;
-        var controller = new SpriteAnimationController();
-
-        Assert.Equal(Id(SpriteSlot.Idle), controller.Update(model, new AvatarFrame { Time = 0, State = BaseState.Idle }).SequenceId);
-        var soft = controller.Update(model, new AvatarFrame { Time = .1, State = BaseState.Speaking, VoiceLevel = 300 });
-        Assert.Equal(("TalkSoft", Id(SpriteSlot.TalkSoft), 0), (soft.Slot, soft.SequenceId, soft.FrameIndex));
-        var loud = controller.Update(model, new AvatarFrame { Time = .2, State = BaseState.Speaking, VoiceLevel = 600 });
-        Assert.Equal(("TalkLoud", Id(SpriteSlot.TalkLoud)), (loud.Slot, loud.SequenceId));
-        Assert.Equal("Idle", controller.Update(model, new AvatarFrame { Time = .3, State = BaseState.Muted, VoiceLevel = 900 }).Slot);
-        Assert.Equal("Idle", controller.Update(model, new AvatarFrame { Time = .4, State = BaseState.NoCamera, VoiceLevel = 900 }).Slot);
-
         model.Sequences.Single(s => s.Slot == SpriteSlot.TalkLoud).Frames.Clear();
-        var fallback = controller.Update(model, new AvatarFrame { Time = .5, State = BaseState.Speaking, VoiceLevel = 900 });
-        Assert.Equal((Id(SpriteSlot.TalkSoft), true), (fallback.SequenceId, fallback.Fallback));
+
+        var fallback = new SpriteAnimationController().Update(model, new AvatarFrame { State = BaseState.Speaking, VoiceLevel = 900 });
+
+        Assert.Equal((model.Sequences.Single(s => s.Slot == SpriteSlot.TalkSoft).Id, true), (fallback.SequenceId, fallback.Fallback));
     }
 
     [Fact]
