@@ -136,9 +136,7 @@ public sealed class AccountService : IAccountService
 
     public async Task DownloadPluginAsync(string pluginId, string destinationPath, string expectedSha256, CancellationToken cancellationToken = default)
     {
-        var item = (await LoadPluginCatalogAsync(cancellationToken)).FirstOrDefault(entry => entry.Id == pluginId);
-        if (item?.IsLocked == true)
-            throw new InvalidOperationException($"{item.Name} needs the {item.RequiredPlan} plan.");
+        await RefuseLockedAsync(pluginId, cancellationToken);
         var bytes = await File.ReadAllBytesAsync(Path.Combine(_dataDirectory, "plugins", pluginId + ".jar"), cancellationToken);
         if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException($"The download of plugin {pluginId} does not match its SHA-256.");
@@ -147,9 +145,18 @@ public sealed class AccountService : IAccountService
 
     public async Task DownloadPluginPresetAsync(string pluginId, string destinationPath, CancellationToken cancellationToken = default)
     {
+        await RefuseLockedAsync(pluginId, cancellationToken);
         await using var source = File.OpenRead(Path.Combine(_dataDirectory, "presets", pluginId + ".preset"));
         await using var target = File.Create(destinationPath);
         await source.CopyToAsync(target, cancellationToken);
+    }
+
+    // A plugin above the account's plan gives neither its jar nor its preset.
+    async Task RefuseLockedAsync(string pluginId, CancellationToken cancellationToken)
+    {
+        var item = (await LoadPluginCatalogAsync(cancellationToken)).FirstOrDefault(entry => entry.Id == pluginId);
+        if (item?.IsLocked == true)
+            throw new InvalidOperationException($"{item.Name} needs the {item.RequiredPlan} plan.");
     }
 
     // No catalogue plugin here carries security files, so there are no entitlements to write or clear.
