@@ -588,7 +588,7 @@ public sealed class WorldItemViewModel : ObservableObject
     public WorldLibraryItem Model { get; }
     public string Name => Model.Name;
     public string IllustrationSource => string.IsNullOrWhiteSpace(Model.IllustrationPath)
-        ? "Assets/logo.png"
+        ? "pack://application:,,,/WELVINEX;component/Assets/logo.png"
         : Model.IllustrationPath;
     /// <summary>
     /// A world with no seed is labelled as imported rather than generated.

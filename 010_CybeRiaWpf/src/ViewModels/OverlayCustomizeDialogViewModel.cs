@@ -193,10 +193,10 @@ public sealed class OverlayCustomizeDialogViewModel : DialogViewModel
     public bool SupportsSound => OverlayWidgetStyles.SupportsSound(_model.Key);
     private bool _showFunctionName;
     /// <summary>
-    /// Raises only the overrides JSON, but the handler above does not fire for this, so
-    /// PreviewUrl's showFunctionName flag stays stale until another property changes.
+    /// Raises PreviewUrl, whose showFunctionName flag it sets; the handler above then refreshes the
+    /// overrides JSON.
     /// </summary>
-    public bool ShowFunctionName { get => _showFunctionName; set { if (Set(ref _showFunctionName, value)) Raise(nameof(PreviewOverridesJson)); } }
+    public bool ShowFunctionName { get => _showFunctionName; set { if (Set(ref _showFunctionName, value)) Raise(nameof(PreviewUrl)); } }
 
     /// <summary>
     /// Falls back to the packaged crown icon when the path is empty or the file no longer exists on
