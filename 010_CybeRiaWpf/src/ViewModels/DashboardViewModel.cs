@@ -658,6 +658,8 @@ public sealed class DashboardViewModel : LocalizedViewModel
         });
         runtime.Minecraft.OutputReceived += (_, line) => AddActivity(line);
         runtime.LivePipeline.Activity += (_, message) => AddActivity(message);
+        runtime.MinecraftChat.Activity += (_, message) => AddActivity(message);
+        runtime.OverlayHub.Activity += (_, message) => AddActivity(message);
         runtime.GiftRegionChanged += (_, _) => Dispatch(BuildGiftRegionOptions);
         ObserveLocalization((_, _) =>
         {
