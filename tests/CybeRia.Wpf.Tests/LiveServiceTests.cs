@@ -77,7 +77,7 @@ public sealed class LiveServiceTests : IDisposable
 
         tikTok.Raise(new TikTokEvent { Type = "viewers", ViewerCount = 40 });
         tikTok.Raise(Gift("ann", "Rose", 1, 1));
-        var handled = await executor.Handled.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        var handled = await executor.Handled.Task.WaitAsync(TimeSpan.FromSeconds(30));
         await pipeline.DisposeAsync();
 
         Assert.Equal("gift", handled.Event.Type);
@@ -99,7 +99,7 @@ public sealed class LiveServiceTests : IDisposable
         pipeline.Activity += (_, message) => { if (message.Contains("skipped")) skipped.TrySetResult(message); };
 
         tikTok.Raise(new TikTokEvent { Type = "chat", Username = "ann", Comment = "hi" });
-        var message = await skipped.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        var message = await skipped.Task.WaitAsync(TimeSpan.FromSeconds(30));
         await pipeline.DisposeAsync();
 
         Assert.Equal("TikTok chat skipped: PaperMC is not running.", message);

@@ -189,6 +189,34 @@ public sealed class RuntimeServiceTests : IDisposable
         Assert.Equal(2.0, Math.Round(second[0]!.Value, 2));
     }
 
+    [Fact]
+    public void CommandLibrary_BuildsCommandsFromThePicturesOfEachCategory()
+    {
+        foreach (var file in new[] { "mob/120px-Charged_Creeper_JE2.png", "armor&weapon/Iron_Armor.png", "items/Title.png", "items/Subtitle.png", "items/notes.txt" })
+            Write(Path.Combine("CommandLibrary", "Images", file), Png);
+
+        var items = new CommandLibraryService(Path.Combine(_root, "source")).Load();
+
+        Assert.Equal(new[]
+        {
+            ("Title + Subtitle", CommandLibraryService.TitleCommand),
+            ("Spawn Charged Creeper", "/execute at {playername} run summon minecraft:creeper ~ ~ ~ {powered:1b}"),
+            ("Give Iron Armor", "/execute as {playername} run give @s minecraft:iron_chestplate 1"),
+        }, items.Select(item => (item.Name, item.Command)));
+        Assert.Equal([CommandLibraryService.TitleCommand, CommandLibraryService.SubtitleCommand], items[0].Commands);
+    }
+
+    [Fact]
+    public void NewsText_SplitsLinksAndBoldAndOpensOnlyWebAddresses()
+    {
+        var parts = NewsTextParser.ParseInline("See [site](https://a.example/x) or www.b.example. **New** ftp://c").ToArray();
+
+        Assert.Equal(new[] { "See ", "site", " or ", "www.b.example", ".", " ", "New", " ftp://c" }, parts.Select(part => part.Text));
+        Assert.Equal(new[] { null, "https://a.example/x", null, "https://www.b.example/", null, null, null, null }, parts.Select(part => part.Link?.AbsoluteUri));
+        Assert.True(parts[6].Bold);
+        Assert.False(NewsTextParser.TryCreateLink("javascript:alert(1)", out _));
+    }
+
     private static int FreePort()
     {
         var socket = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
