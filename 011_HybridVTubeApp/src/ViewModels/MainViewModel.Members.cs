@@ -40,7 +40,10 @@ public partial class MainViewModel : ObservableObject
     private bool _replacingGesture;
     private string? _replacementGestureId;
 
-    private void ReceiveCameraPreview(string dataUrl)
+    private void ReceiveCameraPreview(string dataUrl) => CameraImage = DataUrlImage(dataUrl);
+
+    /// <summary>The picture of a data URL (camera preview, expression portrait), decoded at once and frozen.</summary>
+    internal static BitmapImage DataUrlImage(string dataUrl)
     {
         var image = new BitmapImage();
         image.BeginInit();
@@ -48,7 +51,7 @@ public partial class MainViewModel : ObservableObject
         image.StreamSource = new MemoryStream(Convert.FromBase64String(dataUrl[(dataUrl.IndexOf(',') + 1)..]));
         image.EndInit();
         image.Freeze();
-        CameraImage = image;
+        return image;
     }
 
     private void RebuildGestureCards()

@@ -192,13 +192,7 @@ public partial class VTubeTab : UserControl, IDisposable
         {
             await Task.Delay(600);
             if (request != _portraitRequest || Stage.WebView is not { } web || await web.CapturePortraitAsync() is not { } url) return;
-            var image = new System.Windows.Media.Imaging.BitmapImage();
-            image.BeginInit();
-            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(Convert.FromBase64String(url[(url.IndexOf(',') + 1)..]));
-            image.EndInit();
-            image.Freeze();
-            item.Portrait = image;
+            item.Portrait = MainViewModel.DataUrlImage(url);
         }
         catch (Exception exception) { ViewModel.Runtime.Report(exception.Message); }
         finally { _portraitBusy = false; }
