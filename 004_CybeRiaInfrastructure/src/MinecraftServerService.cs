@@ -19,7 +19,6 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
     private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(10);
     private readonly ApplicationSettings _settings;
     private readonly string _applicationDirectory;
-    private readonly H2SecurityFiles _securityFiles;
     private readonly Func<string, CancellationToken, Task> _pluginEntitlementRefresher;
     private readonly Func<string, CancellationToken, Task> _officialPluginSynchronizer;
     private readonly JavaRuntimeProvisioner? _javaRuntimeProvisioner;
@@ -46,7 +45,6 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
     {
         _settings = settings;
         _applicationDirectory = applicationDirectory;
-        _securityFiles = securityFiles;
         _pluginEntitlementRefresher = pluginEntitlementRefresher;
         _officialPluginSynchronizer = officialPluginSynchronizer;
         _javaRuntimeProvisioner = javaRuntimeProvisioner;
@@ -348,14 +346,12 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
 
     private async Task WatchAsync(Process process)
     {
+        int code;
         try
         {
             await Task.WhenAll(PumpAsync(process.StandardOutput), PumpAsync(process.StandardError));
             await process.WaitForExitAsync();
-            var code = process.ExitCode;
-            _running = false;
-            _process = null;
-            Report("Stopped", code == 0 ? "PaperMC stopped." : $"PaperMC exited with code {code}.", 0);
+            code = process.ExitCode;
         }
         finally
         {
@@ -363,6 +359,7 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             _process = null;
             process.Dispose();
         }
+        Report("Stopped", code == 0 ? "PaperMC stopped." : $"PaperMC exited with code {code}.", 0);
     }
 
     private async Task PumpAsync(StreamReader reader)
