@@ -10,7 +10,7 @@ public static class LocalMediaMigration
 {
     private const int CurrentVersion = 1;
     public sealed record Result(int MigratedFiles, int UnavailableFiles);
-    private sealed record Reference(string Path, string Kind, Action<string> Update);
+    internal sealed record Reference(string Path, string Kind, Action<string> Update);
     public static async Task<Result> RunAsync(AppState state, UserMediaStore media, string stateDirectory, CancellationToken cancellationToken = default)
     {
         var references = References(state).Where(item => IsLocalPath(item.Path)).ToArray();
@@ -62,7 +62,7 @@ public static class LocalMediaMigration
         // For example, 5 candidates with 3 copied report 3 migrated and 2 unavailable.
         return new(copied.Count, candidates.Length - copied.Count);
     }
-    private static bool IsLocalPath(string? path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathFullyQualified(path)
+    internal static bool IsLocalPath(string? path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathFullyQualified(path)
         && !(Uri.TryCreate(path, UriKind.Absolute, out var uri) && uri.Scheme is "https" or "http" or "pack");
     private static bool IsRegularLocalFile(string path)
     {
@@ -104,19 +104,7 @@ public static class LocalMediaMigration
     }
     private static IEnumerable<Reference> References(AppState state)
     {
-        foreach (var preset in state.Presets)
-        {
-            yield return new(preset.OverlayBackgroundImagePath, "image", path => preset.OverlayBackgroundImagePath = path);
-            yield return new(preset.IconPath, "image", path => preset.IconPath = path);
-            foreach (var item in preset.Events)
-            {
-                yield return new(item.Function.ImagePath, "image", path => item.Function.ImagePath = path);
-                yield return new(item.Function.BackgroundPath, "image", path => item.Function.BackgroundPath = path);
-                yield return new(item.Trigger.GiftImageUrl, "image", path => item.Trigger.GiftImageUrl = path);
-                yield return new(item.Audio.FileName, "audio", path => item.Audio.FileName = path);
-                yield return new(item.Alert.MediaPath, item.Alert.MediaKind.Equals("Video", StringComparison.OrdinalIgnoreCase) ? "video" : "image", path => item.Alert.MediaPath = path);
-            }
-        }
+        foreach (var reference in state.Presets.SelectMany(PresetReferences)) yield return reference;
         foreach (var widget in state.OverlayWidgets)
         {
             yield return new(widget.ImagePath, "image", path => widget.ImagePath = path);
@@ -125,5 +113,19 @@ public static class LocalMediaMigration
         // Library assets alone use a non-nullable path, so the copy result is asserted non-null
         // here.
         foreach (var asset in state.AudioLibrary) yield return new(asset.SourcePath, "audio", path => asset.SourcePath = path!);
+    }
+    /// <summary>Every media field of one preset, with the kind of file it holds (preset packages use it too).</summary>
+    internal static IEnumerable<Reference> PresetReferences(PresetState preset)
+    {
+        yield return new(preset.OverlayBackgroundImagePath, "image", path => preset.OverlayBackgroundImagePath = path);
+        yield return new(preset.IconPath, "image", path => preset.IconPath = path);
+        foreach (var item in preset.Events)
+        {
+            yield return new(item.Function.ImagePath, "image", path => item.Function.ImagePath = path);
+            yield return new(item.Function.BackgroundPath, "image", path => item.Function.BackgroundPath = path);
+            yield return new(item.Trigger.GiftImageUrl, "image", path => item.Trigger.GiftImageUrl = path);
+            yield return new(item.Audio.FileName, "audio", path => item.Audio.FileName = path);
+            yield return new(item.Alert.MediaPath, string.Equals(item.Alert.MediaKind, "Video", StringComparison.OrdinalIgnoreCase) ? "video" : "image", path => item.Alert.MediaPath = path);
+        }
     }
 }

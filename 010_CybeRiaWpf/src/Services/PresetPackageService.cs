@@ -45,10 +45,10 @@ public sealed class PresetPackageService
             using (var archive = ZipFile.Open(temporary, ZipArchiveMode.Create))
             {
                 var packed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var reference in References(preset))
+                foreach (var reference in LocalMediaMigration.PresetReferences(preset))
                 {
                     // Built-in sound names and web addresses travel as they are.
-                    if (!IsLocalPath(reference.Path)) continue;
+                    if (!LocalMediaMigration.IsLocalPath(reference.Path)) continue;
                     var full = Path.GetFullPath(reference.Path);
                     if (MediaSecurityPolicy.IsInsideTrustedRoot(full, MediaSecurityPolicy.ApplicationRoots()))
                     {
@@ -108,7 +108,7 @@ public sealed class PresetPackageService
         var blocked = 0;
         try
         {
-            foreach (var reference in References(preset))
+            foreach (var reference in LocalMediaMigration.PresetReferences(preset))
             {
                 if (string.IsNullOrWhiteSpace(reference.Path)) continue;
                 var value = reference.Path.Replace('\\', '/');
@@ -186,25 +186,6 @@ public sealed class PresetPackageService
         return (string.IsNullOrWhiteSpace(name) ? "media" : name) + Path.GetExtension(path).ToLowerInvariant();
     }
 
-    private static bool IsLocalPath(string? path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathFullyQualified(path) && !IsWebAddress(path);
-
     private static bool IsWebAddress(string value) =>
         Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https";
-
-    private sealed record Reference(string Path, string Kind, Action<string> Update);
-
-    /// <summary>Every media field of a preset, with the kind of file it holds.</summary>
-    private static IEnumerable<Reference> References(PresetState preset)
-    {
-        yield return new(preset.OverlayBackgroundImagePath, "image", path => preset.OverlayBackgroundImagePath = path);
-        yield return new(preset.IconPath, "image", path => preset.IconPath = path);
-        foreach (var item in preset.Events)
-        {
-            yield return new(item.Function.ImagePath, "image", path => item.Function.ImagePath = path);
-            yield return new(item.Function.BackgroundPath, "image", path => item.Function.BackgroundPath = path);
-            yield return new(item.Trigger.GiftImageUrl, "image", path => item.Trigger.GiftImageUrl = path);
-            yield return new(item.Audio.FileName, "audio", path => item.Audio.FileName = path);
-            yield return new(item.Alert.MediaPath, string.Equals(item.Alert.MediaKind, "Video", StringComparison.OrdinalIgnoreCase) ? "video" : "image", path => item.Alert.MediaPath = path);
-        }
-    }
 }
