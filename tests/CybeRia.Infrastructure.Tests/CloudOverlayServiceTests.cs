@@ -16,8 +16,6 @@ public sealed class CloudOverlayServiceTests
     /// Plays the cloud overlay server's publisher endpoint on loopback: hello on connect, an ack for
     /// every state, and each published document handed to the test.
     /// </summary>
-    private static readonly byte[] Png = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 1, 0, 0, 0, 1, 8, 6, 0, 0, 0, 31, 21, 196, 137];
-
     private sealed class PublisherServer : IDisposable
     {
         private HttpListener _listener = new();
@@ -61,7 +59,7 @@ public sealed class CloudOverlayServiceTests
                     }
                     // Other requests play the local overlay server's media, answered with a PNG.
                     context.Response.ContentType = "image/png";
-                    context.Response.OutputStream.Write(Png);
+                    context.Response.OutputStream.Write(Until.Png);
                     context.Response.Close();
                 }
                 catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or IOException) { }
@@ -147,7 +145,7 @@ public sealed class CloudOverlayServiceTests
             await service.PrepareMediaAsync(new Uri(server.BaseUri, "media/tok/icon.png?cap=x").ToString(), cancellationToken: fetch.Token);
         Assert.Contains("/media/tok/icon.png", File.ReadAllText(Path.Combine(directory, "assets.json")));
         await NextLikesAsync();
-        Assert.Equal("data:image/png;base64," + Convert.ToBase64String(Png),
+        Assert.Equal("data:image/png;base64," + Convert.ToBase64String(Until.Png),
             document.GetProperty("widgets").GetProperty("likes").GetProperty("icon").GetString());
 
         await service.DisposeAsync();
