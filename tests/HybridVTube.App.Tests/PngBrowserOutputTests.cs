@@ -23,20 +23,20 @@ public sealed class PngBrowserOutputTests : IDisposable
         runtime.SetModel(model);
         await using var output = new PngBrowserOutput(runtime, 0);
         await output.PrepareAsync();
-        var server = output.Server!;
-        var token = output.BrowserUrl.Split("token=")[1];
+        var hash = output.BrowserUrl.Split('#')[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
+        var (port, token) = (hash["port"], hash["token"]);
 
         // The page LocalUrl names is served from the loopback origin the stream accepts.
         using var http = new HttpClient();
-        var page = await http.GetAsync(server.LocalUrl.Split('#')[0]);
+        var page = await http.GetAsync($"http://127.0.0.1:{port}/pngtuber/");
         Assert.Equal(200, (int)page.StatusCode);
 
         using var socket = new ClientWebSocket();
         socket.Options.AddSubProtocol(PngOverlayServer.Protocol);
         socket.Options.AddSubProtocol(token);
-        socket.Options.SetRequestHeader("Origin", $"http://127.0.0.1:{server.Port}");
+        socket.Options.SetRequestHeader("Origin", $"http://127.0.0.1:{port}");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream"), timeout.Token);
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/stream"), timeout.Token);
         async Task<JsonElement> Receive()
         {
             var buffer = new byte[64 * 1024];

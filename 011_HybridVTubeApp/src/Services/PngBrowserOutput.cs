@@ -16,7 +16,6 @@ public sealed class PngBrowserOutput(AppRuntime runtime, int port) : IAsyncDispo
 {
     PngOverlayServer? _server;
     public string BrowserUrl => _server?.BrowserUrl ?? "";
-    internal PngOverlayServer? Server => _server;
 
     public Task PrepareAsync()
     {
