@@ -53,7 +53,7 @@ public sealed class AppRuntime : IDisposable
     public double SimSmile { get; set; }
     public bool SimBlink { get; set; }
     /// <summary>The camera page shows a selfie (mirrored) picture.</summary>
-    public bool Mirror { get; set; } = true;
+    public bool Mirror => true;
     public bool PreviewBranding { get => _previewBranding; set { _previewBranding = value; Configure(); } }
     public int DesiredCameraFps => Math.Clamp(Settings.TrackingFps, 5, 60);
     public double RamMb => Environment.WorkingSet / 1048576.0;
