@@ -54,9 +54,10 @@ public sealed class SidebarBackgroundService : IDisposable
             }
             var target = MediaPath(config);
             if (target is null) return;
+            // Either check leaves a file whose size and hash match, so it is not hashed again below.
             if (!IsCached(target, config)) await DownloadAsync(new Uri(WithTrailingSlash(server), config.MediaUrl), target, config, cancellationToken);
             WriteCachedConfig(config);
-            if (Resolve(config) is { } asset && asset != shown) apply(asset);
+            if (Asset(target, config) is { } asset && asset != shown) apply(asset);
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException or JsonException or InvalidDataException
             or UnauthorizedAccessException or NotSupportedException or UriFormatException or OperationCanceledException)
@@ -126,9 +127,12 @@ public sealed class SidebarBackgroundService : IDisposable
         return Convert.ToHexString(SHA256.HashData(stream)).Equals(config.Sha256.Trim(), StringComparison.OrdinalIgnoreCase);
     }
 
-    private SidebarBackgroundAsset? Resolve(SidebarBackgroundConfig config)
+    private SidebarBackgroundAsset? Resolve(SidebarBackgroundConfig config) =>
+        config.Enabled && MediaPath(config) is { } path && IsCached(path, config) ? Asset(path, config) : null;
+
+    /// <summary>The asset of a cached file whose size and hash were checked.</summary>
+    private static SidebarBackgroundAsset? Asset(string path, SidebarBackgroundConfig config)
     {
-        if (!config.Enabled || MediaPath(config) is not { } path || !IsCached(path, config)) return null;
         var kind = Path.GetExtension(path) == ".mp4" ? "video" : "image";
         if (!MediaSecurityPolicy.IsValidFile(path, kind)) return null;
         return new SidebarBackgroundAsset(path, Math.Clamp(config.DimOpacity, 0, 1), Math.Max(0, config.DurationSeconds));
