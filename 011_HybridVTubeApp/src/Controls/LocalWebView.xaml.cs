@@ -154,7 +154,7 @@ public sealed partial class LocalWebView : ContentControl, System.IDisposable
             case "ready":
                 _ready = true;
                 if (Mode == "camera") { RefreshDevices(); if (_runtime.Running && _runtime.UseCamera) CameraRequest("start", _pendingStart ?? _runtime.Settings.CameraId); }
-                else { SendConfig(); SendModel(); Post("active", _active && IsVisible); }
+                else { SendConfig(); SendModel(); SetActive(_active); }
                 SendLanguage();
                 break;
             case "layers": LoadedLayerCount = payload.GetProperty("count").GetInt32(); break;
