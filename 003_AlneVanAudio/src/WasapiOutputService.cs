@@ -6,7 +6,7 @@ namespace AlneVan.Audio;
 
 /// <summary>Plays produced audio to a chosen output device using WASAPI shared mode.
 /// Reports the device's default period as output latency so routing delay can be shown.</summary>
-public class WasapiOutputService : IAudioOutputService
+public sealed class WasapiOutputService : IAudioOutputService
 {
     private WasapiOut? _output;
     private MMDevice? _device;

@@ -45,7 +45,7 @@ public sealed class VoiceStudioSession : IAsyncDisposable
         var model = new VoiceChangerViewModel(
             settings,
             new WasapiCaptureService(),
-            new WasapiVirtualOutputService(),
+            new WasapiOutputService(),
             factory,
             factory,
             library,
