@@ -61,9 +61,9 @@ public class ScriptedRoomTests
     }
 
     [Theory]
-    [InlineData("room_closed", false)]
-    [InlineData("live_ended", false)]
-    public async Task ADroppedRoomIsRecoveredAndAClosedOrEndedOneIsNot(string end, bool recovered)
+    [InlineData("room_closed")]
+    [InlineData("live_ended")]
+    public async Task AClosedOrEndedRoomIsNotRecovered(string end)
     {
         var id = "recovery-" + end;
         WriteScript(id,
@@ -77,14 +77,12 @@ public class ScriptedRoomTests
         tikTok.EventReceived += (_, liveEvent) => comments.Enqueue(liveEvent.Comment);
 
         await tikTok.ConnectAsync(id);
-        await Wait.UntilAsync(() => recovered
-            ? comments.Contains("after")
-            : statuses.Any(status => status.State == "Ended" || status.DisconnectReason == TikTokDisconnectReason.RecoveryFailed));
+        await Wait.UntilAsync(() => statuses.Any(status => status.State == "Ended" || status.DisconnectReason == TikTokDisconnectReason.RecoveryFailed));
         await Task.Delay(200);
 
-        Assert.Equal(recovered, statuses.Any(status => status is { State: "Connected", IsReconnect: true }));
-        Assert.Equal(recovered, tikTok.IsConnected);
-        Assert.Equal(recovered ? ["before", "after"] : ["before"], comments);
+        Assert.DoesNotContain(statuses, status => status is { State: "Connected", IsReconnect: true });
+        Assert.False(tikTok.IsConnected);
+        Assert.Equal(["before"], comments);
     }
 
     [Fact]

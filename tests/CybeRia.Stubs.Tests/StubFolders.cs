@@ -7,7 +7,6 @@ static class StubFolders
     public static readonly string Root = Directory.CreateTempSubdirectory("cyberia-stubs-").FullName;
     public static readonly string Scripts = Create("scripts", CybeRia.Infrastructure.TikTokLiveService.ScriptFolderVariable);
     public static readonly string Profiles = WriteProfiles();
-    public static readonly string AccountData = Create("account-data", CybeRia.Infrastructure.AccountService.DataFolderVariable);
 
     static string Create(string name, string variable)
     {
