@@ -88,10 +88,10 @@ internal sealed class TempFolder : IDisposable
 
 internal static class Until
 {
-    /// <summary>Polls a condition for up to five seconds.</summary>
-    public static async Task<bool> TrueAsync(Func<bool> condition)
+    /// <summary>Polls a condition for up to five seconds, or the milliseconds given.</summary>
+    public static async Task<bool> TrueAsync(Func<bool> condition, int milliseconds = 5000)
     {
-        for (var waited = 0; waited < 5000; waited += 20)
+        for (var waited = 0; waited < milliseconds; waited += 20)
         {
             if (condition()) return true;
             await Task.Delay(20);

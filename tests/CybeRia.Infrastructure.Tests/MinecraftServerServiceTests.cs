@@ -35,16 +35,6 @@ public sealed class MinecraftServerServiceTests : IDisposable
         };
     }
 
-    private static async Task WaitForAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException();
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public async Task InstallsStartsRunsPresetCommandsAndGameRulesThenStops()
     {
@@ -67,7 +57,7 @@ public sealed class MinecraftServerServiceTests : IDisposable
         Assert.Equal([settings.ServerDirectory], synchronized);
 
         await server.StartAsync();
-        await WaitForAsync(() => states.Contains("Running"));
+        Assert.True(await Until.TrueAsync(() => states.Contains("Running"), 20000));
         Assert.True(server.IsRunning);
         await server.RefreshStatusAsync();
         Assert.Equal("Running", states.Last());
@@ -82,7 +72,7 @@ public sealed class MinecraftServerServiceTests : IDisposable
             Function = new FunctionConfiguration { Commands = ["say {nickname} followed", "give @p minecraft:diamond 2"] },
         });
         await executor.HandleAsync(preset, new TikTokEvent { Type = "follow", Username = "ana", Nickname = "Ana" }, settings);
-        await WaitForAsync(() => lines.Any(line => line.EndsWith("Gave 2 [Diamond] to Steve")));
+        Assert.True(await Until.TrueAsync(() => lines.Any(line => line.EndsWith("Gave 2 [Diamond] to Steve")), 20000));
         Assert.Contains(lines, line => line.EndsWith("[Server] Ana followed"));
 
         // 1.21.11 accepts only minecraft:keep_inventory; the camelCase id is mapped to it.
