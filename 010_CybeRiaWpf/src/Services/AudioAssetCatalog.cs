@@ -18,7 +18,7 @@ public static class AudioAssetCatalog
     /// uses, and the first file of a name wins.
     /// </summary>
     private static readonly Lazy<IReadOnlyList<MediaAsset>> BuiltIn = new(() =>
-        new[] { Path.Combine("Audio"), Path.Combine("Assets", "Audio"), Path.Combine("OverlaySounds") }
+        new[] { "Audio", Path.Combine("Assets", "Audio"), "OverlaySounds" }
             .Select(folder => Path.Combine(AppContext.BaseDirectory, folder))
             .Where(Directory.Exists)
             .SelectMany(folder => Directory.EnumerateFiles(folder).Where(path => Extensions.Contains(Path.GetExtension(path))).Order(StringComparer.OrdinalIgnoreCase))
