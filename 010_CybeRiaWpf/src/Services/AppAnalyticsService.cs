@@ -254,11 +254,8 @@ public sealed class AppAnalyticsService : IGiftRegionDetector, IAsyncDisposable
 
     private static string Day(DateTime utc) => utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private static AnalyticsSession Copy(AnalyticsSession session)
-    {
-        var copy = JsonSerializer.Deserialize<AnalyticsSession>(JsonSerializer.Serialize(session))!;
-        return copy;
-    }
+    private static AnalyticsSession Copy(AnalyticsSession session) =>
+        JsonSerializer.Deserialize<AnalyticsSession>(JsonSerializer.Serialize(session))!;
 
     /// <summary>
     /// Two letters, upper case; "ZZ", "XX" and "T1" are how the front marks an unknown or Tor
