@@ -26,7 +26,6 @@ public sealed class CloudOverlayService : ICloudOverlayService
     private readonly SemaphoreSlim _wake = new(0, 1);
     private readonly SemaphoreSlim _assetGate = new(1, 1);
     private readonly CancellationTokenSource _stop = new();
-    private readonly object _identityLock = new();
     private readonly HttpClient _http = new();
     /// <summary>
     /// Replaced, never changed in place, so the publisher reads it without a lock.
@@ -235,34 +234,31 @@ public sealed class CloudOverlayService : ICloudOverlayService
     /// </summary>
     private void SelectIdentity()
     {
-        lock (_identityLock)
+        var user = _currentUserIdProvider();
+        if (_settings.CloudOverlayPublisherToken.Length > 0 && _settings.CloudOverlayId.Length > 0)
         {
-            var user = _currentUserIdProvider();
-            if (_settings.CloudOverlayPublisherToken.Length > 0 && _settings.CloudOverlayId.Length > 0)
+            _settings.CloudOverlayIdentities[_settings.CloudOverlayOwnerId] = new()
             {
-                _settings.CloudOverlayIdentities[_settings.CloudOverlayOwnerId] = new()
-                {
-                    Id = _settings.CloudOverlayId,
-                    ProtectedPublisherToken = Protect(_settings.CloudOverlayPublisherToken),
-                };
-                _settings.CloudOverlayPublisherToken = string.Empty;
-            }
-            if (!_settings.CloudOverlayIdentities.TryGetValue(user, out var identity) ||
-                identity.Id.Length == 0 ||
-                Unprotect(identity.ProtectedPublisherToken) is not { Length: > 0 } token)
-            {
-                token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-                identity = new()
-                {
-                    Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)),
-                    ProtectedPublisherToken = Protect(token),
-                };
-                _settings.CloudOverlayIdentities[user] = identity;
-            }
-            _settings.CloudOverlayId = identity.Id;
-            _settings.CloudOverlayOwnerId = user;
-            _publisherToken = token;
+                Id = _settings.CloudOverlayId,
+                ProtectedPublisherToken = Protect(_settings.CloudOverlayPublisherToken),
+            };
+            _settings.CloudOverlayPublisherToken = string.Empty;
         }
+        if (!_settings.CloudOverlayIdentities.TryGetValue(user, out var identity) ||
+            identity.Id.Length == 0 ||
+            Unprotect(identity.ProtectedPublisherToken) is not { Length: > 0 } token)
+        {
+            token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+            identity = new()
+            {
+                Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)),
+                ProtectedPublisherToken = Protect(token),
+            };
+            _settings.CloudOverlayIdentities[user] = identity;
+        }
+        _settings.CloudOverlayId = identity.Id;
+        _settings.CloudOverlayOwnerId = user;
+        _publisherToken = token;
     }
 
     /// <summary>
