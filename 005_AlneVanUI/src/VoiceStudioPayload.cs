@@ -31,12 +31,6 @@ internal sealed class VoiceStudioPayload
     public string RuntimePath => Path.Combine(DirectoryPath, "VoiceRuntime");
     public string DefaultsPath => Path.Combine(DirectoryPath, "VoiceDefaults");
 
-    /// <summary>
-    /// Hands the runtime this payload installs to the studio's runtime discovery; the host's
-    /// existing runtime is tried after it.
-    /// </summary>
-    public VoiceModuleOptions WithRuntime(VoiceModuleOptions host) => host with { RuntimeInstallDirectory = RuntimePath };
-
     public bool IsReady => RvcRuntimeInstaller.FindPreparedPython(RuntimePath) is not null
         && new[] { "Toji.zip", "Furina.zip", "Michael.zip" }.All(file => File.Exists(Path.Combine(DefaultsPath, file)));
 

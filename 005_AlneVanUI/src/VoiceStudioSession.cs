@@ -58,7 +58,8 @@ public sealed class VoiceStudioSession : IAsyncDisposable
                 token.ThrowIfCancellationRequested();
                 await BundledVoiceDefaults.InstallAsync(library, payload.DefaultsPath, data);
             },
-            payload.WithRuntime(host),
+            // Runtime discovery tries the runtime the payload installs, then the host's existing one.
+            host with { RuntimeInstallDirectory = payload.RuntimePath },
             new FileAppLog(Path.Combine(data, "Logs")));
         await model.InitializeAsync();
         return new VoiceStudioSession(model);

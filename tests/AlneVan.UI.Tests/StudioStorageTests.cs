@@ -1,5 +1,4 @@
 using AlneVan.Core;
-using AlneVan.RVC;
 using AlneVan.UI;
 
 namespace AlneVan.UI.Tests;
@@ -33,23 +32,5 @@ public sealed class StudioStorageTests : IDisposable
 
         VoiceArtwork.RemoveManaged(stored);
         Assert.False(File.Exists(stored));
-    }
-
-    [Fact]
-    public void Runtime_installed_by_the_payload_is_found_by_runtime_discovery()
-    {
-        var payload = new VoiceStudioPayload(Path.Combine(_data, "VoicePayload.json"), _data);
-        var runtime = Path.Combine(_data, "VoicePayload-v1", "VoiceRuntime");
-        foreach (var file in new[] { "assets/hubert/hubert_base.pt", "assets/rmvpe/rmvpe.pt", ".venv/Scripts/python.exe" })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(runtime, file))!);
-            File.WriteAllText(Path.Combine(runtime, file), "");
-        }
-        File.WriteAllText(Path.Combine(runtime, ".h2-revision"), "7ef19867780cf703841ebafb565a4e47d1ea86ff");
-        File.WriteAllText(Path.Combine(runtime, ".h2-ready.json"), """{"importsVerified": true}""");
-
-        var options = payload.WithRuntime(new VoiceModuleOptions());
-
-        Assert.Equal(Path.Combine(runtime, ".venv", "Scripts", "python.exe"), RvcRuntimeInstaller.FindPreparedPython(options.RuntimeInstallDirectory!));
     }
 }
