@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using AlneVan.Core;
 
 namespace AlneVan.RVC;
@@ -60,10 +59,7 @@ public sealed class WorkerClient : IAsyncDisposable
         try
         {
             if (_input is null || _output is null || !IsAlive) throw new InvalidOperationException("The RVC worker is not running.");
-            // One-shot requests name their kind "request" and live commands "command"; the worker reads "command".
-            var message = JsonSerializer.SerializeToNode(request)!.AsObject();
-            if (!message.ContainsKey("command") && message["request"] is { } kind) message["command"] = kind.DeepClone();
-            await _input.WriteAsync(Encoding.UTF8.GetBytes(message.ToJsonString() + "\n"), cancellationToken);
+            await _input.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request) + "\n"), cancellationToken);
             if (pcm is not null) await _input.WriteAsync(pcm, cancellationToken);
             await _input.FlushAsync(cancellationToken);
             var line = await ReadLineAsync() ?? throw Exited(cancellationToken);

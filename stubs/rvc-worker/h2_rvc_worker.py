@@ -109,7 +109,6 @@ class Worker:
     def __init__(self):
         self.rate = 48000
         self.model_rate = 48000
-        self.model = None
         self.cache = set()
         self.loaded = False
 
@@ -123,13 +122,13 @@ class Worker:
         reused = digest in self.cache
         shared = self.loaded and live
         self.cache.add(digest)
-        self.model, self.rate, self.loaded = digest, int(msg.get("samplerate") or 48000), True
+        self.rate, self.loaded = int(msg.get("samplerate") or 48000), True
         block = BLOCK_SIZES.get(str(msg.get("quality")), 7680) * self.rate // 48000
         return {"blockSize": block, "overlapMs": 40.0, "device": "CPU (stand-in)", "cachedVoices": len(self.cache),
                 "sharedReused": shared, "voiceReused": reused}
 
     def handle(self, msg, pcm):
-        kind = msg.get("command") or msg.get("request")
+        kind = msg["command"]
         if kind == "inspect":
             model = existing(msg.get("model") or msg.get("modelpath"), "Model")
             index = msg.get("index") or msg.get("indexpath")
