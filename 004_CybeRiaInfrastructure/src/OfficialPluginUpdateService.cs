@@ -4,7 +4,7 @@ using CybeRia.Core;
 namespace CybeRia.Infrastructure;
 
 /// <summary>A catalogue plugin of the GAME category found in the server's plugins folder.</summary>
-public sealed record InstalledOfficialGame(string Id, string Name, string Path);
+public sealed record InstalledOfficialGame(string Name, string Path);
 
 /// <summary>
 /// Installs catalogue plugins into &lt;server&gt;/plugins and keeps the installed ones at the
@@ -36,7 +36,7 @@ public sealed class OfficialPluginUpdateService
             .Where(item => item.Category.Equals("GAME", StringComparison.OrdinalIgnoreCase) && !item.Id.Equals(excludeId, StringComparison.OrdinalIgnoreCase))
             .Select(item => (item, path: PluginPath(serverDirectory, item.FileName)))
             .Where(entry => entry.path is not null && File.Exists(entry.path) && !IsProtected(entry.path, protectedNames))
-            .Select(entry => new InstalledOfficialGame(entry.item.Id, entry.item.Name, entry.path!))
+            .Select(entry => new InstalledOfficialGame(entry.item.Name, entry.path!))
             .ToArray();
         return Task.FromResult(games);
     }
