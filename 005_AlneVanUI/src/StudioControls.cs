@@ -14,10 +14,8 @@ namespace AlneVan.UI;
 /// </summary>
 public sealed class PixelFrame : Border
 {
-    public static readonly DependencyProperty CornerBrushProperty = DependencyProperty.Register(
-        nameof(CornerBrush), typeof(Brush), typeof(PixelFrame),
-        new FrameworkPropertyMetadata(new SolidColorBrush(Color.FromRgb(111, 245, 243)), FrameworkPropertyMetadataOptions.AffectsRender));
-    public Brush CornerBrush { get => (Brush)GetValue(CornerBrushProperty); set => SetValue(CornerBrushProperty, value); }
+    private static readonly Brush Corner = new SolidColorBrush(Color.FromRgb(111, 245, 243));
+    static PixelFrame() => Corner.Freeze();
 
     public PixelFrame() { Padding = new Thickness(8); }
 
@@ -27,7 +25,7 @@ public sealed class PixelFrame : Border
         // Frames too small for a tick on each side get none.
         double w = ActualWidth, h = ActualHeight, size = Math.Min(12, Math.Min(w, h) / 3);
         if (size < 3) return;
-        var pen = new Pen(CornerBrush, 2);
+        var pen = new Pen(Corner, 2);
         // Each corner is an L of two strokes pointing inwards.
         foreach (var (x, y, dx, dy) in new[] { (1d, 1d, 1d, 1d), (w - 1, 1d, -1d, 1d), (1d, h - 1, 1d, -1d), (w - 1, h - 1, -1d, -1d) })
         {
@@ -41,7 +39,6 @@ public sealed class PixelFrame : Border
 public sealed class StudioIcon : FrameworkElement
 {
     public static readonly DependencyProperty KindProperty = DependencyProperty.Register(nameof(Kind), typeof(string), typeof(StudioIcon), new FrameworkPropertyMetadata("Check", FrameworkPropertyMetadataOptions.AffectsRender));
-    public static readonly DependencyProperty StrokeProperty = DependencyProperty.Register(nameof(Stroke), typeof(Brush), typeof(StudioIcon), new FrameworkPropertyMetadata(Brushes.DeepSkyBlue, FrameworkPropertyMetadataOptions.AffectsRender));
     private static readonly Dictionary<string, Geometry> Shapes = new()
     {
         ["Check"] = Geometry.Parse("M4,12 L9,17 L20,6"),
@@ -50,7 +47,6 @@ public sealed class StudioIcon : FrameworkElement
     /// <summary>Decorative: clicks and focus go to the parent control.</summary>
     public StudioIcon() { Width = 22; Height = 22; IsHitTestVisible = false; Focusable = false; }
     public string Kind { get => (string)GetValue(KindProperty); set => SetValue(KindProperty, value); }
-    public Brush Stroke { get => (Brush)GetValue(StrokeProperty); set => SetValue(StrokeProperty, value); }
     protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
@@ -58,7 +54,7 @@ public sealed class StudioIcon : FrameworkElement
         double s = Math.Min(ActualWidth, ActualHeight) / 26;
         dc.PushTransform(new TranslateTransform((ActualWidth - 24 * s) / 2, (ActualHeight - 24 * s) / 2));
         dc.PushTransform(new ScaleTransform(s, s));
-        if (Shapes.TryGetValue(Kind, out var shape)) dc.DrawGeometry(null, new Pen(Stroke, 1.8) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round }, shape);
+        if (Shapes.TryGetValue(Kind, out var shape)) dc.DrawGeometry(null, new Pen(Brushes.DeepSkyBlue, 1.8) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round }, shape);
         dc.Pop(); dc.Pop();
     }
 }
