@@ -37,17 +37,16 @@ public sealed class JsonSettingsStore(string? path = null, AppSettings? initialS
     }
 }
 
-public sealed class FileAppLog(string? directory = null) : IAppLog
+public sealed class FileAppLog(string directory) : IAppLog
 {
     private readonly object _gate = new();
-    private readonly string _directory = directory ?? Path.Combine(AppPaths.Data, "Logs");
 
     public void Error(string context, Exception exception)
     {
         lock (_gate)
         {
-            Directory.CreateDirectory(_directory);
-            File.AppendAllText(Path.Combine(_directory, "errors.log"), $"{DateTimeOffset.Now:O} {context}{Environment.NewLine}{exception}{Environment.NewLine}");
+            Directory.CreateDirectory(directory);
+            File.AppendAllText(Path.Combine(directory, "errors.log"), $"{DateTimeOffset.Now:O} {context}{Environment.NewLine}{exception}{Environment.NewLine}");
         }
     }
 }
