@@ -392,24 +392,16 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
     {
         var path = Path.Combine(root, "server.properties");
         var lines = File.Exists(path) ? (await File.ReadAllLinesAsync(path, cancellationToken)).ToList() : [];
-        SetProperty(lines, "server-port", _settings.ServerPort.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        SetProperty(lines, "motd", _settings.ServerMotd);
-        SetProperty(lines, "max-players", _settings.ServerMaxPlayers.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        SetProperty(lines, "online-mode", _settings.ServerOnlineMode ? "true" : "false");
+        WorldLibraryService.SetProperty(lines, "server-port", _settings.ServerPort.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        WorldLibraryService.SetProperty(lines, "motd", _settings.ServerMotd);
+        WorldLibraryService.SetProperty(lines, "max-players", _settings.ServerMaxPlayers.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        WorldLibraryService.SetProperty(lines, "online-mode", _settings.ServerOnlineMode ? "true" : "false");
         if (!string.IsNullOrWhiteSpace(_settings.ServerWorldName))
         {
-            SetProperty(lines, "level-name", _settings.ServerWorldName);
-            SetProperty(lines, "level-seed", _settings.ServerWorldSeed);
+            WorldLibraryService.SetProperty(lines, "level-name", _settings.ServerWorldName);
+            WorldLibraryService.SetProperty(lines, "level-seed", _settings.ServerWorldSeed);
         }
         await File.WriteAllLinesAsync(path, lines, new UTF8Encoding(false), cancellationToken);
-    }
-
-    private static void SetProperty(List<string> lines, string key, string value)
-    {
-        var prefix = key + "=";
-        var index = lines.FindIndex(line => line.TrimStart().StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
-        if (index >= 0) lines[index] = prefix + value;
-        else lines.Add(prefix + value);
     }
 
     private void Report(string state, string message, int progress, IProgress<int>? reporter = null)

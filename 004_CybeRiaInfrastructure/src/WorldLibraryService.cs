@@ -253,7 +253,7 @@ public sealed class WorldLibraryService : IWorldLibraryService
         await File.WriteAllLinesAsync(path, lines, new System.Text.UTF8Encoding(false), cancellationToken);
     }
 
-    private static void SetProperty(List<string> lines, string key, string value)
+    internal static void SetProperty(List<string> lines, string key, string value)
     {
         var prefix = key + "=";
         // Matching ignores leading whitespace and case; only the first match is replaced, and a
