@@ -22,18 +22,14 @@ public sealed record AppSettings
     public string? StreamingMicrophoneId { get; init; }
 
     /// <summary>
-    /// Brings settings written by an older version up to date: missing voice settings, a zero gain
-    /// (which would silence the signal) and blank folder or voice fields take their defaults.
+    /// Brings settings written by an older version up to date: a zero gain (which would silence the
+    /// signal) and blank folder or voice fields take their defaults.
     /// </summary>
-    public AppSettings UpgradeAudioSettings()
+    public AppSettings UpgradeAudioSettings() => this with
     {
-        var voice = Voice ?? new VoiceSettings();
-        return this with
-        {
-            Voice = voice with { InputGain = voice.InputGain > 0 ? voice.InputGain : 1f, OutputGain = voice.OutputGain > 0 ? voice.OutputGain : 1f },
-            ModelFolder = string.IsNullOrWhiteSpace(ModelFolder) ? Path.Combine(AppPaths.Data, "Models") : ModelFolder,
-            SelectedVoiceId = string.IsNullOrWhiteSpace(SelectedVoiceId) ? "natural" : SelectedVoiceId,
-            RuntimePreference = string.IsNullOrWhiteSpace(RuntimePreference) ? "auto" : RuntimePreference
-        };
-    }
+        Voice = Voice with { InputGain = Voice.InputGain > 0 ? Voice.InputGain : 1f, OutputGain = Voice.OutputGain > 0 ? Voice.OutputGain : 1f },
+        ModelFolder = string.IsNullOrWhiteSpace(ModelFolder) ? Path.Combine(AppPaths.Data, "Models") : ModelFolder,
+        SelectedVoiceId = string.IsNullOrWhiteSpace(SelectedVoiceId) ? "natural" : SelectedVoiceId,
+        RuntimePreference = string.IsNullOrWhiteSpace(RuntimePreference) ? "auto" : RuntimePreference
+    };
 }

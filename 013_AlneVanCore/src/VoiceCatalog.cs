@@ -24,8 +24,8 @@ public static class VoiceCatalog
         Showcase("5401534178f44c5abcbda022d2e178bc", "Michael", "Male")
     ];
 
-    public static bool MatchesCategory(VoiceProfile profile, string? category) =>
-        string.IsNullOrEmpty(category) || category == "All" || string.Equals(profile.Category, category, StringComparison.OrdinalIgnoreCase);
+    public static bool MatchesCategory(VoiceProfile profile, string category) =>
+        category == "All" || string.Equals(profile.Category, category, StringComparison.OrdinalIgnoreCase);
 
     private static VoiceProfile Preset(string id, string name, string category, string description, VoiceSettings settings) =>
         new() { Id = id, DisplayName = name, Category = category, Description = description, RecommendedSettings = settings, IsBasic = true, AvailabilityStatus = "Ready" };
