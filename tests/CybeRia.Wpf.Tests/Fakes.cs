@@ -39,12 +39,15 @@ internal sealed class FakeAccount : IAccountService
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
-internal sealed class FakeTikTok : ITikTokLiveService
+/// <summary>A TikTok LIVE room the test raises events and statuses in.</summary>
+internal sealed class LiveRoom : ITikTokLiveService
 {
-    public bool IsConnected => false;
-    public event EventHandler<ServiceStatus>? StatusChanged { add { } remove { } }
-    public event EventHandler<TikTokEvent>? EventReceived { add { } remove { } }
+    public bool IsConnected => true;
+    public event EventHandler<ServiceStatus>? StatusChanged;
+    public event EventHandler<TikTokEvent>? EventReceived;
     public event EventHandler<TikTokProfile>? ProfileReceived { add { } remove { } }
+    public void Raise(TikTokEvent liveEvent) => EventReceived?.Invoke(this, liveEvent);
+    public void RaiseStatus(ServiceStatus status) => StatusChanged?.Invoke(this, status);
     public Task ConnectAsync(string tikTokId, CancellationToken cancellationToken = default) => Task.CompletedTask;
     public Task<TikTokProfile?> ValidateProfileAsync(string tikTokId, CancellationToken cancellationToken = default) => Task.FromResult<TikTokProfile?>(null);
     public Task DisconnectAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;

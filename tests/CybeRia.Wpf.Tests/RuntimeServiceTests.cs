@@ -86,7 +86,7 @@ public sealed class RuntimeServiceTests : IDisposable
     public async Task Analytics_SendsCountedFeaturesAndReadsTheCountryOnce()
     {
         var account = new FakeAccount { Answer = _ => new AnalyticsAck { Accepted = true, Country = "vn" } };
-        await using var analytics = new AppAnalyticsService(_root, account, new FakeTikTok(), () => "vi", "WEBSITE");
+        await using var analytics = new AppAnalyticsService(_root, account, new LiveRoom(), () => "vi", "WEBSITE");
         analytics.Track("overlay:likes");
         analytics.Track("overlay:likes");
 
@@ -102,7 +102,7 @@ public sealed class RuntimeServiceTests : IDisposable
     public async Task Analytics_KeepsUnsentCountsForTheNextBatch_AndAnUnknownCountryIsNone()
     {
         var account = new FakeAccount { Answer = _ => throw new HttpRequestException("offline") };
-        var analytics = new AppAnalyticsService(_root, account, new FakeTikTok(), () => "en", "DIRECT");
+        var analytics = new AppAnalyticsService(_root, account, new LiveRoom(), () => "en", "DIRECT");
         analytics.Track("preset:custom");
         Assert.Null(await analytics.DetectCloudflareCountryAsync());
 
