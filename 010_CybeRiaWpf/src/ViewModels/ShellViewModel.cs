@@ -225,14 +225,12 @@ public sealed class ShellViewModel : LocalizedViewModel
     }
 
     /// <summary>
-    /// A null parameter means Dashboard. Voice is never enabled from the command, while Navigate
-    /// itself still accepts it only through this same check.
+    /// A null parameter means Dashboard. Navigate accepts a page only through this same check.
     /// </summary>
     private bool CanNavigate(object? parameter) => (parameter?.ToString() ?? "Dashboard") switch
     {
-        "Voice" => false,
         "Presets" => CanUsePresets,
-        "Overlays" or "Vtube" => CanUseOverlays,
+        "Overlays" or "Voice" or "Vtube" => CanUseOverlays,
         "Plans" or "News" => true,
         _ => true
     };
