@@ -108,11 +108,7 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
                 throw new NotSupportedException($"Only PaperMC {MinecraftServerDefaults.Version} is bundled. Choose a Paper jar for {minecraftVersion}.");
             if (!File.Exists(BundledJarPath))
                 throw new FileNotFoundException("The bundled PaperMC server is missing. Choose a Paper jar in the server settings.", BundledJarPath);
-            string hash;
-            await using (var source = File.OpenRead(BundledJarPath))
-                hash = Convert.ToHexString(await SHA256.HashDataAsync(source, cancellationToken));
-            if (!hash.Equals(MinecraftServerDefaults.BundledJarSha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("The bundled PaperMC server failed its SHA-256 check.");
+            await CheckBundledJarAsync(cancellationToken);
             jar = Path.Combine(root, MinecraftServerDefaults.JarFileName);
             File.Copy(BundledJarPath, jar, true);
             version = MinecraftServerDefaults.Version;
@@ -260,6 +256,15 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
     /// port. A folder without eula.txt or server.properties is not a server folder and is left
     /// alone.
     /// </summary>
+    private async Task CheckBundledJarAsync(CancellationToken cancellationToken)
+    {
+        string hash;
+        await using (var source = File.OpenRead(BundledJarPath))
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(source, cancellationToken));
+        if (!hash.Equals(MinecraftServerDefaults.BundledJarSha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The bundled PaperMC server failed its SHA-256 check.");
+    }
+
     public async Task ResetAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
         if (IsRunning) await StopAsync(cancellationToken);
@@ -269,9 +274,10 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             if (IsRunning) throw new InvalidOperationException("Stop the Minecraft server before resetting it.");
             var root = Path.GetFullPath(_settings.ServerDirectory);
             Report("Resetting", "Resetting the Minecraft server…", 0, progress);
-            // Nothing is deleted when the bundled jar that the reset installs is missing.
+            // Nothing is deleted when the bundled jar that the reset installs is missing or fails its check.
             if (!File.Exists(BundledJarPath))
                 throw new FileNotFoundException("The bundled PaperMC server is missing.", BundledJarPath);
+            await CheckBundledJarAsync(cancellationToken);
             if (Directory.Exists(root))
             {
                 if (!File.Exists(Path.Combine(root, "eula.txt")) && !File.Exists(Path.Combine(root, "server.properties")))

@@ -67,7 +67,7 @@ public sealed class OfficialPluginUpdateService
 
     /// <summary>
     /// Brings every installed catalogue plugin that the plan allows to the catalogue's release
-    /// (its SHA-256 differs from the file's) and returns one line per update. Nothing is touched
+    /// (its SHA-256 differs from the file's) and returns one line per update or failed download. Nothing is touched
     /// while the server runs.
     /// </summary>
     public async Task<IEnumerable<string>> SynchronizeAsync(
@@ -86,7 +86,16 @@ public sealed class OfficialPluginUpdateService
                 || PlanPolicy.ForCode(item.RequiredPlan).Rank > plan.Rank)
                 continue;
             if (Sha256(target).Equals(item.JarSha256.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
-            await DownloadAsync(item, target, cancellationToken);
+            try
+            {
+                await DownloadAsync(item, target, cancellationToken);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                // One refused or failed download is reported and the others still update.
+                changes.Add($"Could not update {item.Name}: {error.Message}");
+                continue;
+            }
             changes.Add(string.IsNullOrWhiteSpace(item.Version)
                 ? $"Updated {item.Name}."
                 : $"Updated {item.Name} to {item.Version}.");

@@ -91,7 +91,7 @@ public sealed class MinecraftServerServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task BundledJarFailingItsChecksumIsNotInstalled()
+    public async Task BundledJarFailingItsChecksumIsNeitherInstalledNorResetTo()
     {
         var settings = Settings();
         settings.ServerJarPath = Path.Combine(_root, "missing.jar");
@@ -103,6 +103,13 @@ public sealed class MinecraftServerServiceTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => server.InstallAsync(settings.ServerDirectory, "1.21.11"));
         Assert.False(server.IsInstalled);
         Assert.False(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
+
+        // A reset checks the jar before anything in the server folder is deleted.
+        File.WriteAllText(Path.Combine(settings.ServerDirectory, "eula.txt"), "eula=true");
+        Directory.CreateDirectory(Path.Combine(settings.ServerDirectory, "world"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => server.ResetAsync());
+        Assert.True(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
+        Assert.True(Directory.Exists(Path.Combine(settings.ServerDirectory, "world")));
     }
 
     private sealed class NoOverlay : IOverlayServerService

@@ -7,7 +7,7 @@ namespace CybeRia.Infrastructure.Tests;
 /// <summary>Catalogue plugins installed into and kept current in the server's plugins folder.</summary>
 public class OfficialPluginUpdateServiceTests
 {
-    /// <summary>An account whose only answer is DownloadPluginAsync, writing the served jar.</summary>
+    /// <summary>An account whose only answer is DownloadPluginAsync, writing the served jar when it matches the SHA-256.</summary>
     public class Account : DispatchProxy
     {
         public Dictionary<string, byte[]> Jars = new();
@@ -15,7 +15,9 @@ public class OfficialPluginUpdateServiceTests
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
             if (method?.Name != nameof(IAccountService.DownloadPluginAsync)) throw new NotSupportedException(method?.Name);
-            File.WriteAllBytes((string)args![1]!, Jars[(string)args[0]!]);
+            var jar = Jars[(string)args![0]!];
+            if (Convert.ToHexString(SHA256.HashData(jar)) != (string)args[2]!) throw new InvalidDataException("SHA-256 mismatch.");
+            File.WriteAllBytes((string)args[1]!, jar);
             return Task.CompletedTask;
         }
     }
@@ -53,24 +55,24 @@ public class OfficialPluginUpdateServiceTests
     }
 
     [Fact]
-    public async Task Synchronize_updates_outdated_jars_the_plan_allows_while_the_server_is_stopped()
+    public async Task Synchronize_updates_outdated_jars_the_plan_allows_while_the_server_is_stopped_and_reports_a_refused_one()
     {
         using var folder = new TempFolder();
         var plugins = Directory.CreateDirectory(folder.Combine("server", "plugins")).FullName;
-        File.WriteAllBytes(Path.Combine(plugins, "tnt.jar"), [1]);
-        File.WriteAllBytes(Path.Combine(plugins, "boss.jar"), [1]);
+        foreach (var name in new[] { "bad", "tnt", "boss" }) File.WriteAllBytes(Path.Combine(plugins, name + ".jar"), [1]);
         var (service, account) = NewAccount();
-        account.Jars["tnt"] = account.Jars["boss"] = [9, 9];
-        var catalog = new[] { Game("tnt", "FREE", [9, 9]), Game("boss", "PRO", [9, 9]) };
+        account.Jars["tnt"] = account.Jars["boss"] = account.Jars["bad"] = [9, 9];
+        var catalog = new[] { Game("bad", "FREE", [8]), Game("tnt", "FREE", [9, 9]), Game("boss", "PRO", [9, 9]) };
         var running = true;
         var updates = new OfficialPluginUpdateService(service, () => running);
 
         Assert.Empty(await updates.SynchronizeAsync(catalog, folder.Combine("server"), PlanPolicy.Free));
         running = false;
-        Assert.Equal(["Updated TNT to 2.0."], await updates.SynchronizeAsync(catalog, folder.Combine("server"), PlanPolicy.Free));
+        Assert.Equal(["Could not update BAD: SHA-256 mismatch.", "Updated TNT to 2.0."], await updates.SynchronizeAsync(catalog, folder.Combine("server"), PlanPolicy.Free));
 
         Assert.Equal([9, 9], File.ReadAllBytes(Path.Combine(plugins, "tnt.jar")));
+        Assert.Equal([1], File.ReadAllBytes(Path.Combine(plugins, "bad.jar")));
         Assert.Equal([1], File.ReadAllBytes(Path.Combine(plugins, "boss.jar")));
-        Assert.Empty(await updates.SynchronizeAsync(catalog, folder.Combine("server"), PlanPolicy.Free));
+        Assert.Equal(["Could not update BAD: SHA-256 mismatch."], await updates.SynchronizeAsync(catalog, folder.Combine("server"), PlanPolicy.Free));
     }
 }
