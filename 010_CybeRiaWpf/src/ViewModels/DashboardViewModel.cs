@@ -328,7 +328,11 @@ public sealed class DashboardViewModel : LocalizedViewModel
     public string SpeechDemoText
     {
         get => _speechDemoText;
-        set => Set(ref _speechDemoText, value);
+        set
+        {
+            if (Set(ref _speechDemoText, value))
+                (TestSpeechCommand as AsyncRelayCommand)?.NotifyCanExecuteChanged();
+        }
     }
 
     public string TikTokStatus
