@@ -3,7 +3,7 @@ namespace HybridVTube.Core;
 public sealed class AudioSettings
 {
     /// <summary>
-    /// Speaking starts above SpeakThreshold and stops below the lower SilenceThreshold, so levels
+    /// Speaking starts above SpeakThreshold and stops below the lower of the two, so levels
     /// in between keep the previous state.
     /// </summary>
     public double SpeakThreshold { get; set; } = 100;

@@ -33,4 +33,13 @@ public sealed class AudioTrackingServiceTests
         Assert.False(Feed(quiet, .02f, 1000).Speaking);
         Assert.Equal(0, Feed(quiet, .005f, 1000).Level, 0);
     }
+
+    [Fact]
+    public void With_the_speak_threshold_under_the_silence_threshold_a_level_between_them_keeps_speaking()
+    {
+        var audio = new AudioTrackingService(new AudioSettings { SpeakThreshold = 40 });
+        // RMS .01375 gives level 55, above speak 40 and below silence 70.
+        Assert.True(Feed(audio, .01375f, 300).Speaking);
+        Assert.All(Enumerable.Range(0, 300).Select(_ => Feed(audio, .01375f, 10).Speaking), Assert.True);
+    }
 }

@@ -69,9 +69,9 @@ public sealed class AudioTrackingService(AudioSettings settings) : IAudioTrackin
     /// <summary>
     /// One block of samples: its RMS below NoiseGate counts as silence, else times Sensitivity on
     /// the 0–1000 scale, smoothed over SmoothingMs. Speaking starts once the level has stayed at or
-    /// above SpeakThreshold for AttackMs, and stops once it has stayed below SilenceThreshold for
-    /// ReleaseMs and speaking has lasted MinimumSpeakingMs; in between the state holds. Muted gives
-    /// silence.
+    /// above SpeakThreshold for AttackMs, and stops once it has stayed below the lower of
+    /// SpeakThreshold and SilenceThreshold for ReleaseMs and speaking has lasted MinimumSpeakingMs;
+    /// in between the state holds. Muted gives silence.
     /// </summary>
     internal void Accept(ReadOnlySpan<float> samples, int samplesPerSecond, DateTimeOffset now)
     {
@@ -91,7 +91,7 @@ public sealed class AudioTrackingService(AudioSettings settings) : IAudioTrackin
             }
             else
             {
-                _belowSince = _level < settings.SilenceThreshold ? _belowSince ?? now : null;
+                _belowSince = _level < Math.Min(settings.SpeakThreshold, settings.SilenceThreshold) ? _belowSince ?? now : null;
                 if (_belowSince is { } since && (now - since).TotalMilliseconds >= settings.ReleaseMs && (now - _speakingSince).TotalMilliseconds >= settings.MinimumSpeakingMs) { _speaking = false; _aboveSince = null; }
             }
             Latest = new(_level, _speaking && !Muted, true, now);
