@@ -26,9 +26,11 @@ public sealed class PngBrowserOutputTests : IDisposable
         var hash = output.BrowserUrl.Split('#')[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
         var (port, token) = (hash["port"], hash["token"]);
 
-        // The page LocalUrl names is served from the loopback origin the stream accepts.
+        // With CYBERIA_PNG_OVERLAY_PAGE on the page LocalUrl names, the copied address opens it
+        // from the loopback origin the stream accepts.
+        Environment.SetEnvironmentVariable("CYBERIA_PNG_OVERLAY_PAGE", $"http://127.0.0.1:{port}/pngtuber/");
         using var http = new HttpClient();
-        var page = await http.GetAsync($"http://127.0.0.1:{port}/pngtuber/");
+        var page = await http.GetAsync(output.BrowserUrl);
         Assert.Equal(200, (int)page.StatusCode);
 
         using var socket = new ClientWebSocket();
