@@ -14,7 +14,8 @@ internal sealed class VoiceStudioPayload
     /// Each part is 64 MiB, so a 150 MiB payload has three parts, the last one 22 MiB.
     /// </summary>
     private const int PartSize = 64 * 1024 * 1024;
-    private const string Address = "https://downloads.example/public/voice-studio/v1/";
+    private static readonly string Address = Environment.GetEnvironmentVariable("CYBERIA_VOICE_PAYLOAD_URL") is { Length: > 0 } url
+        ? url : "https://downloads.example/public/voice-studio/v1/";
     private static readonly HttpClient Client =
         new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = Timeout.InfiniteTimeSpan };
     private readonly string _manifestPath;
