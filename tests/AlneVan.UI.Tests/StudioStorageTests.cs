@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
 using AlneVan.Core;
 using AlneVan.UI;
 
@@ -32,5 +34,29 @@ public sealed class StudioStorageTests : IDisposable
 
         VoiceArtwork.RemoveManaged(stored);
         Assert.False(File.Exists(stored));
+    }
+
+    [Fact]
+    public async Task Voice_payload_installs_from_the_stand_in_and_a_part_failing_its_hash_installs_nothing()
+    {
+        var program = Path.Combine(_data, "program");
+        using var server = Process.Start(new ProcessStartInfo(OperatingSystem.IsWindows() ? "python" : "python3",
+            [Path.Combine(AppContext.BaseDirectory, "stubs", "VoicePayload", "voice_payload.py"), program, "0"]) { RedirectStandardOutput = true })!;
+        try
+        {
+            Environment.SetEnvironmentVariable("CYBERIA_VOICE_PAYLOAD_URL", (await server.StandardOutput.ReadLineAsync())!.Split(' ')[^1]);
+            var manifest = Path.Combine(program, "VoicePayload.json");
+            var served = File.ReadAllText(manifest);
+            var payload = new VoiceStudioPayload(manifest, Path.Combine(_data, "studio"));
+
+            File.WriteAllText(manifest, Regex.Replace(served, "\"[0-9a-f]{64}\"", $"\"{new string('0', 64)}\""));
+            await Assert.ThrowsAsync<InvalidDataException>(() => payload.InstallAsync(new Progress<string>(), CancellationToken.None));
+            Assert.False(payload.IsReady || Directory.Exists(payload.DirectoryPath));
+
+            File.WriteAllText(manifest, served);
+            await payload.InstallAsync(new Progress<string>(), CancellationToken.None);
+            Assert.True(payload.IsReady);
+        }
+        finally { server.Kill(); }
     }
 }
