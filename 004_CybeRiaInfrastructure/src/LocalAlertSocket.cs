@@ -19,7 +19,10 @@ public sealed class LocalAlertSocket : IAsyncDisposable
     public const int Port = 18766;
     public const string Protocol = "h2-alert-v1";
     public const string WidgetProtocol = "h2-widget-v1";
-    public const string Origin = "https://overlay.alertpanel.example";
+    /// <summary>The hosted overlay page's origin: CYBERIA_OVERLAY_ORIGIN (e.g. the stand-in page's
+    /// http://127.0.0.1:18700), else the placeholder host.</summary>
+    public static readonly string Origin = Environment.GetEnvironmentVariable("CYBERIA_OVERLAY_ORIGIN")
+        is { Length: > 0 } origin ? origin : "https://overlay.alertpanel.example";
 
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentDictionary<long, Channel<OverlayPublishedEvent>> _viewers = new();
@@ -279,7 +282,7 @@ public sealed class LocalAlertSocket : IAsyncDisposable
                 line[(separator + 1)..].Trim())) return null;
         }
         if (headers.GetValueOrDefault("Host") != $"127.0.0.1:{_port}"
-            || headers.GetValueOrDefault("Origin") is not Origin
+            || headers.GetValueOrDefault("Origin") != Origin
             || !string.Equals(headers.GetValueOrDefault("Upgrade"), "websocket",
                 StringComparison.OrdinalIgnoreCase)
             || !headers.GetValueOrDefault("Connection", "")

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using CybeRia.Core;
@@ -9,6 +10,11 @@ namespace CybeRia.Infrastructure.Tests;
 /// <summary>The local overlay web server, the local alert socket and the cloud publish queue.</summary>
 public class OverlayTests
 {
+    // The tests run with the overlay origin setting pointed at the stand-in page, as a user sets it.
+    private const string StandInOrigin = "http://127.0.0.1:18700";
+    [ModuleInitializer]
+    internal static void UseStandInOrigin() => Environment.SetEnvironmentVariable("CYBERIA_OVERLAY_ORIGIN", StandInOrigin);
+
     [Fact]
     public async Task Overlay_server_answers_state_and_registered_media_on_loopback()
     {
@@ -48,12 +54,13 @@ public class OverlayTests
             if (effective.AlertEnabled) alerts.Publish(effective);
         };
         Assert.True(alerts.TryStart());
+        Assert.StartsWith(StandInOrigin + "/local-alerts#", alerts.BrowserUrl);
         var fragment = new Uri(alerts.BrowserUrl).Fragment.TrimStart('#').Split('&').Select(part => part.Split('=')).ToDictionary(part => part[0], part => part[1]);
 
         // The hosted overlay page connects as a browser would: its origin, the loopback host, and
         // the alert protocol followed by the pairing token.
         using var page = new ClientWebSocket();
-        page.Options.SetRequestHeader("Origin", LocalAlertSocket.Origin);
+        page.Options.SetRequestHeader("Origin", StandInOrigin);
         page.Options.AddSubProtocol(LocalAlertSocket.Protocol);
         page.Options.AddSubProtocol(fragment["token"]);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
