@@ -251,11 +251,6 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             $"Java {JavaRuntimeProvisioner.RequiredJavaMajor(minecraftVersion)} was not found. Choose java.exe in the server settings.");
     }
 
-    /// <summary>
-    /// Empties the server folder and installs the bundled PaperMC with the default version and
-    /// port. A folder without eula.txt or server.properties is not a server folder and is left
-    /// alone.
-    /// </summary>
     private async Task CheckBundledJarAsync(CancellationToken cancellationToken)
     {
         string hash;
@@ -265,6 +260,11 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             throw new InvalidDataException("The bundled PaperMC server failed its SHA-256 check.");
     }
 
+    /// <summary>
+    /// Empties the server folder and installs the bundled PaperMC with the default version and
+    /// port. A folder without eula.txt or server.properties is not a server folder and is left
+    /// alone.
+    /// </summary>
     public async Task ResetAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
         if (IsRunning) await StopAsync(cancellationToken);
@@ -274,24 +274,32 @@ public sealed partial class MinecraftServerService : IMinecraftServerService
             if (IsRunning) throw new InvalidOperationException("Stop the Minecraft server before resetting it.");
             var root = Path.GetFullPath(_settings.ServerDirectory);
             Report("Resetting", "Resetting the Minecraft server…", 0, progress);
-            // Nothing is deleted when the bundled jar that the reset installs is missing or fails its check.
-            if (!File.Exists(BundledJarPath))
-                throw new FileNotFoundException("The bundled PaperMC server is missing.", BundledJarPath);
-            await CheckBundledJarAsync(cancellationToken);
-            if (Directory.Exists(root))
+            try
             {
-                if (!File.Exists(Path.Combine(root, "eula.txt")) && !File.Exists(Path.Combine(root, "server.properties")))
-                    throw new InvalidOperationException("The selected folder is not a Minecraft server folder.");
-                foreach (var entry in new DirectoryInfo(root).EnumerateFileSystemInfos())
+                // Nothing is deleted when the bundled jar that the reset installs is missing or fails its check.
+                if (!File.Exists(BundledJarPath))
+                    throw new FileNotFoundException("The bundled PaperMC server is missing.", BundledJarPath);
+                await CheckBundledJarAsync(cancellationToken);
+                if (Directory.Exists(root))
                 {
-                    if (entry is DirectoryInfo folder) folder.Delete(true);
-                    else entry.Delete();
+                    if (!File.Exists(Path.Combine(root, "eula.txt")) && !File.Exists(Path.Combine(root, "server.properties")))
+                        throw new InvalidOperationException("The selected folder is not a Minecraft server folder.");
+                    foreach (var entry in new DirectoryInfo(root).EnumerateFileSystemInfos())
+                    {
+                        if (entry is DirectoryInfo folder) folder.Delete(true);
+                        else entry.Delete();
+                    }
                 }
+                _settings.ServerVersion = MinecraftServerDefaults.Version;
+                _settings.ServerPort = MinecraftServerDefaults.Port;
+                _settings.ServerJarPath = Path.Combine(root, MinecraftServerDefaults.JarFileName);
+                await InstallCoreAsync(root, MinecraftServerDefaults.Version, "Resetting", 30, progress, cancellationToken);
             }
-            _settings.ServerVersion = MinecraftServerDefaults.Version;
-            _settings.ServerPort = MinecraftServerDefaults.Port;
-            _settings.ServerJarPath = Path.Combine(root, MinecraftServerDefaults.JarFileName);
-            await InstallCoreAsync(root, MinecraftServerDefaults.Version, "Resetting", 30, progress, cancellationToken);
+            catch
+            {
+                Report(IsInstalled ? "Ready" : "Stopped", "The Minecraft server could not be reset.", 0);
+                throw;
+            }
             Report("Ready", "The Minecraft server was reset.", 100, progress);
         }
         finally { _lifecycle.Release(); }

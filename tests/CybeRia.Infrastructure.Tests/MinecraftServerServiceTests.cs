@@ -107,7 +107,11 @@ public sealed class MinecraftServerServiceTests : IDisposable
         // A reset checks the jar before anything in the server folder is deleted.
         File.WriteAllText(Path.Combine(settings.ServerDirectory, "eula.txt"), "eula=true");
         Directory.CreateDirectory(Path.Combine(settings.ServerDirectory, "world"));
+        ServiceStatus? last = null;
+        server.StatusChanged += (_, status) => last = status;
         await Assert.ThrowsAsync<InvalidDataException>(() => server.ResetAsync());
+        // The failed reset leaves no "Resetting" behind, so the controls are free again.
+        Assert.Equal(("Stopped", "The Minecraft server could not be reset."), (last?.State, last?.Message));
         Assert.True(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
         Assert.True(Directory.Exists(Path.Combine(settings.ServerDirectory, "world")));
     }
