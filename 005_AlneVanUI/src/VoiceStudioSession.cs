@@ -24,8 +24,8 @@ public sealed class VoiceStudioSession : IAsyncDisposable
     public void RefreshPlan() => _model.RefreshPlan();
 
     /// <summary>
-    /// This opens the voice module's session. The standalone and application arguments are not used
-    /// here.
+    /// This opens the voice module's session and takes over the voices and runtime of a standalone
+    /// install in the standalone folder. The application argument is not used here.
     /// </summary>
     public static async Task<VoiceStudioSession> OpenAsync(
         string data, string standalone, string application, VoiceModuleOptions host)
@@ -58,9 +58,16 @@ public sealed class VoiceStudioSession : IAsyncDisposable
                 token.ThrowIfCancellationRequested();
                 await BundledVoiceDefaults.InstallAsync(library, payload.DefaultsPath, data);
             },
-            // Runtime discovery tries the runtime the payload installs, then the host's existing one.
-            host with { RuntimeInstallDirectory = payload.RuntimePath },
+            // Runtime discovery tries the runtime the payload installs, then the host's existing one,
+            // else the standalone install's.
+            host with
+            {
+                RuntimeInstallDirectory = payload.RuntimePath,
+                ExistingRuntimeDirectory = host.ExistingRuntimeDirectory
+                    ?? FindStandaloneRuntime(standalone, ReadStandaloneSettings(standalone)?.RvcRoot)
+            },
             new FileAppLog(Path.Combine(data, "Logs")));
+        await StandaloneVoiceMigration.RestoreAsync(library, standalone, data);
         await model.InitializeAsync();
         return new VoiceStudioSession(model);
     }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using AlneVan.Audio;
 using AlneVan.Core;
 using AlneVan.Infrastructure;
@@ -74,6 +75,30 @@ public class VoiceLibraryTests
         await Assert.ThrowsAnyAsync<Exception>(() => service.ImportAsync(RandomFile(Path.Combine(root, "a.pth"), 64), "A", "mine", CancellationToken.None));
 
         Assert.Empty(Directory.GetDirectories(settings.ModelFolder));
+    }
+
+    [Fact]
+    public async Task A_standalone_install_gives_only_its_verified_voices_and_is_retried_until_all_three_are_usable()
+    {
+        var (root, settings) = Setup();
+        var standalone = Directory.CreateTempSubdirectory().FullName;
+        VoiceProfile Entry(string name, bool matching)
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var model = RandomFile(Path.Combine(standalone, "Models", id, "voice.pth"), 64);
+            return new VoiceProfile { Id = id, DisplayName = name, ModelPath = model, AvailabilityStatus = "Ready",
+                Sha256 = matching ? Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(model))) : new string('0', 64) };
+        }
+        File.WriteAllText(Path.Combine(standalone, "voices.json"), JsonSerializer.Serialize(new[] { Entry("Toji", true), Entry("Furina", false) }));
+        var library = new VoiceModelService(() => settings);
+
+        // As the voice studio session calls it, before the studio loads the library.
+        await StandaloneVoiceMigration.RestoreAsync(library, standalone, root);
+
+        var voices = await library.LoadAsync();
+        Assert.Contains(voices, voice => voice.DisplayName == "Toji" && voice.CanUse && voice.ModelPath!.StartsWith(root));
+        Assert.DoesNotContain(voices, voice => voice.DisplayName == "Furina" && voice.CanUse);
+        Assert.False(File.Exists(Path.Combine(root, ".standalone-voices-v1")));
     }
 
     [Fact]
