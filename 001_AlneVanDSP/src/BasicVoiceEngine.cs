@@ -149,7 +149,7 @@ public sealed class BasicVoiceEngine : IVoiceEngine, IAsyncDisposable
             var phone = _phoneLow.Process(_phoneHigh.Process(x));
             x += (phone - x) * _phoneMix;
             _robotMix = Smooth(_robotMix, settings.Robot ? 1 : 0);
-            x *= 1 - _robotMix + _robotMix * MathF.Cos((float)(_phase * settings.RobotHz * Math.PI * 2));
+            x *= 1 - _robotMix + _robotMix * (float)Math.Cos(_phase * settings.RobotHz * Math.PI * 2);
             _distMix = Smooth(_distMix, settings.Distortion ? 1 : 0);
             x += (MathF.Tanh(x * settings.Drive) / MathF.Max(1, MathF.Tanh(settings.Drive)) - x) * _distMix;
             _echoMix = Smooth(_echoMix, settings.Echo ? settings.EchoMix : 0);
