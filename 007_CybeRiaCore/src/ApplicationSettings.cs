@@ -17,6 +17,7 @@ public sealed class ApplicationSettings
         // ToList gives the copy its own list, so dismissing news during a save does not change the
         // saved list.
         copy.DismissedNewsIds = DismissedNewsIds.ToList();
+        copy.CloudOverlayIdentities = new Dictionary<string, CloudOverlayIdentity>(CloudOverlayIdentities, CloudOverlayIdentities.Comparer);
         copy.MinecraftChat = MinecraftChat.Clone();
         copy.ChatSpeech = ChatSpeech.Clone();
         return copy;
@@ -38,8 +39,8 @@ public sealed class ApplicationSettings
     public string CloudOverlayId { get; set; } = string.Empty;
     public string CloudOverlayOwnerId { get; set; } = string.Empty;
     /// <summary>
-    /// CloudOverlayIdentities is not replaced in CopyForPersistence, so the copy and the live
-    /// settings share this dictionary instance.
+    /// CloudOverlayIdentities is replaced in CopyForPersistence, so the copy and the live
+    /// settings do not share this dictionary instance.
     /// </summary>
     public Dictionary<string, CloudOverlayIdentity> CloudOverlayIdentities { get; set; } = new();
     public string CloudOverlayPublisherToken { get; set; } = string.Empty;
