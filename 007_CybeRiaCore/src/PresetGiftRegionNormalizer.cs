@@ -150,7 +150,7 @@ public static class PresetGiftRegionNormalizer
     /// converts separately.
     /// </summary>
     private static string SourceKey(TriggerConfiguration trigger) =>
-        trigger.GiftId is > 0 ? "id:" + trigger.GiftId : "name:" + NameKey(trigger.GiftName) + ":" + trigger.GiftCoins;
+        trigger.GiftId is > 0 ? "id:" + trigger.GiftId : "name:" + NameKey(trigger.GiftName ?? string.Empty) + ":" + trigger.GiftCoins;
 
     private static string GiftKey(GiftCatalogItem gift) =>
         gift.Id is > 0 ? "id:" + gift.Id : "name:" + NameKey(gift.Name);

@@ -44,8 +44,10 @@ public class GiftRegionTests
         var lionB = Gift("Lion", 29999, 999);
         var dearer = Gift("Phoenix", 30000);
         var tooDear = Gift("Dragon", 90000);
+        // A package's "giftName": null with no id gives a trigger with nothing to convert.
+        var nameless = Gift(null!, 5);
         var chat = new PresetEventState { Trigger = new TriggerConfiguration { Type = "Chat", GiftName = "Rose" } };
-        var preset = new PresetState { Events = [byId, byName, lionA, lionB, dearer, tooDear, chat] };
+        var preset = new PresetState { Events = [byId, byName, lionA, lionB, dearer, tooDear, nameless, chat] };
         GiftCatalogItem[] catalog =
         [
             new() { Id = 5655, Name = "Rosa", Coins = 1, ImageUrl = "https://img/rosa.png" },
@@ -64,9 +66,10 @@ public class GiftRegionTests
         Assert.Equal(["Planet", "Planet"], new[] { lionA.Trigger.GiftName, lionB.Trigger.GiftName });
         Assert.Equal((40000, 8), (lionA.Trigger.GiftCoins, lionA.Trigger.GiftId));
         Assert.False(tooDear.Enabled);
+        Assert.False(nameless.Enabled);
         Assert.True(chat.Enabled);
         Assert.Equal("Rose", chat.Trigger.GiftName);
-        Assert.Equal(6, changes.Count);
+        Assert.Equal(7, changes.Count);
         Assert.Contains(changes, change => change.EventId == tooDear.Id && change.ReplacementName is null && change.ReplacementCoins is null);
         Assert.Contains(changes, change => change.EventId == byId.Id && change is { OriginalName: "Rose", ReplacementName: "Rosa" });
     }
