@@ -21,8 +21,8 @@ public static class RvcWheelCache
         }
         var partial = path + ".part";
         var offset = File.Exists(partial) ? new FileInfo(partial).Length : 0L;
-        // A partial file longer than the target cannot be resumed and is discarded.
-        if (offset > size)
+        // A partial file at or beyond the target size leaves nothing to resume and is discarded.
+        if (offset >= size)
         {
             File.Delete(partial);
             offset = 0;
