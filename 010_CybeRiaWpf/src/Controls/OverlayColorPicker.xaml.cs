@@ -212,7 +212,7 @@ public partial class OverlayColorPicker : UserControl
 
     private void ApplyRgb()
     {
-        if (_refreshing) return;
+        if (_refreshing || AutomaticChoice.IsChecked == true || OverlayColorMix.Find(Value) != null) return;
         // Each box must hold 0 to 255; the current opacity is kept, so editing RGB never changes
         // alpha.
         if (byte.TryParse(RedInput.Text, out byte red) && byte.TryParse(GreenInput.Text, out byte green) && byte.TryParse(BlueInput.Text, out byte blue))
