@@ -72,7 +72,7 @@ public static class BundledAlertCatalog
 
             return items;
         }
-        catch (Exception exception) when (exception is IOException or JsonException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or JsonException or InvalidOperationException or KeyNotFoundException)
         {
             return [];
         }
