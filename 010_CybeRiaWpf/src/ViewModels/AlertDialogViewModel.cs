@@ -362,7 +362,9 @@ public sealed class AlertDialogViewModel : DialogViewModel
     {
         var file = _runtime.FilePicker.PickFile(Localization["FileTypeImages"] + "|*.png;*.jpg;*.jpeg;*.webp;*.gif");
         if (string.IsNullOrWhiteSpace(file)) return;
-        var item = new AlertMediaItemViewModel(_runtime.UserMedia.ImportImage(file), "Image", null, Path.GetFileNameWithoutExtension(file));
+        AlertMediaItemViewModel item;
+        try { item = new AlertMediaItemViewModel(_runtime.UserMedia.ImportImage(file), "Image", null, Path.GetFileNameWithoutExtension(file)); }
+        catch (Exception error) { Status = error.Message; return; }
         MediaItems.Insert(0, item); RebuildMediaRows(); SelectMedia(item);
         VideoPreviewSource = null;
         RefreshMediaCommands();
