@@ -142,7 +142,7 @@ public partial class MainViewModel(
 		// uploaded file rather than the model's sprite.
 		if (slot.Slot == SpriteSlot.Face) Settings.Avatar.SelectedModelId = null;
 		Settings.RequestSave();
-		Decompose(Settings.Avatar.SelectedModelId is null ? path : Settings.Avatar.FaceSpritePath);
+		Decompose(slot.Slot == SpriteSlot.Face ? path : Settings.Avatar.FaceSpritePath);
 		Notify("notice.image_replaced");
 		await _store.BackupChangedAsync();
 	}
