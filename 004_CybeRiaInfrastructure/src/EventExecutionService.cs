@@ -688,9 +688,9 @@ public sealed class EventExecutionService : IEventExecutionService, IAsyncDispos
             {
                 if (priority < _activeAudioPriority) { return; }
                 var sameEvent = laneKey.Equals(_activeAudioEventKey, StringComparison.OrdinalIgnoreCase);
-                var batchMini = eventOrder.HasValue && _activeAudioEventOrder.HasValue &&
+                var laterEventOrder = eventOrder.HasValue && _activeAudioEventOrder.HasValue &&
                     eventOrder.Value > _activeAudioEventOrder.Value;
-                if (priority == _activeAudioPriority && !sameEvent && !batchMini) { return; }
+                if (priority == _activeAudioPriority && !sameEvent && !laterEventOrder) { return; }
             }
             // The previous clip is cancelled before the new one claims the active slot. At most
             // one effect plays at a time.
