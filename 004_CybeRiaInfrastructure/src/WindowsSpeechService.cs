@@ -203,14 +203,14 @@ public sealed class WindowsSpeechService : IWindowsSpeechService, IAsyncDisposab
                     else
                     {
                         // Also clear a token selected by an earlier request.
-                        var defaultToken = Activator.CreateInstance(Type.GetTypeFromProgID("SAPI.SpVoice")!)!;
+                        var defaultVoice = Activator.CreateInstance(Type.GetTypeFromProgID("SAPI.SpVoice")!)!;
                         try
                         {
-                            _voice.GetType().InvokeMember("Voice", System.Reflection.BindingFlags.SetProperty, null, _voice, [_voice.GetType().InvokeMember("Voice", System.Reflection.BindingFlags.GetProperty, null, defaultToken, null)]);
+                            _voice.GetType().InvokeMember("Voice", System.Reflection.BindingFlags.SetProperty, null, _voice, [_voice.GetType().InvokeMember("Voice", System.Reflection.BindingFlags.GetProperty, null, defaultVoice, null)]);
                         }
                         finally
                         {
-                            Marshal.FinalReleaseComObject(defaultToken);
+                            Marshal.FinalReleaseComObject(defaultVoice);
                         }
                     }
                     _voice.GetType().InvokeMember("Rate", System.Reflection.BindingFlags.SetProperty, null, _voice, [request.Rate]);
