@@ -39,13 +39,13 @@ public static class PresetGiftRegionNormalizer
 
         // Duplicate ids keep the first catalogue entry; ids of zero or below are never used for
         // lookup.
-        var followersById = gifts
+        var giftsById = gifts
             .Where(gift => gift.Id is > 0)
             .GroupBy(gift => gift.Id!.Value)
             .ToDictionary(group => group.Key, group => group.First());
         // Names that normalise to the same key resolve to the cheapest gift, e.g. two 5 and 1 coin
         // entries give the 1 coin one.
-        var followersByName = gifts
+        var giftsByName = gifts
             .GroupBy(gift => NameKey(gift.Name))
             .ToDictionary(
                 group => group.Key,
@@ -60,12 +60,12 @@ public static class PresetGiftRegionNormalizer
         foreach (var presetEvent in giftEvents)
         {
             var trigger = presetEvent.Trigger;
-            GiftCatalogItem? followerMatch = null;
+            GiftCatalogItem? giftMatch = null;
             if (trigger.GiftId is > 0)
-                followersById.TryGetValue(trigger.GiftId.Value, out followerMatch);
-            if (followerMatch is null && !string.IsNullOrWhiteSpace(trigger.GiftName))
-                followersByName.TryGetValue(NameKey(trigger.GiftName), out followerMatch);
-            if (followerMatch is null)
+                giftsById.TryGetValue(trigger.GiftId.Value, out giftMatch);
+            if (giftMatch is null && !string.IsNullOrWhiteSpace(trigger.GiftName))
+                giftsByName.TryGetValue(NameKey(trigger.GiftName), out giftMatch);
+            if (giftMatch is null)
             {
                 unmatched.Add(presetEvent);
                 continue;
@@ -73,18 +73,18 @@ public static class PresetGiftRegionNormalizer
 
             // Reserving before conversion stops an unmatched group from being moved onto a gift
             // another trigger already uses.
-            reserved.Add(GiftKey(followerMatch));
-            if (trigger.GiftName != followerMatch.Name ||
-                trigger.GiftCoins != followerMatch.Coins)
+            reserved.Add(GiftKey(giftMatch));
+            if (trigger.GiftName != giftMatch.Name ||
+                trigger.GiftCoins != giftMatch.Coins)
             {
                 changes.Add(new ImportedGiftChange(
                     presetEvent.Id,
                     trigger.GiftName,
                     trigger.GiftCoins,
-                    followerMatch.Name,
-                    followerMatch.Coins));
+                    giftMatch.Name,
+                    giftMatch.Coins));
             }
-            Update(trigger, followerMatch);
+            Update(trigger, giftMatch);
         }
 
         // Dearer sources pick first, so they get the cheapest gift still worth at least their
@@ -98,13 +98,13 @@ public static class PresetGiftRegionNormalizer
         foreach (var sourceGroup in sourceGroups)
         {
             var source = sourceGroup.First().Trigger;
-            GiftCatalogItem? convertedFollower = null;
+            GiftCatalogItem? convertedGift = null;
             // A source with neither name nor positive id has nothing to convert and is disabled.
             if (!string.IsNullOrWhiteSpace(source.GiftName) || source.GiftId is > 0)
             {
                 // Negative source coins count as 0. Ties on coins break by name key, then id, with
                 // id-less gifts last.
-                convertedFollower = gifts
+                convertedGift = gifts
                     .Where(gift =>
                         gift.Coins >= Math.Max(0, source.GiftCoins) &&
                         !reserved.Contains(GiftKey(gift)))
@@ -115,8 +115,8 @@ public static class PresetGiftRegionNormalizer
                     .ThenBy(gift => gift.Id ?? int.MaxValue)
                     .FirstOrDefault();
             }
-            if (convertedFollower is not null)
-                reserved.Add(GiftKey(convertedFollower));
+            if (convertedGift is not null)
+                reserved.Add(GiftKey(convertedGift));
 
             foreach (var presetEvent in sourceGroup)
             {
@@ -124,13 +124,13 @@ public static class PresetGiftRegionNormalizer
                     presetEvent.Id,
                     presetEvent.Trigger.GiftName,
                     presetEvent.Trigger.GiftCoins,
-                    convertedFollower?.Name,
-                    convertedFollower?.Coins));
+                    convertedGift?.Name,
+                    convertedGift?.Coins));
                 // Every event in a group gets the same outcome, whether converted or disabled.
-                if (convertedFollower is null)
+                if (convertedGift is null)
                     presetEvent.Enabled = false;
                 else
-                    Update(presetEvent.Trigger, convertedFollower);
+                    Update(presetEvent.Trigger, convertedGift);
             }
         }
         return changes;
