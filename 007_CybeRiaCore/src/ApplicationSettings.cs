@@ -69,7 +69,7 @@ public sealed class ApplicationSettings
     public bool SaveWorldProgressOnSwitch { get; set; } = true;
     public int ServerXmxMb { get; set; } = 8192;
     public int ServerXmsMb { get; set; } = 4096;
-    public int ServerPort { get; set; } = 25565;
+    public int ServerPort { get; set; } = MinecraftServerDefaults.Port;
     public int ServerMaxPlayers { get; set; } = 20;
     public string ServerMotd { get; set; } = "H2STREAM PaperMC server";
     public List<string> DismissedNewsIds { get; set; } = [];
