@@ -33,8 +33,8 @@ public static class UpperBodyFeatures
 	/// Channels 12..38 form nine triples; triples 3 and 5 (21..23, 27..29) are the left arm, 4 and
 	/// 6 (24..26, 30..32) the right arm, the rest torso.
 	/// </summary>
-	public static GestureParts Part(int channel) => channel < 12 ? GestureParts.Face
-		: channel < LeftHand ? ((channel - 12) / 3) switch { 3 or 5 => GestureParts.LeftArm, 4 or 6 => GestureParts.RightArm, _ => GestureParts.Torso }
+	public static GestureParts Part(int channel) => channel < GestureFeatures.Count ? GestureParts.Face
+		: channel < LeftHand ? ((channel - GestureFeatures.Count) / 3) switch { 3 or 5 => GestureParts.LeftArm, 4 or 6 => GestureParts.RightArm, _ => GestureParts.Torso }
 		: channel < RightHand ? GestureParts.LeftHand : GestureParts.RightHand;
 
 	// How many body regions a sign occupies.

@@ -30,7 +30,7 @@ public sealed record GestureSnapshot(double[] Features, GestureParts Available, 
 		// parts.
 		if (body is not null && paired && UpperBodyFeatures.Valid(body))
 		{
-			body.Features.CopyTo(v, 12);
+			body.Features.CopyTo(v, GestureFeatures.Count);
 			available |= body.Available;
 		}
 
