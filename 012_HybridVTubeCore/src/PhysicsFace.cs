@@ -119,8 +119,8 @@ public sealed class FaceTrackingProcessor
         };
         // When the eyes differ by more than 0.55, the more open one is used; otherwise they are
         // averaged. Both eyes then get the same value.
-        double bm=Math.Abs(raw.BlinkLeft-raw.BlinkRight)>.55?Math.Min(raw.BlinkLeft,raw.BlinkRight):(raw.BlinkLeft+raw.BlinkRight)/2;
-        double blink=_both.Step(bm,_settings.BlinkSensitivity,raw.Timestamp);
+        double combinedBlink=Math.Abs(raw.BlinkLeft-raw.BlinkRight)>.55?Math.Min(raw.BlinkLeft,raw.BlinkRight):(raw.BlinkLeft+raw.BlinkRight)/2;
+        double blink=_both.Step(combinedBlink,_settings.BlinkSensitivity,raw.Timestamp);
         calibrated=calibrated with{BlinkLeft=blink,BlinkRight=blink};
         // RecognitionFrame holds centered, filtered values before inversion, offsets and
         // sensitivity are applied.
