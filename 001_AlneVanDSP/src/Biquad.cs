@@ -24,19 +24,19 @@ public sealed class Biquad
         // Frequency is clamped to 10 Hz .. 0.45 × rate so omega stays below Nyquist.
         var omega = 2 * Math.PI * Math.Clamp(frequency, 10, rate * 0.45) / rate;
         var cos = Math.Cos(omega); var alpha = Math.Sin(omega) / (2 * q); var a = Math.Pow(10, gainDb / 40);
-        double b0, b1, b2, na1, na2;
+        double b0, b1, b2, a0, a1, a2;
         if (highPass || lowPass)
         {
             b0 = (1 + (highPass ? cos : -cos)) / 2;
             b1 = highPass ? -(1 + cos) : 1 - cos;
-            // Here na1 is the a0 term that every coefficient is normalized by.
-            b2 = b0; na1 = 1 + alpha; na2 = -2 * cos; var na0 = 1 - alpha;
-            _b0 = (float)(b0 / na1); _b1 = (float)(b1 / na1); _b2 = (float)(b2 / na1); _a1 = (float)(na2 / na1); _a2 = (float)(na0 / na1);
+            // Here a0 is the term that every coefficient is normalized by.
+            b2 = b0; a0 = 1 + alpha; a1 = -2 * cos; a2 = 1 - alpha;
+            _b0 = (float)(b0 / a0); _b1 = (float)(b1 / a0); _b2 = (float)(b2 / a0); _a1 = (float)(a1 / a0); _a2 = (float)(a2 / a0);
             return;
         }
         // The peaking-EQ branch; a is the square root of the linear gain, so 0 dB gives a flat
         // response.
-        b0 = 1 + alpha * a; b1 = -2 * cos; b2 = 1 - alpha * a; na1 = 1 + alpha / a; na2 = -2 * cos; var na = 1 - alpha / a;
-        _b0 = (float)(b0 / na1); _b1 = (float)(b1 / na1); _b2 = (float)(b2 / na1); _a1 = (float)(na2 / na1); _a2 = (float)(na / na1);
+        b0 = 1 + alpha * a; b1 = -2 * cos; b2 = 1 - alpha * a; a0 = 1 + alpha / a; a1 = -2 * cos; a2 = 1 - alpha / a;
+        _b0 = (float)(b0 / a0); _b1 = (float)(b1 / a0); _b2 = (float)(b2 / a0); _a1 = (float)(a1 / a0); _a2 = (float)(a2 / a0);
     }
 }
