@@ -123,10 +123,10 @@ public sealed class BasicVoiceEngine : IVoiceEngine, IAsyncDisposable
             // Non-finite input becomes silence and the rest is clamped to ±1 before gain, so one
             // bad sample cannot poison the filter states.
             var clean = float.IsFinite(samples[i]) ? Math.Clamp(samples[i], -1f, 1f) * _inputGain : 0;
-            var smooth = clean;
+            var dry = clean;
             if (_useSpectral)
             {
-                smooth = _dryDelay[_dryCursor];
+                dry = _dryDelay[_dryCursor];
                 _dryDelay[_dryCursor] = clean;
                 if (++_dryCursor == _dryDelay.Length)
                 {
@@ -176,7 +176,7 @@ public sealed class BasicVoiceEngine : IVoiceEngine, IAsyncDisposable
             _bypassMix = Smooth(_bypassMix, settings.Bypass ? 1 : 0);
             // Bypass fades toward the delayed dry signal, so output stays continuous while
             // toggling.
-            x += (smooth - x) * _bypassMix;
+            x += (dry - x) * _bypassMix;
             x *= _outputGain;
             if (settings.Limiter) x = Math.Clamp(x, -.98f, .98f);
             samples[i] = float.IsFinite(x) ? x : 0;
