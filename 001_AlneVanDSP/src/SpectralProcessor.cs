@@ -113,7 +113,7 @@ public sealed class SpectralProcessor
         var isDryFrame = geometricMean / (mean + 1e-12) > .35;
         var strengthAmount = Math.Clamp(strength, 0, 1);
         var floor = .1f + .08f * (1f - strengthAmount);
-        var minimumPower = .06f;
+        var fallRate = .06f;
         var adaptationRate = isDryFrame ? .025f : .00002f;
 
         for (var i = 0; i < Bins; i++)
@@ -121,7 +121,7 @@ public sealed class SpectralProcessor
             var power = (float)(_fft[i].Real * _fft[i].Real + _fft[i].Imaginary * _fft[i].Imaginary);
             // The estimate drops quickly toward quieter bins and rises slowly otherwise, so it
             // tracks the floor.
-            var adaptation = power < _noisePower[i] ? minimumPower : adaptationRate;
+            var adaptation = power < _noisePower[i] ? fallRate : adaptationRate;
             _noisePower[i] += adaptation * (power - _noisePower[i]);
             // Spectral subtraction, over-subtracting by up to 3× at full strength, with the gain
             // floored at 0.1..0.18.
