@@ -80,14 +80,14 @@ public static class Live2DImporter
       var live=model.Live2D;
       // The name goes through two extension strips, so "Hiyori.model3.json" becomes "Hiyori".
       live.ModelFile="assets/live2d/"+modelFile; model.Name=Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(modelFile));
-      foreach(var (dir,data) in files)
+      foreach(var (path,data) in files)
       {
-        ct.ThrowIfCancellationRequested(); ValidateData(dir,data);
-        var relative="assets/live2d/"+dir; var target=Path.Combine(stage,relative); Directory.CreateDirectory(Path.GetDirectoryName(target)!); await File.WriteAllBytesAsync(target,data,ct); live.Assets.Add(relative);
+        ct.ThrowIfCancellationRequested(); ValidateData(path,data);
+        var relative="assets/live2d/"+path; var target=Path.Combine(stage,relative); Directory.CreateDirectory(Path.GetDirectoryName(target)!); await File.WriteAllBytesAsync(target,data,ct); live.Assets.Add(relative);
         // A missing or non-finite Duration becomes 0, and any other value is clamped to the range
         // 0 to 3600 seconds.
-        if(dir.EndsWith(".motion3.json",StringComparison.OrdinalIgnoreCase)) {var m=Read(files,dir); double d=m.TryGetProperty("Meta",out var meta)?Math.Clamp(Number(meta,"Duration",0),0,3600):0; live.Motions.Add(new(){Name=ShortName(dir,".motion3.json"),File=relative,Duration=d});}
-        if(dir.EndsWith(".exp3.json",StringComparison.OrdinalIgnoreCase)) live.Expressions.Add(new(){Name=ShortName(dir,".exp3.json"),File=relative});
+        if(path.EndsWith(".motion3.json",StringComparison.OrdinalIgnoreCase)) {var m=Read(files,path); double d=m.TryGetProperty("Meta",out var meta)?Math.Clamp(Number(meta,"Duration",0),0,3600):0; live.Motions.Add(new(){Name=ShortName(path,".motion3.json"),File=relative,Duration=d});}
+        if(path.EndsWith(".exp3.json",StringComparison.OrdinalIgnoreCase)) live.Expressions.Add(new(){Name=ShortName(path,".exp3.json"),File=relative});
       }
       live.Mappings=Live2DCatalog.Defaults();
       var vtsFile=files.Keys.FirstOrDefault(p=>p.EndsWith(".vtube.json",StringComparison.OrdinalIgnoreCase));
