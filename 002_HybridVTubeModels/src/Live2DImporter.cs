@@ -94,7 +94,7 @@ public static class Live2DImporter
       if(vtsFile!=null) ReadVts(Read(files,vtsFile),live);
       // The model3 Idle group is used only when the VTS file did not resolve an idle motion.
       // ReadVts leaves IdleMotion null when its own reference matches no motion.
-      if(refs.TryGetProperty("Motions",out var motions) && motions.TryGetProperty("Idle",out var idle2) && idle2.GetArrayLength()>0 && live.IdleMotion==null) { live.IdleMotion=live.Motions.FirstOrDefault(m=>m.File=="assets/live2d/"+Text(idle2[0],"File"))?.File; }
+      if(refs.TryGetProperty("Motions",out var motions) && motions.TryGetProperty("Idle",out var idle) && idle.GetArrayLength()>0 && live.IdleMotion==null) { live.IdleMotion=live.Motions.FirstOrDefault(m=>m.File=="assets/live2d/"+Text(idle[0],"File"))?.File; }
       live.ImportNotes.Add($"{live.Motions.Count} motion3 · {live.Expressions.Count} exp3 · {live.Mappings.Count} mappings");
       live.ImportNotes.Add("Original texture files retained. Runtime uses the selected texture resolution (default 2048). VTS items, global hotkeys and hand tracking are not imported.");
       var errors=ModelValidator.Validate(model); if(errors.Count>0) throw new InvalidDataException(string.Join("\n",errors));
