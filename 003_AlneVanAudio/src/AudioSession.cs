@@ -226,10 +226,10 @@ public sealed partial class AudioSession : IAsyncDisposable
         var monitor = Volatile.Read(ref _monitor);
         var output = _writePrimary ? (_output.DeviceLatencyMs + _output.QueuedSamples * 1000.0 / SampleRate) : (monitor is null ? 0 : monitor.DeviceLatencyMs + monitor.QueuedSamples * 1000.0 / SampleRate);
         var alg = (_engine?.AlgorithmicLatencyMs ?? 0) + (_engine?.BlockSize ?? 0) * 1000.0 / SampleRate;
-        var inference = _processingMs - (_engine is IInferenceMetrics m ? m.LastInferenceMs : 0);
+        var processing = _processingMs - (_engine is IInferenceMetrics m ? m.LastInferenceMs : 0);
         // Percentiles are shown only for blocks over 1000 samples; the drop total converts dropped
         // samples to blocks, output drops at 240 samples each.
-        return new(input, Math.Max(0, inference), _engine?.BlockSize > 1000 ? p50 : 0, _engine?.BlockSize > 1000 ? p95 : 0, output, alg, input + output + alg + _processingMs,
+        return new(input, Math.Max(0, processing), _engine?.BlockSize > 1000 ? p50 : 0, _engine?.BlockSize > 1000 ? p95 : 0, output, alg, input + output + alg + _processingMs,
             _inputPeak, _outputPeak, _output.Underruns, _dropBlocks + (_input?.DroppedSamples ?? 0) / Math.Max(1, _engine?.BlockSize ?? 240) + _output.DroppedSamples / 240, SampleRate,
             $"WASAPI shared · float32 mono · {_engine?.Name ?? "Stopped"}");
     }
