@@ -65,8 +65,8 @@ public sealed class PreviewRecordingService : IRecordingService, IAsyncDisposabl
                 energy += (double)value * value;
                 System.Buffers.Binary.BinaryPrimitives.WriteInt16LittleEndian(data.Slice(index * 2, 2), (short)(value * 32768));
                 // Index of the 10 ms bucket; at 48 kHz, sample 1000 falls in bucket 2.
-                var peak = (start + index) / (_sampleRate / 100);
-                if (peak < _peaks.Length) _peaks[peak] = Math.Max(_peaks[peak], Math.Abs(value));
+                var bucket = (start + index) / (_sampleRate / 100);
+                if (bucket < _peaks.Length) _peaks[bucket] = Math.Max(_peaks[bucket], Math.Abs(value));
             }
             Volatile.Write(ref _energy, energy);
             // The count is published after the data so readers never see unwritten samples.
