@@ -31,11 +31,11 @@ public sealed class PreviewRecordingService : IRecordingService, IAsyncDisposabl
         if (_recording || Volatile.Read(ref _writing) != 0) throw new InvalidOperationException("Stop the current preview first.");
         if (sampleRate is < 8_000 or > 192_000 || _maximumSeconds is < 1 or > 60) throw new ArgumentOutOfRangeException(nameof(sampleRate));
         // 44-byte WAV header plus 16-bit mono data; 48000 Hz for 30 s is 2880044 bytes.
-        var wave = checked(44 + (sampleRate * _maximumSeconds * sizeof(short)));
+        var waveLength = checked(44 + (sampleRate * _maximumSeconds * sizeof(short)));
         Array.Clear(_wave);
         // One peak per 10 ms, so 30 s holds 3000 peaks.
         if (_peaks.Length != _maximumSeconds * 100) _peaks = new float[_maximumSeconds * 100]; else Array.Clear(_peaks);
-        if (_wave.Length != wave) _wave = new byte[wave];
+        if (_wave.Length != waveLength) _wave = new byte[waveLength];
         _sampleRate = sampleRate;
         _samples = 0;
         _energy = 0;
