@@ -13,7 +13,7 @@ public sealed class RvcVoiceEngine : IVoiceEngine, IOfflineVoiceEngine, IInferen
 {
     private AppSettings _configuration;
     private VoiceProfile _profile;
-    private RvcWorkerPool? _ownedPool;
+    private RvcWorkerPool? _sharedPool;
     private readonly RvcWorkerPool _pool;
     /// <summary>
     /// The lease holds the pool gate from InitializeAsync until disposal, so only one engine uses
@@ -49,10 +49,10 @@ public sealed class RvcVoiceEngine : IVoiceEngine, IOfflineVoiceEngine, IInferen
     {
         _configuration = configuration;
         _profile = profile;
-        _ownedPool = pool;
+        _sharedPool = pool;
         // A null pool makes this engine create and own a private pool, which DisposeAsync then
         // closes.
-        _pool = _ownedPool ?? new RvcWorkerPool();
+        _pool = _sharedPool ?? new RvcWorkerPool();
         _settings = _configuration.Voice;
         // Provisional block size until the worker reports its own in InitializeAsync.
         BlockSize = _configuration.AiQuality switch
@@ -127,7 +127,7 @@ public sealed class RvcVoiceEngine : IVoiceEngine, IOfflineVoiceEngine, IInferen
             _lease = null;
         }
         // Only a self-owned pool closes the shared worker; a shared pool lives with the app.
-        if (_ownedPool is null)
+        if (_sharedPool is null)
         {
             await _pool.DisposeAsync();
         }
