@@ -279,15 +279,15 @@ public sealed class RvcRuntimeInstaller : IAiRuntimeInstaller
         {
             throw new IOException("AI component installation timed out. Retry setup to reuse completed downloads.");
         }
-        var done = await output;
-        var failure = await error;
+        var standardOutput = await output;
+        var standardError = await error;
         if (process.ExitCode != 0)
         {
-            var message = failure + " " + done;
+            var message = standardError + " " + standardOutput;
             // Stderr comes first, and only the last 6000 characters are kept, since the tail of
             // installer output usually holds the error.
             throw new IOException("AI component installation failed: " + message[Math.Max(0, message.Length - 6000)..]);
         }
-        return done;
+        return standardOutput;
     }
 }
