@@ -49,12 +49,11 @@ public sealed class VoiceTextConverter : IMultiValueConverter
             "Description" => profile.Description,
             _ => profile.DisplayName
         };
-        var text = translatable;
         // Names of user-added voices are shown as entered; only basic voices and the other fields
         // go through the catalog.
         return field == "Name" && !VoiceCatalog.Basic.Any(p => p.Id == profile.Id)
-            ? text
-            : UiTextCatalog.Get(text, language);
+            ? translatable
+            : UiTextCatalog.Get(translatable, language);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -84,7 +84,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
     private bool _startingAi;
 
     public UiText Text { get; } = new();
-    private IRecordingService PreviewAudio => _renderedAudition ?? (IRecordingService)_recording;
+    private IRecordingService PreviewAudio => _renderedAudition ?? _recording;
     private AppSettings Config => _state.Current;
     public IReadOnlyList<LanguageChoice> Languages => _options.HostLanguages
         ?? new[] { new LanguageChoice("vi", "Tiếng Việt"), new LanguageChoice("en", "English") };
@@ -842,8 +842,7 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
         if (enabled && HostedRouting)
         {
             // Hosted routing listens on the Windows default output.
-            var windows = await GetWindowsMonitorAsync(SelectedVoice?.IsBasic == false);
-            monitor = windows;
+            monitor = await GetWindowsMonitorAsync(SelectedVoice?.IsBasic == false);
             if (monitor is null)
             {
                 Message = SelectedVoice?.IsBasic == false
@@ -1027,10 +1026,9 @@ public sealed partial class VoiceChangerViewModel : Observable, IAsyncDisposable
         foreach (var device in devices.Item1.Where(device => !HostedRouting || !device.IsVirtual)) InputDevices.Add(device);
         // The fallback order is the previous input, then the Windows default in hosted mode or the
         // first non-virtual device otherwise, then the first device of any kind.
-        var inputId = InputDevices.FirstOrDefault(d => d.Id == input)?.Id
+        InputDeviceId = InputDevices.FirstOrDefault(d => d.Id == input)?.Id
             ?? InputDevices.FirstOrDefault(d => HostedRouting ? d.Id == devices.Item3 : !d.IsVirtual)?.Id
             ?? InputDevices.FirstOrDefault()?.Id;
-        InputDeviceId = inputId;
         if (HostedRouting)
         {
             UpdateStreamingCable(devices.Item2, devices.Item1);
