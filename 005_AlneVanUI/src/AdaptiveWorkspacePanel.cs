@@ -23,8 +23,8 @@ public sealed class AdaptiveWorkspacePanel : Panel
         var widths = Widths(width);
         // Children are measured against at least 620 high, or the viewport less 2 when larger, so
         // they never size to a cramped viewport.
-        double commandHeight = Math.Max(620, double.IsFinite(ViewportHeight) ? ViewportHeight - 2 : 620);
-        for (int i = 0; i < InternalChildren.Count; i++) InternalChildren[i].Measure(new Size(widths[i], commandHeight));
+        double childHeight = Math.Max(620, double.IsFinite(ViewportHeight) ? ViewportHeight - 2 : 620);
+        for (int i = 0; i < InternalChildren.Count; i++) InternalChildren[i].Measure(new Size(widths[i], childHeight));
         double desired = InternalChildren.Count < 3 ? 0
             : width >= 1050 ? InternalChildren.Cast<UIElement>().Max(c => c.DesiredSize.Height)
             : width >= 740 ? Math.Max(InternalChildren[0].DesiredSize.Height, InternalChildren[1].DesiredSize.Height) + Gap + InternalChildren[2].DesiredSize.Height
