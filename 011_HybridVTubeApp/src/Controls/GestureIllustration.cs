@@ -17,15 +17,15 @@ internal static void Draw(DrawingContext dc,Rect bounds,double[]? f){double V(in
 // The head roll rotates everything drawn up to the matching Pop, at 30 degrees per unit.
 dc.PushTransform(new RotateTransform(V(2)*30,cx,cy));
 dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(32,51,61)),pen,new Point(cx,cy),radius,radius*1.12);
-// Openness is clamped to 0–1 and shrinks the eye height. At 0.85 or more the eye falls below 3% of
+// The blink is clamped to 0–1 and shrinks the eye height. At 0.85 or more the eye falls below 3% of
 // the radius and is drawn as a line.
-var mouthOpen=V(0)*radius*.26;var mouthCurve=-V(1)*radius*.2;var openness=Math.Clamp((V(4)+V(5))/2,0,1);var eyeR=radius*.19*(1-openness);
-foreach(int side in new[]{-1,1}){var ex=cx+side*radius*.43+mouthOpen;var ey=cy-radius*.19+mouthCurve;if(eyeR<radius*.03){dc.DrawLine(pen,new Point(ex-radius*.18,ey),new Point(ex+radius*.18,ey));}else{dc.DrawEllipse(Brushes.White,null,new Point(ex,ey),radius*.2,eyeR);dc.DrawEllipse(ink,null,new Point(ex-V(8)*radius*.09,ey-V(9)*radius*.07),radius*.075,Math.Min(radius*.09,eyeR));}}
-dc.DrawLine(pen,new(cx+mouthOpen,cy+mouthCurve),new(cx+mouthOpen+radius*.07,cy+mouthCurve+radius*.13));
-var smile=Math.Clamp(V(3),0,1);var frown=Math.Clamp(V(6),0,1);
-// When the smile is above 0.1 the mouth becomes an open ellipse. Otherwise a curve is drawn that
-// sags lower as the frown grows.
-if(smile>.1)dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(17,24,32)),pen,new Point(cx+mouthOpen,cy+radius*.5+mouthCurve),radius*.22,radius*(.04+smile*.2));else{var geometry=new StreamGeometry();using(var g=geometry.Open()){g.BeginFigure(new Point(cx+mouthOpen-radius*.25,cy+radius*.46+mouthCurve),false,false);g.QuadraticBezierTo(new Point(cx+mouthOpen,cy+radius*(.5+frown*.3)+mouthCurve),new Point(cx+mouthOpen+radius*.25,cy+radius*.46+mouthCurve),true,false);}dc.DrawGeometry(null,pen,geometry);}
+var yawShift=V(0)*radius*.26;var pitchShift=-V(1)*radius*.2;var blink=Math.Clamp((V(4)+V(5))/2,0,1);var eyeR=radius*.19*(1-blink);
+foreach(int side in new[]{-1,1}){var ex=cx+side*radius*.43+yawShift;var ey=cy-radius*.19+pitchShift;if(eyeR<radius*.03){dc.DrawLine(pen,new Point(ex-radius*.18,ey),new Point(ex+radius*.18,ey));}else{dc.DrawEllipse(Brushes.White,null,new Point(ex,ey),radius*.2,eyeR);dc.DrawEllipse(ink,null,new Point(ex-V(8)*radius*.09,ey-V(9)*radius*.07),radius*.075,Math.Min(radius*.09,eyeR));}}
+dc.DrawLine(pen,new(cx+yawShift,cy+pitchShift),new(cx+yawShift+radius*.07,cy+pitchShift+radius*.13));
+var mouthOpen=Math.Clamp(V(3),0,1);var smile=Math.Clamp(V(6),0,1);
+// When the mouth opening is above 0.1 the mouth becomes an open ellipse. Otherwise a curve is drawn that
+// sags lower as the smile grows.
+if(mouthOpen>.1)dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(17,24,32)),pen,new Point(cx+yawShift,cy+radius*.5+pitchShift),radius*.22,radius*(.04+mouthOpen*.2));else{var geometry=new StreamGeometry();using(var g=geometry.Open()){g.BeginFigure(new Point(cx+yawShift-radius*.25,cy+radius*.46+pitchShift),false,false);g.QuadraticBezierTo(new Point(cx+yawShift,cy+radius*(.5+smile*.3)+pitchShift),new Point(cx+yawShift+radius*.25,cy+radius*.46+pitchShift),true,false);}dc.DrawGeometry(null,pen,geometry);}
 dc.Pop();}
 /// <summary>
 /// The frame with the largest absolute feature sum is drawn. An empty list yields a neutral face.
