@@ -17,7 +17,7 @@ public sealed class UpperBodyIllustration : FrameworkElement
     {
         // Anything other than a 103-value array, or a part set with no body parts beyond the face,
         // falls back to the face-only illustration over the whole bounds.
-        if(f==null||f.Length!=103||(parts&~GestureParts.Face)==0){GestureIllustration.Draw(dc,bounds,f);return;}
+        if(f==null||f.Length!=UpperBodyFeatures.Count||(parts&~GestureParts.Face)==0){GestureIllustration.Draw(dc,bounds,f);return;}
         dc.PushClip(new RectangleGeometry(bounds));double scale=Math.Min(bounds.Width*.22,bounds.Height*.21),cx=bounds.X+bounds.Width/2,cy=bounds.Y+bounds.Height*.38;
         // Values are clamped to ±4 so outliers stay near the figure; point i reads the pair at
         // 12+3i, 13+3i, negated so larger values move left and up.
@@ -36,7 +36,7 @@ public sealed class UpperBodyIllustration : FrameworkElement
             if((parts&arm)!=default){Link(mirror?1:2,mirror?3:4,pen);Link(mirror?3:4,mirror?5:6,pen);}
             // Each hand block holds fifteen finger values, then the wrist pair at offset 22 and
             // 23.
-            if((parts&hand)!=default){int i=mirror?39:71;Point w=new(cx-V(i+22)*scale,cy-V(i+23)*scale);double s=scale*.18;dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(19,36,47)),pen,new Point(w.X,w.Y-s*.65),s*.65,s*.8);
+            if((parts&hand)!=default){int i=mirror?UpperBodyFeatures.LeftHand:UpperBodyFeatures.RightHand;Point w=new(cx-V(i+22)*scale,cy-V(i+23)*scale);double s=scale*.18;dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(19,36,47)),pen,new Point(w.X,w.Y-s*.65),s*.65,s*.8);
             // Finger openness is the mean of three values, clamped to 0..1 for the length.
             for(int finger=0;finger<5;finger++){double open=(V(i+finger*3)+V(i+finger*3+1)+V(i+finger*3+2))/3,x=w.X+(finger-2)*s*.47,y=w.Y-s*.85;
             if(finger==0)x+=mirror?s*.3:-s*.3;Point tip=new(x+(finger-2)*s*.22,y-s*(.25+Math.Clamp(open,0,1)*1.6));dc.DrawLine(pen,new(x,y),tip);dc.DrawEllipse(color,null,tip,Math.Max(1,s*.1),Math.Max(1,s*.1));}}

@@ -34,10 +34,10 @@ public sealed class UpperBodyTrackingService
 
         // Exactly 91 features are required; available may only set bits 1 to 5 (mask 62), so bit 0
         // or any higher bit rejects the frame.
-        if(!p.TryGetProperty("features",out var features)||features.ValueKind!=JsonValueKind.Array||features.GetArrayLength()!=91
+        if(!p.TryGetProperty("features",out var features)||features.ValueKind!=JsonValueKind.Array||features.GetArrayLength()!=UpperBodyFeatures.BodyCount
             ||!p.TryGetProperty("available",out var available)||available.ValueKind!=JsonValueKind.Number||!available.TryGetInt32(out var availableBits)||availableBits<0||(availableBits&~62)!=0)
         {Latest=null;return;}
-        var values=new double[91]; int index=0;
+        var values=new double[UpperBodyFeatures.BodyCount]; int index=0;
         foreach(var number in features.EnumerateArray())
         {
             // Each feature must be finite and within ±4.

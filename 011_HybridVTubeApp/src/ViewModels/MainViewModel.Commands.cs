@@ -125,7 +125,7 @@ public partial class MainViewModel : ObservableObject
         if (!IsPng || (new[]{SpriteSlot.Idle,SpriteSlot.TalkSoft,SpriteSlot.TalkLoud}).Any(slot=>!Model.Sequences.Any(sequence=>sequence.Slot==slot&&sequence.Frames.Count==1))) { Message = Localization.Get("compact.needThree"); return; }
         // The browser output is created once and then reused on later copies, so the port is only
         // bound the first time.
-        _pngBrowser??=new PngBrowserOutput(Runtime, 18767);
+        _pngBrowser??=new PngBrowserOutput(Runtime, PngOverlayServer.DefaultPort);
         await _pngBrowser.PrepareAsync();Clipboard.SetText(_pngBrowser.BrowserUrl);
         OnPropertyChanged(nameof(BrowserOutputOpen));Message=Localization.Get("compact.urlCopied");
     });
