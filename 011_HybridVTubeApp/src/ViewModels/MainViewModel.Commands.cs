@@ -175,32 +175,32 @@ public partial class MainViewModel : ObservableObject
     }
     private void UpdateTrackingStatus()
     {
-        var face = Runtime.Face.Processor; var gesture = Runtime.GestureRecorder;
-        CalibrationStatus = Localization.Get("track.calibration." + face.CalibrationState);
-        if (face.CalibrationState == "Collecting") CalibrationStatus += $" {face.CalibrationProgress:P0}";
+        var processor = Runtime.Face.Processor; var recorder = Runtime.GestureRecorder;
+        CalibrationStatus = Localization.Get("track.calibration." + processor.CalibrationState);
+        if (processor.CalibrationState == "Collecting") CalibrationStatus += $" {processor.CalibrationProgress:P0}";
         // This runs only on the transition into Complete, not on every status update. The offsets
         // are refreshed and saved once per calibration.
-        if (_lastCalibration != face.CalibrationState)
+        if (_lastCalibration != processor.CalibrationState)
         {
-            _lastCalibration = face.CalibrationState;
+            _lastCalibration = processor.CalibrationState;
             if (_lastCalibration == "Complete")
             {
                 foreach (var name in new[] { nameof(PitchOffset), nameof(YawOffset), nameof(GazeXOffset), nameof(GazeYOffset) }) OnPropertyChanged(name);
                 _ = PersistTrackingAsync();
             }
         }
-        CanSaveGesture = gesture.Pending is not null;
-        IsRecordingGesture = gesture.Busy;
+        CanSaveGesture = recorder.Pending is not null;
+        IsRecordingGesture = recorder.Busy;
         var visible=GestureTarget is not null && IsLive2DModel && Running && UseCamera && Runtime.GestureInput is {} pose && (DateTimeOffset.UtcNow-pose.Timestamp).TotalMilliseconds<350;
         // These conditions mirror the guards in BeginGestureRecording, so the record button is
         // only enabled when that method would actually start a recording.
-        CanRecordGesture = visible && !gesture.Busy && gesture.State != "Ready" && RecordPartsReady && face.CalibrationState is not ("Preparing"or"Collecting") && LearnedGestures.Count<24;
-        RecordingProgress = gesture.Progress * 100;
+        CanRecordGesture = visible && !recorder.Busy && recorder.State != "Ready" && RecordPartsReady && processor.CalibrationState is not ("Preparing"or"Collecting") && LearnedGestures.Count<24;
+        RecordingProgress = recorder.Progress * 100;
         MatchScore = Runtime.GestureRecognizer.Score;
-        GestureStatus = Localization.Get("gesture.state." + gesture.State);
-        if (gesture.Busy || gesture.State == "Ready") GestureStatus = gesture.TargetName + " · " + GestureStatus;
-        if (gesture.Busy) GestureStatus += $" {gesture.SecondsRemaining:0.0}s";
-        if (gesture.State == "Idle")
+        GestureStatus = Localization.Get("gesture.state." + recorder.State);
+        if (recorder.Busy || recorder.State == "Ready") GestureStatus = recorder.TargetName + " · " + GestureStatus;
+        if (recorder.Busy) GestureStatus += $" {recorder.SecondsRemaining:0.0}s";
+        if (recorder.State == "Idle")
         {
             // A face counts as usable only if its confidence is at least 0.5 and its sample is no
             // older than 350 ms.
