@@ -139,7 +139,7 @@ public sealed class AppRuntime : IAsyncDisposable
         LocalAlerts = new LocalAlertSocket(
             state.Settings,
             overlayServer.ResolveLocalAlertMedia,
-            18766);
+            LocalAlertSocket.Port);
         _useInjectedCloudOverlay = cloudOverlayService is not null;
         // Local alerts obey the plan in effect when the alert is published, not the plan from
         // startup.
