@@ -161,13 +161,12 @@ public sealed class AppAnalyticsService : IGiftRegionDetector, IAsyncDisposable
             lock (_sync)
             {
                 Accrue(DateTime.UtcNow);
-                var language = _language();
                 batch = new AnalyticsBatch
                 {
                     InstallationId = _store.InstallationId,
                     Secret = _store.Secret,
                     Source = _source,
-                    Language = language,
+                    Language = _language(),
                     // Copies, so counting can go on while the batch is on its way.
                     Sessions = _store.Sessions.Select(Copy).ToList(),
                 };

@@ -92,7 +92,7 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 			// before opening the same studio directory again.
 			await _voiceRelease.ConfigureAwait(true);
 			UiTextCatalog.Translations = _host.Localization.FindStudioText;
-			var voice = await VoiceStudioSession.OpenAsync(
+			_voice = await VoiceStudioSession.OpenAsync(
 				StudioRoot("Voice"),
 				_standaloneVoiceData,
 				AppContext.BaseDirectory,
@@ -105,7 +105,6 @@ internal sealed class EmbeddedStudios : IAsyncDisposable
 					CanImportModels = CanImportVoice,
 					ImportPlanMessage = ImportPlanMessage
 				}).ConfigureAwait(true);
-			_voice = voice;
 			page.Content = _voice.View;
 		}
 		catch (Exception error) { page.ShowStatus(error.Message); }
