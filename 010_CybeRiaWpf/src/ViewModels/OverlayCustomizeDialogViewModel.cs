@@ -154,7 +154,7 @@ public sealed class OverlayCustomizeDialogViewModel : DialogViewModel
         showFunctionName = ShowFunctionName
     });
 
-    public string OverlayName => Localization[OverlayWidgetItemViewModelNameKey(_model.Key)];
+    public string OverlayName => Localization[OverlayNameKey(_model.Key)];
     public string Title
     {
         get => _title;
@@ -393,7 +393,7 @@ public sealed class OverlayCustomizeDialogViewModel : DialogViewModel
     /// becomes "StyleCircularGoal".
     /// </summary>
     private static string StyleLabelKey(string value) => "Style" + new string(value.Where(char.IsLetterOrDigit).ToArray());
-    private static string OverlayWidgetItemViewModelNameKey(string key) => key switch
+    private static string OverlayNameKey(string key) => key switch
     {
         "likes" => "OverlayLikes",
         "follow" => "OverlayFollow",
