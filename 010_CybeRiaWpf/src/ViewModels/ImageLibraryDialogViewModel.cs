@@ -147,31 +147,31 @@ public sealed class ImageLibraryDialogViewModel : DialogViewModel
                 item => item.Path,
                 item => RemoteImageStore.Shared.CachedContentKey(item.Path),
                 StringComparer.Ordinal));
-            foreach (var plugin in candidates)
+            foreach (var candidate in candidates)
             {
                 if (_isClosed)
                     return;
                 // A catalogue hash is upper-cased to match the local content keys; without one,
                 // only an already cached download can give a key, and a null key means the entry
                 // is never merged.
-                var contentKey = string.IsNullOrWhiteSpace(plugin.Hash)
-                    ? cachedKeys[plugin.Path]
-                    : plugin.Hash.ToUpperInvariant();
+                var contentKey = string.IsNullOrWhiteSpace(candidate.Hash)
+                    ? cachedKeys[candidate.Path]
+                    : candidate.Hash.ToUpperInvariant();
                 // A catalogue illustration whose bytes match a local image is dropped; if it was
                 // the current choice, the local copy is selected instead.
                 if (contentKey is not null && contentItems.TryGetValue(contentKey, out var duplicate))
                 {
-                    if (plugin.Path.Equals(current, StringComparison.Ordinal))
+                    if (candidate.Path.Equals(current, StringComparison.Ordinal))
                         SelectedImage = duplicate;
                     continue;
                 }
                 var image = new ImageAssetViewModel(
-                    plugin.Path,
-                    plugin.Path.Equals(current, StringComparison.Ordinal),
+                    candidate.Path,
+                    candidate.Path.Equals(current, StringComparison.Ordinal),
                     false,
-                    plugin.Name,
+                    candidate.Name,
                     isDeletable: false,
-                    thumbnail: plugin.Thumbnail,
+                    thumbnail: candidate.Thumbnail,
                     contentKey: contentKey);
                 loaded.Add(image);
                 // Registering the new key lets later catalogue entries with identical content be
