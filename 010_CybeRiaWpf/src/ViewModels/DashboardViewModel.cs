@@ -1204,21 +1204,21 @@ public sealed class DashboardViewModel : LocalizedViewModel
             return;
         }
         IsLoadingEvents = false;
-        var rows = ActivePreset.Events;
+        var models = ActivePreset.Events;
         // When switching presets, existing row view models are rebound to the new models by
         // position, so the controls are reused rather than recreated; rows past the new count are
         // dropped from the end.
         if (reuseRows)
         {
-            for (int count = Math.Min(Events.Count, rows.Count), index = 0; index < count; index++)
-                Events[index].ReplaceModel(rows[index]);
-            while (Events.Count > rows.Count) Events.RemoveAt(Events.Count - 1);
+            for (int count = Math.Min(Events.Count, models.Count), index = 0; index < count; index++)
+                Events[index].ReplaceModel(models[index]);
+            while (Events.Count > models.Count) Events.RemoveAt(Events.Count - 1);
         }
         // Rows whose model id no longer appears in the preset are removed first, so the
         // index-based pass below only has to reorder or insert.
-        var models = rows.Select(item => item.Id).ToHashSet(StringComparer.Ordinal);
+        var ids = models.Select(item => item.Id).ToHashSet(StringComparer.Ordinal);
         for (var i = Events.Count - 1; i >= 0; i--)
-            if (!models.Contains(Events[i].Model.Id))
+            if (!ids.Contains(Events[i].Model.Id))
                 Events.RemoveAt(i);
         var existing = Events.ToDictionary(row => row.Model.Id, StringComparer.Ordinal);
         for (var i = 0; i < ActivePreset.Events.Count; i++)
@@ -1233,7 +1233,7 @@ public sealed class DashboardViewModel : LocalizedViewModel
             // because an insert, delete or move shifts indexes and the plan limit applies by
             // position: with a limit of 5, index 5 and later are locked.
             row.RefreshPosition(i >= _runtime.CurrentPlan.MaxEventsPerPreset,
-                PlanPolicy.RequiredForEventCount(i + 1), i > 0, i < rows.Count - 1);
+                PlanPolicy.RequiredForEventCount(i + 1), i > 0, i < models.Count - 1);
             if (i >= Events.Count || !ReferenceEquals(Events[i], row))
             {
                 // Same id but a different instance at this slot means the event was edited in
@@ -1243,8 +1243,8 @@ public sealed class DashboardViewModel : LocalizedViewModel
                 {
                     // Otherwise the row already sits further down (a move) or is new (an insert or
                     // duplicate).
-                    var surplus = Events.IndexOf(row);
-                    if (surplus >= 0) Events.Move(surplus, i);
+                    var oldIndex = Events.IndexOf(row);
+                    if (oldIndex >= 0) Events.Move(oldIndex, i);
                     else Events.Insert(i, row);
                 }
             }
