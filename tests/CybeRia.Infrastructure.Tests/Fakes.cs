@@ -42,6 +42,19 @@ internal sealed class FakeAudio : IAudioPlaybackService
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
+/// <summary>An overlay server that is never started.</summary>
+internal sealed class NoOverlay : IOverlayServerService
+{
+    public bool IsRunning => false;
+    public Uri? OverlayUri => null;
+    public IReadOnlyList<OverlayPublishedEvent> RecentEvents => [];
+    public Task<Uri> StartAsync(Func<string> stateProvider, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task StopAsync() => Task.CompletedTask;
+    public string GetMediaUrl(string path) => path;
+    public void Publish(TikTokEvent liveEvent, PresetEventState? matchedEvent) { }
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+}
+
 /// <summary>A TikTok LIVE client whose connection the test drops by hand.</summary>
 internal sealed class FakeTikTok : ITikTokLiveService
 {

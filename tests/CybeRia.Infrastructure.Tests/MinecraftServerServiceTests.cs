@@ -115,16 +115,4 @@ public sealed class MinecraftServerServiceTests : IDisposable
         Assert.True(File.Exists(Path.Combine(settings.ServerDirectory, "eula.txt")));
         Assert.True(Directory.Exists(Path.Combine(settings.ServerDirectory, "world")));
     }
-
-    private sealed class NoOverlay : IOverlayServerService
-    {
-        public bool IsRunning => false;
-        public Uri? OverlayUri => null;
-        public IReadOnlyList<OverlayPublishedEvent> RecentEvents => [];
-        public Task<Uri> StartAsync(Func<string> stateProvider, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task StopAsync() => Task.CompletedTask;
-        public string GetMediaUrl(string path) => path;
-        public void Publish(TikTokEvent liveEvent, PresetEventState? matchedEvent) { }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
 }

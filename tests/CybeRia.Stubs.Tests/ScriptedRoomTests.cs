@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using CybeRia.Core;
 using CybeRia.Infrastructure;
+using CybeRia.Infrastructure.Tests;
 using CybeRia.Wpf.Services;
 
 namespace CybeRia.Stubs.Tests;
@@ -43,13 +44,13 @@ public class ScriptedRoomTests
         await using var tikTok = Connectable();
         tikTok.StatusChanged += (_, status) => statuses.Enqueue(status);
         tikTok.ProfileReceived += (_, received) => profile = received;
-        await using var executor = new EventExecutionService(minecraft, new FakeSpeech(), new FakeAudio(), new FakeOverlay(),
+        await using var executor = new EventExecutionService(minecraft, new FakeSpeech(), new FakeAudio(), new NoOverlay(),
             planProvider: () => PlanPolicy.For(account.Current));
         await using var pipeline = new LiveEventPipelineService(tikTok, executor, minecraft,
             () => state.EnsureActivePreset(), () => state.Settings, StubFolders.NewStateDirectory());
 
         await tikTok.ConnectAsync("@rules-room");
-        await Wait.UntilAsync(() => minecraft.Commands.Count == 3);
+        Assert.True(await Until.TrueAsync(() => minecraft.Commands.Count == 3, 3000));
         await Task.Delay(100);
 
         Assert.Equal(["Connecting", "Connected"], statuses.Select(status => status.State));
@@ -77,7 +78,7 @@ public class ScriptedRoomTests
         tikTok.EventReceived += (_, liveEvent) => comments.Enqueue(liveEvent.Comment);
 
         await tikTok.ConnectAsync(id);
-        await Wait.UntilAsync(() => statuses.Any(status => status.State == "Ended" || status.DisconnectReason == TikTokDisconnectReason.RecoveryFailed));
+        Assert.True(await Until.TrueAsync(() => statuses.Any(status => status.State == "Ended" || status.DisconnectReason == TikTokDisconnectReason.RecoveryFailed), 3000));
         await Task.Delay(200);
 
         Assert.DoesNotContain(statuses, status => status is { State: "Connected", IsReconnect: true });

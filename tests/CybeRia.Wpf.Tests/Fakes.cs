@@ -53,16 +53,3 @@ internal sealed class LiveRoom : ITikTokLiveService
     public Task DisconnectAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
-
-/// <summary>Records what would have been played.</summary>
-internal sealed class FakeAudio : IAudioPlaybackService
-{
-    public List<(string Path, int Volume)> Played { get; } = [];
-    public Task PlayAsync(string path, int volume, CancellationToken cancellationToken = default)
-    {
-        Played.Add((path, volume));
-        return Task.CompletedTask;
-    }
-    public void StopAll() { }
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-}

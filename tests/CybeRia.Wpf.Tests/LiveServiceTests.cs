@@ -1,4 +1,5 @@
 using CybeRia.Core;
+using CybeRia.Infrastructure.Tests;
 using CybeRia.Wpf.Services;
 
 namespace CybeRia.Wpf.Tests;
@@ -31,7 +32,7 @@ public sealed class LiveServiceTests : IDisposable
         var tikTok = new LiveRoom();
         var executor = new RecordingExecutor();
         var (state, goalEvent) = StateWithLikeGoal(10);
-        await using var hub = new OverlayHubService(tikTok, new StoppedMinecraft(), executor, state);
+        await using var hub = new OverlayHubService(tikTok, new FakeMinecraft { IsRunning = false }, executor, state);
 
         tikTok.Raise(Gift("alice", "Rose", 1, 5));
         tikTok.Raise(Gift("bob", "Heart", 2, 1));
@@ -59,7 +60,7 @@ public sealed class LiveServiceTests : IDisposable
     public async Task OverlayHubKeepsTotalsOnlyAcrossAReconnect(bool isReconnect, int coinsAfter)
     {
         var tikTok = new LiveRoom();
-        await using var hub = new OverlayHubService(tikTok, new StoppedMinecraft(), new RecordingExecutor(), new AppState());
+        await using var hub = new OverlayHubService(tikTok, new FakeMinecraft { IsRunning = false }, new RecordingExecutor(), new AppState());
         tikTok.Raise(Gift("alice", "Rose", 1, 5));
 
         tikTok.RaiseStatus(new ServiceStatus { State = "Connected", IsConnected = true, IsReconnect = isReconnect });
@@ -73,7 +74,7 @@ public sealed class LiveServiceTests : IDisposable
         var tikTok = new LiveRoom();
         var executor = new RecordingExecutor();
         var state = new AppState();
-        var pipeline = new LiveEventPipelineService(tikTok, executor, new StoppedMinecraft(), state.EnsureActivePreset, () => state.Settings, _folder);
+        var pipeline = new LiveEventPipelineService(tikTok, executor, new FakeMinecraft { IsRunning = false }, state.EnsureActivePreset, () => state.Settings, _folder);
 
         tikTok.Raise(new TikTokEvent { Type = "viewers", ViewerCount = 40 });
         tikTok.Raise(Gift("ann", "Rose", 1, 1));
@@ -94,7 +95,7 @@ public sealed class LiveServiceTests : IDisposable
         var executor = new RecordingExecutor();
         var state = new AppState();
         state.Settings.RunEventsWithoutMinecraft = false;
-        var pipeline = new LiveEventPipelineService(tikTok, executor, new StoppedMinecraft(), state.EnsureActivePreset, () => state.Settings, _folder);
+        var pipeline = new LiveEventPipelineService(tikTok, executor, new FakeMinecraft { IsRunning = false }, state.EnsureActivePreset, () => state.Settings, _folder);
         var skipped = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         pipeline.Activity += (_, message) => { if (message.Contains("skipped")) skipped.TrySetResult(message); };
 
@@ -126,20 +127,6 @@ public sealed class LiveServiceTests : IDisposable
         Assert.DoesNotContain(item, executor.Tested);
         Assert.False(playback.HasRepeatingRuns);
     }
-}
-
-internal sealed class StoppedMinecraft : IMinecraftServerService
-{
-    public bool IsInstalled => false;
-    public bool IsRunning => false;
-    public event EventHandler<ServiceStatus>? StatusChanged { add { } remove { } }
-    public event EventHandler<string>? OutputReceived { add { } remove { } }
-    public Task InstallAsync(string directory, string minecraftVersion, IProgress<int>? progress = null, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task RefreshStatusAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task StopAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task SendCommandAsync(string command, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
 /// <summary>Records what the services ask the event executor to run.</summary>

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CybeRia.Core;
+using CybeRia.Infrastructure.Tests;
 using CybeRia.Wpf.Services;
 
 namespace CybeRia.Wpf.Tests;
