@@ -177,9 +177,8 @@ public partial class MainViewModel : ObservableObject
     partial void OnSelectedGestureChanged(LearnedGesture? value)
     {
         GestureEditName = value?.Name ?? "";
-        // value may be null here; a null value matches only actions whose File is null, and the
-        // Expression access is reached only in that case.
-        BoundGestureAction = GestureActionChoices.FirstOrDefault(a => a.Action.File == value?.File && a.Expression == value.Expression);
+        // value may be null here (a cleared selection); then no action is bound.
+        BoundGestureAction = GestureActionChoices.FirstOrDefault(a => a.Action.File == value?.File && a.Expression == value?.Expression);
         SelectedGestureCard = GestureCards.FirstOrDefault(c => c.Gesture == value);
         if (value is not null) SetRecordParts(value.RequiredParts);
         // Replay restarts from the beginning for every newly selected gesture.
